@@ -246,7 +246,7 @@ public sealed class CameraSpawner
         CrateChassis.EnsureGrabVolume(spawned, grab, layout.Centre, layout.ColliderSize * 1.25f, CrateChassis.MinimumCameraGrabVolume);
 
         // ownsRootObject is false here and true for native roots.
-        var camera = new CinematicCameraInstance(_registry.NextId(), _settings, _assets, _player, spawned, grab, layout, ownsRootObject: false, _handleAssets, creatorUsername, fusionEntityId);
+        var camera = new CinematicCameraInstance(_registry.NextId(), _settings, _assets, _player, spawned, grab, layout, ownsRoot: false, _handleAssets, creatorUsername, fusionEntityId);
         _registry.Add(camera);
 
         if (placement != SpawnPlacement.InFront)
@@ -272,7 +272,7 @@ public sealed class CameraSpawner
             var components = GrabSystem.Attach(root, layout, _settings);
             CrateChassis.EnsureGrabVolume(root, components, layout.Centre, layout.ColliderSize, CrateChassis.MinimumCameraGrabVolume);
 
-            var camera = new CinematicCameraInstance(_registry.NextId(), _settings, _assets, _player, root, components, layout, ownsRootObject: true, _handleAssets, null, 0);
+            var camera = new CinematicCameraInstance(_registry.NextId(), _settings, _assets, _player, root, components, layout, ownsRoot: true, _handleAssets, null, 0);
             _registry.Add(camera);
 
             if (placement != SpawnPlacement.InFront)

@@ -43,7 +43,7 @@ namespace BonelabCinematicCamera.Camera
         private readonly SelfieMonitorAnimator _selfieAnimator = new SelfieMonitorAnimator();
         private LookPreview _lookPreview;
         private long _lookTimestampMicros;
-        private BakedVisualLook _lookPreviewShowing = BakedVisualLook.Clean;
+        private BakedVisualLook _lookPreviewShowing = BakedVisualLook.None;
         /// <summary>
         /// The texture the rear screen is currently showing, so the same
         /// texture is not pushed to the screen again.
@@ -792,7 +792,7 @@ namespace BonelabCinematicCamera.Camera
         /// </summary>
         private bool LookPreviewWanted =>
             !LookPreviewPaused && _settings.PreviewLookOnViewfinder
-            && _settings.BakedVisualLook != BakedVisualLook.Clean;
+            && _settings.BakedVisualLook != BakedVisualLook.None;
 
         /// <summary>
         /// Suspends the look preview on the viewfinder.
@@ -822,7 +822,7 @@ namespace BonelabCinematicCamera.Camera
             if (!LookPreviewWanted)
             {
                 // Reset, so the next look-on invalidates the preview.
-                _lookPreviewShowing = BakedVisualLook.Clean;
+                _lookPreviewShowing = BakedVisualLook.None;
                 return;
             }
 
@@ -886,7 +886,7 @@ namespace BonelabCinematicCamera.Camera
                 return;
             }
 
-            _sideScreen.SetTexture(DisplayTexture, mirrorX: _settings.SideMirrored);
+            _sideScreen.SetTexture(DisplayTexture, mirrored: _settings.SideMirrored);
         }
 
         private void UpdateReadout(float deltaTime, in ReadoutModel recorderState)
@@ -1388,7 +1388,7 @@ namespace BonelabCinematicCamera.Camera
             // If the camera became a recording source after the photo was armed, the lens keeps
             // the photo target (no ownership transfer) and the caller gets null.
             bool owned = IsRecordingSource;
-            RenderTexture photoFrame = _lens.EndPhotoRender(transferOwnership: !owned);
+            RenderTexture photoFrame = _lens.EndPhotoRender(disarmCamera: !owned);
             _photoScheduledFrame = -1;
             return owned ? null : photoFrame;
         }

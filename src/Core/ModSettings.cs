@@ -188,7 +188,7 @@ namespace BonelabCinematicCamera.Core
             _spawnDistance = Entry("SpawnDistance", 0.55f, "Spawn Distance (m)");
             _spawnHeightOffset = Entry("SpawnHeightOffset", -0.15f, "Spawn Height Offset (m)");
             _modelScale = Entry("ModelScale", 0.018f, "Model Scale");
-            _grabMode = Entry("GrabMode", (int)GrabMode.Point, "Grab Mode");
+            _grabMode = Entry("GrabMode", (int)GrabMode.Native, "Grab Mode");
             _chassisBarcode = Entry("ChassisBarcode", "c1534c5a-87ce-436d-b00c-ef9547726176", "Chassis Barcode");
             _cameraMass = Entry("CameraMass", 1.4f, "Camera Weight (kg)");
             _positionSmoothing = Entry("PositionSmoothing", 0.35f, "Position Smoothing");
@@ -201,13 +201,13 @@ namespace BonelabCinematicCamera.Core
             _playerPassesThroughProps = Entry("PlayerPassesThroughProps", true, "Walk Through Props");
             _countdown = Entry("Countdown", (int)CountdownLength.Off, "Countdown Timer");
             _audioMode = Entry("AudioMode", (int)Core.AudioMode.GameAudio, "Audio Mode");
-            _clipLimit = Entry("ClipLimit", (int)ClipDurationLimit.Minutes4, "Maximum Clip Duration");
+            _clipLimit = Entry("ClipLimit", (int)ClipDurationLimit.FiveMinutes, "Maximum Clip Duration");
             _allowPresetChangeWhileRecording = Entry("AllowPresetChangeWhileRecording", false, "Allow Preset Change While Recording");
             _includeCountdownInClip = Entry("IncludeCountdownInClip", false, "Include Countdown In Clip");
             _micGain = Entry("MicrophoneGain", 1.0f, "Microphone Gain");
             _qualityPreset = Entry("QualityPreset", 0, "Quality Preset");
-            _resolution = Entry("Resolution", (int)VideoResolution.Res4K, "Resolution");
-            _aspectRatio = Entry("AspectRatio", (int)VideoAspectRatio.Sixteen9, "Aspect Ratio");
+            _resolution = Entry("Resolution", (int)VideoResolution.Res1440x1440, "Resolution");
+            _aspectRatio = Entry("AspectRatio", (int)VideoAspectRatio.Widescreen16x9, "Aspect Ratio");
             _frameRate = Entry("FrameRate", (int)VideoFrameRate.Fps60, "Frame Rate");
             // 0 means automatic. Any value of 0.01 Mbps or less is treated the same way when a
             // profile is built.
@@ -220,7 +220,7 @@ namespace BonelabCinematicCamera.Core
             _hideCamerasInFootage = Entry("HideCamerasInFootage", true, "Hide Cameras In Footage");
             _multiCamRecording = Entry("MultiCamRecording", false, "Multi-Cam Recording (Every Camera At Once)");
             _multiCamLimit = Entry("MultiCamLimit", 2, "Multi-Cam Camera Limit");
-            _multiCamQuality = Entry("MultiCamQuality", (int)MultiCamQuality.Safe720p30, "Multi-Cam Quality (Safe = 720p30 per camera)");
+            _multiCamQuality = Entry("MultiCamQuality", (int)MultiCamQuality.Safe, "Multi-Cam Quality (Safe = 720p30 per camera)");
             _diagnosticSelfTestRuns = Entry("DiagnosticSelfTestRuns", 0, "Diagnostics: unattended multi-camera takes to record after the first level loads (0 = off)");
             _diagnosticSelfTestSeconds = Entry("DiagnosticSelfTestSeconds", 12.0f, "Diagnostics: length of each unattended take, in seconds");
             _rearPreviewEnabled = Entry("RearPreviewEnabled", true, "Rear Preview");
@@ -241,7 +241,7 @@ namespace BonelabCinematicCamera.Core
             _recordingIndicator = Entry("RecordingIndicator", (int)RecordingIndicatorMode.Rings, "Recording Indicator (Head/Body Cam REC Badge)");
             _hudVerticalOffset = Entry("HudVerticalOffset", 0.14f, "Vertical position of the screen recording badge in metres relative to the eye.");
             _autoHideCameraBody = Entry("AutoHideCameraBody", true, "Hide Camera Body In Mounted/Nearby Shots");
-            _currentPreset = Entry("CurrentPreset", (int)CameraPreset.Manual, "Current Camera Preset");
+            _currentPreset = Entry("CurrentPreset", (int)CameraPreset.FreeCamera, "Current Camera Preset");
             _collisionAvoidance = Entry("CollisionAvoidance", (int)Core.CollisionAvoidance.RepositionBehindPlayer, "Collision Avoidance");
             _headTrackingMode = Entry("HeadTrackingMode", (int)HeadTrackingMode.FirstPerson, "Head Tracking Mode");
             _headOffsetX = Entry("HeadOffsetX", 0.0f, "Head Track Horizontal Offset");
@@ -309,18 +309,18 @@ namespace BonelabCinematicCamera.Core
             _shakeLookAtPlayer = Entry("ShakeLookAtPlayer", true, "Camera Shake Tracks The Player");
             _autoDirector = Entry("AutoDirector", false, "Auto Director");
             _autoDirectorShotSeconds = Entry("AutoDirectorShotSeconds", 8.0f, "Auto Director Shot Length (s)");
-            _directorStyle = Entry("DirectorStyle", (int)DirectorStyle.ActionCut, "Smart Director Style");
+            _directorStyle = Entry("DirectorStyle", (int)DirectorStyle.Action, "Smart Director Style");
             _viralPresetIntensity = Entry("ViralPresetIntensity", 1.0f, "Viral Preset Intensity");
             _viralPresetSpeed = Entry("ViralPresetSpeed", 1.0f, "Viral Preset Speed");
             _viralPresetDistance = Entry("ViralPresetDistance", 2.6f, "Viral Preset Distance (m)");
             _photoHeight = Entry("PhotoHeight", 1080, "Photo Height (px)");
             _photoQuality = Entry("PhotoQuality", 92, "Photo JPEG Quality");
-            _photoReadbackMode = Entry("PhotoReadbackMode", (int)PhotoReadbackMode.Async, "Photo Readback Mode");
+            _photoReadbackMode = Entry("PhotoReadbackMode", (int)PhotoReadbackMode.AsyncGpuReadback, "Photo Readback Mode");
             _galleryFavouritesOnly = Entry("GalleryFavouritesOnly", false, "Gallery Shows Favourites Only");
             _freezeButton = Entry("FreezeButton", (int)Core.FreezeButton.Secondary, "Freeze Button");
-            _quickRecord = Entry("QuickRecord", (int)QuickRecordBinding.BothGrips, "Quick Record Binding");
-            _cameraSwapBinding = Entry("CameraSwapBinding", (int)CameraSwapBinding.BothPrimary, "Quick Camera Swap Binding");
-            _quickPhoto = Entry("QuickPhoto", (int)QuickPhotoBinding.SurfaceMountChord, "Quick Photo Binding");
+            _quickRecord = Entry("QuickRecord", (int)QuickRecordBinding.BothThumbsticks, "Quick Record Binding");
+            _cameraSwapBinding = Entry("CameraSwapBinding", (int)CameraSwapBinding.BAndTrigger, "Quick Camera Swap Binding");
+            _quickPhoto = Entry("QuickPhoto", (int)QuickPhotoBinding.AAndTrigger, "Quick Photo Binding");
             _surfaceMountChord = Entry("SurfaceMountChord", true, "Surface Mount Chord (Stick In + Trigger)");
             _inputCooldown = Entry("InputCooldown", 0.45f, "Input Cooldown (s)");
             _showDebugInfo = Entry("ShowDebugInfo", false, "Show Debug Information");

@@ -225,8 +225,8 @@ namespace BonelabCinematicCamera.Core
                 // Diverse shots on purpose: the first camera is free, the
                 // others film the player.
                 CameraPreset preset = index == 0
-                    ? CameraPreset.Free
-                    : CameraPreset.AimSelf;
+                    ? CameraPreset.FreeCamera
+                    : CameraPreset.HeadTracking;
                 camera.SetPreset(preset);
                 Report($"camera {camera.Id} set to {preset}");
                 index++;

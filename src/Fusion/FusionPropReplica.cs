@@ -184,7 +184,7 @@ namespace BonelabCinematicCamera.Fusion
             renderer.receiveShadows = true;
 
             var lens = new LensRig(presentation.transform, layout.LensLocalPosition,
-                $"FusionRemoteCameraLens_{entityId}");
+                $"FusionRemoteCameraLens_{entityId}", 0);
             lens.FieldOfView = settings.FieldOfView;
 
             // 512 × 288 is 16:9, the same shape as the 256 × 144 preview target.

@@ -52,9 +52,9 @@ public sealed class GalleryAssets : IDisposable
             return Load();
         }
 
-        var bodyScore = ShaderLibrary.ScoreOf(_bodyMaterial.shader, unlit: false);
-        var screenScore = ShaderLibrary.ScoreOf(_screenTemplate.shader, unlit: true);
-        var overlayScore = ShaderLibrary.ScoreOf(_overlayTemplate.shader, unlit: true);
+        var bodyScore = ShaderLibrary.ScoreOf(_bodyMaterial.shader, wantUnlit: false);
+        var screenScore = ShaderLibrary.ScoreOf(_screenTemplate.shader, wantUnlit: true);
+        var overlayScore = ShaderLibrary.ScoreOf(_overlayTemplate.shader, wantUnlit: true);
         // Materials scoring at least 90 on all three shaders are kept without re-probing.
         if (bodyScore >= 90
             && screenScore >= 90

@@ -698,7 +698,7 @@ namespace BonelabCinematicCamera.Gallery
                 _video.targetTexture = _target;
 
                 // Picture only; sound is played separately by the native gallery audio.
-                _video.aspectRatio = VideoAspectRatio.FitInside;
+                _video.aspectRatio = UnityEngine.Video.VideoAspectRatio.FitInside;
                 // The video player outputs no sound; all sound comes from _audio.
                 _video.audioOutputMode = VideoAudioOutputMode.None;
                 ModLog.Info("Playing a shared recording " + description + ".");
@@ -871,7 +871,7 @@ namespace BonelabCinematicCamera.Gallery
                 _video = _host.AddComponent<VideoPlayer>();
                 _video.playOnAwake = false;
                 _video.renderMode = VideoRenderMode.RenderTexture;
-                _video.aspectRatio = VideoAspectRatio.FitInside;
+                _video.aspectRatio = UnityEngine.Video.VideoAspectRatio.FitInside;
                 _video.audioOutputMode = VideoAudioOutputMode.None;
                 _video.waitForFirstFrame = false;
                 // Looping matches the wrap-around handling in Tick, which expects the local copy

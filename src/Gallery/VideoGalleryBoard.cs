@@ -688,7 +688,7 @@ namespace BonelabCinematicCamera.Gallery
                 _video.source = VideoSource.Url;
                 _video.url = videoUrl;
                 _video.targetTexture = _renderTarget;
-                _video.aspectRatio = VideoAspectRatio.FitInside;
+                _video.aspectRatio = UnityEngine.Video.VideoAspectRatio.FitInside;
                 _video.audioOutputMode = VideoAudioOutputMode.None;
                 // Sound comes from the native player opened on the same URL. The VideoPlayer's own
                 // audio output is off.
@@ -783,7 +783,7 @@ namespace BonelabCinematicCamera.Gallery
                     _video.playOnAwake = false;
                     _video.renderMode = VideoRenderMode.RenderTexture;
                     _video.targetTexture = _renderTarget;
-                    _video.aspectRatio = VideoAspectRatio.FitInside;
+                    _video.aspectRatio = UnityEngine.Video.VideoAspectRatio.FitInside;
                     _video.audioOutputMode = VideoAudioOutputMode.None;   // native mediaplayer owns the sound
                     // waitForFirstFrame off, and frame dropping left to the player. Looping is
                     // also enforced by hand in Tick.
@@ -888,7 +888,7 @@ namespace BonelabCinematicCamera.Gallery
                     $"display aspect={(_loadedClip?.Aspect ?? 16f / 9f):0.000}.");
 
                 _video.isLooping = true;
-                _video.aspectRatio = VideoAspectRatio.FitInside;
+                _video.aspectRatio = UnityEngine.Video.VideoAspectRatio.FitInside;
 
                 SetScreenTexture(_renderTarget);
                 _showingVideo = true;

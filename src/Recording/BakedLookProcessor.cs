@@ -858,7 +858,7 @@ public static class BakedLookProcessor
         x += 6 * scale;
     }
 
-    private static int GlyphRow(char c, int row)
+    internal static int GlyphRow(char c, int row)
     {
         // The lookup ignores case, so lowercase text draws with the capital glyphs. Some symbols
         // map to special glyphs: '#' to a solid block, '@' to a filled circle, '*' to a degree

@@ -314,7 +314,7 @@ namespace BonelabCinematicCamera.Recording
             // Each angle gets its own coordinator, audio service and filename tag. Nothing is
             // shared with the main recorder except settings and storage.
             var recorder = new RecordingCoordinator(_settings, _storage, _mediaIndex, new AudioCaptureService(),
-                                                    MultiCamPlan.TagFor(camera.Id), joinExistingCapture: true);
+                                                    MultiCamPlan.TagFor(camera.Id), isExtraAngle: true);
             bool started;
             try
             {

@@ -508,7 +508,7 @@ namespace BonelabCinematicCamera.Recording
             }
             // Keep the pipeline moving while we count so frame one is in the
             // file immediately instead of after a burst of queued work.
-            _session?.Pump(deltaTime, requestNewest: false);
+            _session?.Pump(deltaTime, flushing: false);
             // Once the countdown has finished, the status set on completion is kept.
             if (_countdown.IsRunning)
             {
@@ -560,7 +560,7 @@ namespace BonelabCinematicCamera.Recording
             {
                 _boundCamera.ScheduleRecordingRender();
             }
-            _session.Pump(deltaTime, requestNewest: false);
+            _session.Pump(deltaTime, flushing: false);
 
             CheckDurationLimit();
             CheckStorageDuringRecording(deltaTime);

@@ -180,11 +180,11 @@ public sealed partial class LookPreview : IDisposable
                 return;
             }
             ColorConverter.ConvertRgbaToYuv420(_rgba, _yuv, _width, _height,
-                YuvLayout.Nv12, referenceNeutralPivot: true);
+                YuvLayout.Nv12, flipVertical: true);
             BakedLookProcessor.Apply(_yuv, _width, _height, _width, _height,
                 YuvLayout.Nv12, _look, _intensity, _timestampMicros, 1);
             ColorConverter.ConvertYuv420ToRgba(_yuv, _output, _width, _height,
-                YuvLayout.Nv12, referenceNeutralPivot: true);
+                YuvLayout.Nv12, flipVertical: true);
             // Ready is written last, after _output is complete.
             Volatile.Write(ref _state, Ready);
         }
