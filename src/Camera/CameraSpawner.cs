@@ -238,7 +238,7 @@ public sealed class CameraSpawner
         // from NextId, is unique.
         spawned.name = $"CinematicCamera_{_registry.Count + 1}";
 
-        var grab = CrateChassis.Adapt(spawned, _settings, out var barcode);
+        var grab = CrateChassis.Adapt(spawned, _settings, out _);
 
         var layout = new CameraLayout(_assets.ModelBounds, _settings.ModelScale);
         // Crate chassis get a grab volume 1.25 times the collider size. Native rigs use the
@@ -254,7 +254,7 @@ public sealed class CameraSpawner
             TryPlaceInHand(camera, placement == SpawnPlacement.RightHand);
         }
 
-        return SpawnResult.Ok(camera, $"Camera spawned ({_registry.Count}/{_settings.MaxCameras}). Chassis: {barcode}");
+        return SpawnResult.Ok(camera, $"Camera spawned ({_registry.Count}/{_settings.MaxCameras}). Chassis: {_settings.ChassisBarcode}");
     }
 
     private SpawnResult SpawnNative(SpawnPlacement placement, Vector3 position, Quaternion rotation)

@@ -102,6 +102,7 @@ namespace BonelabCinematicCamera.Core
         readonly MelonPreferences_Entry<int> _galleryVideoHeight;
         readonly MelonPreferences_Entry<bool> _galleryDirectStreamEnabled;
         readonly MelonPreferences_Entry<int> _galleryStreamPort;
+        readonly MelonPreferences_Entry<string> _galleryRouteProbeAddress;
         readonly MelonPreferences_Entry<int> _galleryStreamFrameRate;
         readonly MelonPreferences_Entry<int> _galleryStreamHeight;
         readonly MelonPreferences_Entry<int> _galleryStreamQuality;
@@ -276,6 +277,7 @@ namespace BonelabCinematicCamera.Core
             _galleryDirectStreamEnabled = Entry("GalleryDirectStreamEnabled", true, "Share Gallery Clips Over The Network");
             // 0 means automatic, and the accessor allows any port from 0 to 65535.
             _galleryStreamPort = Entry("GalleryStreamPort", 0, "Shared Gallery Port (0 = automatic)");
+            _galleryRouteProbeAddress = Entry("GalleryRouteProbeAddress", "203.0.113.1", "Shared Gallery Route Probe Address");
             _overShoulderDistance = Entry("OverShoulderDistance", 1.4f, "Over Shoulder Distance (m)");
             _overShoulderSide = Entry("OverShoulderSide", 0.58f, "Over Shoulder Side Offset (m)");
             _overShoulderHeight = Entry("OverShoulderHeight", 0.12f, "Over Shoulder Height Offset (m)");
@@ -836,6 +838,12 @@ namespace BonelabCinematicCamera.Core
         {
             get => Clamp(_galleryStreamPort.Value, 0, 65535);
             set { _galleryStreamPort.Value = Clamp(value, 0, 65535); Changed(); }
+        }
+
+        public string GalleryRouteProbeAddress
+        {
+            get => _galleryRouteProbeAddress.Value;
+            set { _galleryRouteProbeAddress.Value = value; Changed(); }
         }
 
         public int GalleryStreamQuality

@@ -523,7 +523,7 @@ namespace BonelabCinematicCamera.Fusion
                 // Try Android bluetooth adapter name
                 var unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
                 var activity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
-                var contentResolver = activity.Call<AndroidJavaObject>("getContentResolver", (Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Il2CppSystem.Object>?)null);
+                var contentResolver = activity.Call<AndroidJavaObject>("getContentResolver", new Il2CppSystem.Object[0]);
                 var settings = new AndroidJavaClass("android.provider.Settings$Secure");
                 // Arguments are passed as an Il2Cpp object array because this call crosses into
                 // Il2Cpp-wrapped Java.

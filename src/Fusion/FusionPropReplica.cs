@@ -1026,10 +1026,10 @@ namespace BonelabCinematicCamera.Fusion
                 }
 
                 // With no direct stream or frames, the progress bar runs locally and wraps to 0
-                // past Duration.
+                // past Duration; a direct stream's TickDirectPlayback has already advanced it.
                 if (_lastGalleryState.Mode == GalleryNetworkMode.Playing)
                 {
-                    _lastGalleryState.PlaybackTime += deltaTime;
+                    if (_playback == null) _lastGalleryState.PlaybackTime += deltaTime;
                     if (_lastGalleryState.PlaybackTime > _lastGalleryState.Duration && _lastGalleryState.Duration > 0f)
                     {
                         _lastGalleryState.PlaybackTime = 0; // Reset if loop reached

@@ -71,6 +71,9 @@ namespace BonelabCinematicCamera.Gallery
         /// </summary>
         public bool IsPrivate { get; set; }
 
+        /// <summary>The address whose route picks the advertised local address (a setting).</summary>
+        public string RouteProbeAddress { get; set; }
+
         /// <summary>
         /// Address prefixes for the stream endpoint, e.g.
         /// <c>http://192.168.1.20:51234/c</c>.
@@ -533,16 +536,16 @@ namespace BonelabCinematicCamera.Gallery
         }
 
         /// <summary>
-        /// Asks the routing table which local address would be used to reach the internet.
+        /// Asks the routing table which local address would be used to reach RouteProbeAddress.
         /// No packet is sent; Connect on UDP only picks the route.
         /// </summary>
-        private static void AddRoutableAddress(List<string> addresses)
+        private void AddRoutableAddress(List<string> addresses)
         {
             try
             {
                 using (Socket probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    probe.Connect(new IPEndPoint(IPAddress.Parse("203.0.113.1"), 9));
+                    probe.Connect(new IPEndPoint(IPAddress.Parse(RouteProbeAddress), 9));
 
                     if (probe.LocalEndPoint is IPEndPoint endpoint && IsUsable(endpoint.Address))
                     {

@@ -196,7 +196,8 @@ namespace BonelabCinematicCamera.Gallery
                 }
 
                 // Example: "bytes=100-" gives start 100, and the empty end fails to parse and
-                // stays -1, meaning to end of file. "bytes=0-499" gives 0 and 499.
+                // stays -1, meaning to end of file. "bytes=0-499" gives 0 and 499. "bytes=-500"
+                // gives start -500 and end -1, which ResolveRange turns into the last 500 bytes.
                 string[] endpoints = value.Substring("bytes=".Length).Split(new[] { '-' });
                 if (endpoints.Length >= 1)
                 {
@@ -216,6 +217,7 @@ namespace BonelabCinematicCamera.Gallery
                     }
                 }
 
+                if (endpoints.Length >= 2 && endpoints[0].Trim().Length == 0 && rangeEnd >= 0) { rangeStart = -rangeEnd; rangeEnd = -1; }
                 break;
             }
 
@@ -232,7 +234,8 @@ namespace BonelabCinematicCamera.Gallery
         /// </para>
         ///
         /// <para>
-        /// A negative or past-EOF start serves the whole file; a negative or past-EOF end,
+        /// A negative start -N (a suffix range) serves the last N bytes, or the whole file when N
+        /// reaches past its start; a past-EOF start serves the whole file; a negative or past-EOF end,
         /// or an end before the start, becomes the file end. An empty file is refused.
         /// </para>
         /// </summary>
@@ -247,6 +250,7 @@ namespace BonelabCinematicCamera.Gallery
                 return false;
             }
 
+            if (rangeStart < 0) rangeStart = Math.Max(0, fileLength + rangeStart);
             // The end is reset too, so a bad start discards the whole requested range. For a
             // 1000-byte file, a start of 1500 serves 0-999.
             if (rangeStart < 0 || rangeStart >= fileLength)

@@ -18,7 +18,7 @@ namespace BonelabCinematicCamera.Gallery
         /// <summary>
         /// Passed wherever a Java call takes no arguments.
         /// </summary>
-        private static readonly Il2CppReferenceArray<Il2CppSystem.Object> NoArguments = null;
+        private static readonly Il2CppReferenceArray<Il2CppSystem.Object> NoArguments = new Il2CppSystem.Object[0];
 
         private AndroidJavaObject _mediaPlayer;
         private bool _isPrepared;

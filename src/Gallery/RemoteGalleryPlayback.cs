@@ -783,8 +783,8 @@ namespace BonelabCinematicCamera.Gallery
             try
             {
                 var policy = new AndroidJavaClass("android.security.NetworkSecurityPolicy");
-                AndroidJavaObject instance = policy.CallStatic<AndroidJavaObject>("getInstance", null);
-                permitted = instance != null && instance.Call<bool>("isCleartextTrafficPermitted", null);
+                AndroidJavaObject instance = policy.CallStatic<AndroidJavaObject>("getInstance", new Il2CppSystem.Object[0]);
+                permitted = instance != null && instance.Call<bool>("isCleartextTrafficPermitted", new Il2CppSystem.Object[0]);
             }
             catch (Exception ex)
             {

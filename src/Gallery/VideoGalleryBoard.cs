@@ -1756,6 +1756,7 @@ namespace BonelabCinematicCamera.Gallery
             if (!_settings.GalleryDirectStreamEnabled) return;
 
             // The server is started only the first time a clip is shared.
+            _mediaServer.RouteProbeAddress = _settings.GalleryRouteProbeAddress;
             if (!_mediaServer.IsRunning
                 && !_mediaServer.TryStart(_settings.GalleryStreamPort, out string httpError))
             {

@@ -30,6 +30,7 @@ public sealed class VideoGalleryManager : IDisposable
     private bool _spawnPending;
     private ushort _fusionEntityId;
     private bool _wasHeld;
+    private bool _recorderWasBusy;
     private bool _disposed;
     private FusionPropReplica _lastRemoteGallery;
 
@@ -315,6 +316,9 @@ public sealed class VideoGalleryManager : IDisposable
         {
             _board.PauseForRecording();
         }
+        // The first tick after the take ends resumes a clip that was not paused by the user.
+        else if (_recorderWasBusy) _board.ResumeAfterRecording();
+        _recorderWasBusy = _recorder.IsBusy;
         _board.Tick(deltaTime);
 
         // When the own board is not held, input may still go to a remote gallery.
@@ -526,6 +530,7 @@ public sealed class VideoGalleryManager : IDisposable
         var gallery = _replicaManager.FindHeldGallery();
         if (gallery == null || !gallery.IsAlive)
         {
+            if (_lastRemoteGallery != null) SuppressPlayerButtons(false);
             _lastRemoteGallery = null;
             return;
         }

@@ -21,7 +21,7 @@ namespace BonelabCinematicCamera.Quest
         /// Clips go to /sdcard/Movies/BonelabCinematicCamera when that directory passes the write
         /// probe.
         /// </summary>
-        private const string ExternalStorageRoot = "/sdcard";
+        private static string ExternalStorageRoot = "/sdcard";
 
         // java.io.File members, resolved lazily.
         private IntPtr _fileClass;

@@ -568,7 +568,7 @@ public static class BakedLookProcessor
         int margin = 14 * scale;
 
         DrawTextWithShadow(frame, width, height, stride, margin, margin, "NVG GEN3 [IR-ON]", scale, 235, 16);
-        DrawTextWithShadow(frame, width, height, stride, width - margin - 84 * scale, margin, "GAIN: +18dB  BAT: 94%", scale, 225, 16);
+        DrawTextWithShadow(frame, width, height, stride, width - margin - 126 * scale, margin, "GAIN: +18dB  BAT: 94%", scale, 225, 16);
         DrawTextWithShadow(frame, width, height, stride, margin, height - margin - 7 * scale, "BEARING: NW 315*", scale, 225, 16);
         DrawCctvTimecode(frame, width, height, stride, width - margin - 108 * scale, height - margin - 7 * scale, timestampMicros, scale);
     }

@@ -342,7 +342,7 @@ namespace BonelabCinematicCamera.Recording
                     _workerIterations++;
                     // A pending Java exception is cleared every 512 iterations.
                     iteration++;
-                    if ((iteration & 511) == 0) RawJni.ExceptionClear();
+                    if ((iteration & 511) == 0) Jni.ClearException();
                     string workerReport = _workerProfiler.Tick((int) EncodedFrames, DroppedFrames, Pressure);
                     if (workerReport != null)
                     {
