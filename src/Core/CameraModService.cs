@@ -1087,6 +1087,8 @@ namespace BonelabCinematicCamera.Core
 
             // Recording must finish before the encoder and recorders go away; an unfinalised clip
             // loses its moov atom and cannot be played back afterwards.
+            if (_recorder != null && _recorder.IsBusy) { _recorder.EmergencyStop("The mod is shutting down"); DriveRecorderToCompletion(); }
+            StopExtraAngles("The mod is shutting down");
             if (_multiCam != null) _multiCam.Dispose();
             if (_recorder != null) _recorder.Dispose();
             // Released only after every recorder is gone, so no take still holds a buffer from the
