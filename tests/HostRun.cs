@@ -14,7 +14,10 @@ namespace BonelabCinematicCamera.Tests
         public string Data { get; }
 
         /// <param name="settings">Lines written to CinematicCamera.cfg before the start, e.g. "MaxCameras = 1".</param>
-        public HostRun(params string[] settings)
+        public HostRun(params string[] settings) : this(null, settings) { }
+
+        /// <param name="beforeStart">Runs before the mod starts, e.g. to leave the files a crashed launch left.</param>
+        public HostRun(Action<ExampleHost>? beforeStart, params string[] settings)
         {
             Data = Path.Combine(Path.GetTempPath(), "cc-host-" + Guid.NewGuid().ToString("N"));
             if (settings.Length > 0)
@@ -24,7 +27,11 @@ namespace BonelabCinematicCamera.Tests
                 File.WriteAllText(Path.Combine(dir, "CinematicCamera.cfg"),
                     "[CinematicCamera]\n" + string.Join("\n", settings) + "\n");
             }
+            // Each start is a new game process for the mod: its log's repeat limiter starts empty.
+            ((System.Collections.IDictionary)typeof(Core.ModLog).GetField("Repeats",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
             Host = new ExampleHost(new HostOptions { DataDirectory = Data });
+            beforeStart?.Invoke(Host);
             Host.Start();
         }
 
