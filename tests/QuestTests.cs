@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -31,7 +32,7 @@ namespace BonelabCinematicCamera.Tests
             typeof(AndroidStorage).GetField("ExternalStorageRoot", BindingFlags.NonPublic | BindingFlags.Static)!
                 .SetValue(null, root);
 
-        /// <summary>Samples of the stand-in muxer's file per track (isAudio, bytes), and its trailer's sample count.</summary>
+        /// <summary>Samples of the stand-in muxer's file per track (isAudio, bytes inflated as the encoder stand-in deflates them), and its trailer's sample count.</summary>
         private static (List<(bool Audio, long Pts, byte[] Data)> Samples, int TrailerCount) ReadContainer(string path)
         {
             using var reader = new BinaryReader(File.OpenRead(path));
@@ -46,7 +47,9 @@ namespace BonelabCinematicCamera.Tests
                 int track = reader.ReadInt32();
                 long pts = reader.ReadInt64();
                 reader.ReadInt32(); // flags
-                samples.Add((trackIsAudio[track], pts, reader.ReadBytes(reader.ReadInt32())));
+                using var inflated = new MemoryStream();
+                new ZLibStream(new MemoryStream(reader.ReadBytes(reader.ReadInt32())), CompressionMode.Decompress).CopyTo(inflated);
+                samples.Add((trackIsAudio[track], pts, inflated.ToArray()));
             }
             reader.ReadInt64(); // duration
             return (samples, reader.ReadInt32());

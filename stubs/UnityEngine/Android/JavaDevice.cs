@@ -27,6 +27,9 @@ namespace UnityEngine
         /// <summary>What NetworkSecurityPolicy.isCleartextTrafficPermitted returns (false, as a recent game build).</summary>
         public static bool CleartextTrafficPermitted { get; set; }
 
+        /// <summary>What java.io.File getUsableSpace returns for every path; null (the default) gives the real disk's free space.</summary>
+        public static long? UsableSpace { get; set; }
+
         /// <summary>Every scanFile registration so far, oldest first.</summary>
         public static IReadOnlyList<MediaScan> MediaScans { get { lock (Gate) return Scans.ToArray(); } }
 
@@ -56,7 +59,7 @@ namespace UnityEngine
             // Java, a path that does not exist gives 0.
             Define("java/io/File")
                 .M("<init>", "(Ljava/lang/String;)V", (_, a) => new JFile((string)a[0]!))
-                .M("getUsableSpace", "()J", (self, _) => ((JFile)self!).Space(d => d.AvailableFreeSpace))
+                .M("getUsableSpace", "()J", (self, _) => UsableSpace ?? ((JFile)self!).Space(d => d.AvailableFreeSpace))
                 .M("getTotalSpace", "()J", (self, _) => ((JFile)self!).Space(d => d.TotalSize));
         }
 

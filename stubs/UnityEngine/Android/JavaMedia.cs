@@ -1,7 +1,8 @@
-// Stand-in for the Android Java side that Unity's AndroidJNI reaches (not a JVM): MediaFormat, an encoder MediaCodec that hands its input back, MediaMuxer writing a simple "CCMX" container, and java.nio.ByteBuffer.
+// Stand-in for the Android Java side that Unity's AndroidJNI reaches (not a JVM): MediaFormat, an encoder MediaCodec that hands its input back deflated, MediaMuxer writing a simple "CCMX" container, and java.nio.ByteBuffer.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -195,7 +196,8 @@ namespace UnityEngine
 
     /// <summary>
     /// An encoder stand-in: each queued input comes back as one output sample holding the same
-    /// bytes (video samples marked as key frames), after one INFO_OUTPUT_FORMAT_CHANGED, with the
+    /// bytes zlib-compressed, so that clips stay small (video samples marked as key frames; an
+    /// empty input stays empty), after one INFO_OUTPUT_FORMAT_CHANGED, with the
     /// END_OF_STREAM input answered by an END_OF_STREAM output last.
     /// </summary>
     internal sealed class JMediaCodec : JObject
@@ -210,8 +212,6 @@ namespace UnityEngine
         JByteBuffer[] _inputs = Array.Empty<JByteBuffer>();
         bool[] _inputHeld = Array.Empty<bool>();
         readonly Queue<(byte[] Data, int Size, long Pts, int Flags)> _waiting = new Queue<(byte[], int, long, int)>();
-        /// <summary>Arrays of released outputs, reused so that a long take does not churn the large-object heap.</summary>
-        readonly Stack<byte[]> _spare = new Stack<byte[]>();
         readonly Dictionary<int, JByteBuffer> _taken = new Dictionary<int, JByteBuffer>();
         int _nextOutput;
         bool _formatReported, _endQueued;
@@ -322,11 +322,16 @@ namespace UnityEngine
                 JByteBuffer input = InputBuffer(index);
                 if (offset < 0 || size < 0 || offset + size > input.Capacity)
                     throw JavaWorld.Error("java/lang/IllegalArgumentException", "bad input range " + offset + "+" + size);
-                byte[] data = _spare.Count > 0 ? _spare.Pop() : new byte[input.Capacity];
-                Buffer.BlockCopy(input.Data, offset, data, 0, size);
+                byte[] data = Array.Empty<byte>();
+                if (size > 0)
+                {
+                    var packed = new MemoryStream();
+                    using (var zlib = new ZLibStream(packed, CompressionLevel.Fastest)) zlib.Write(input.Data, offset, size);
+                    data = packed.ToArray();
+                }
                 int outFlags = flags & 6;
                 if (!_audio && size > 0 && (flags & 2) == 0) outFlags |= 1;
-                _waiting.Enqueue((data, size, pts, outFlags));
+                _waiting.Enqueue((data, data.Length, pts, outFlags));
                 _inputHeld[index] = false;
                 if ((flags & 4) != 0) _endQueued = true;
                 return null;
@@ -363,9 +368,8 @@ namespace UnityEngine
             lock (this)
             {
                 Expect("started");
-                if (!_taken.Remove(index, out JByteBuffer? output))
+                if (!_taken.Remove(index))
                     throw JavaWorld.Error("java/lang/IllegalStateException", "output buffer " + index + " is not dequeued");
-                if (_spare.Count < InputSlots + MaxWaitingOutputs) _spare.Push(output.Data);
                 return null;
             }
         }

@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using BonelabCinematicCamera.Camera;
+using BonelabCinematicCamera.Recording;
+using UnityEngine;
+using Xunit;
+
+namespace BonelabCinematicCamera.Tests
+{
+    /// <summary>Jobs J7-J11 through the example host: takes, looks, multi-cam, photos, Auto Director.</summary>
+    public class JobsRecordingTests
+    {
+        private const string Name = @"^BONELAB_Camera_\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d(_\d+)?";
+        private const string Stop = "press Cinematic Camera/Stop and Save";
+
+        /// <summary>Settings for small, cheap takes: 360p at 30 fps.</summary>
+        private static string[] Small(params string[] more) => new[] { "Resolution = 1", "FrameRate = 2" }.Concat(more).ToArray();
+
+        /// <summary>Runs frames until <paramref name="done"/> holds; the encoder and look threads keep the wall clock.</summary>
+        private static void Until(HostRun run, Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++)
+            {
+                run.Run("frames 5");
+                Thread.Sleep(5);
+            }
+        }
+
+        private static string[] WaitForFiles(HostRun run, int count, string pattern = "*.mp4")
+        {
+            string[] Files() => Directory.GetFiles(run.Host.OutputDirectory, pattern).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+            Until(run, () => Files().Length >= count);
+            Assert.Equal(count, Files().Length);
+            return Files();
+        }
+
+        private static bool Registered(string path, string mime) => JavaWorld.MediaScans.Contains(new JavaWorld.MediaScan(path, mime));
+
+        /// <summary>A clip's video samples (stand-in muxer container), inflated as the encoder stand-in deflates them.</summary>
+        private static List<byte[]> VideoSamples(string path)
+        {
+            using var reader = new BinaryReader(File.OpenRead(path));
+            reader.ReadBytes(16); // "CCMX", width, height, frame rate
+            var audio = new bool[reader.ReadInt32()];
+            for (int t = 0; t < audio.Length; t++) audio[t] = reader.ReadInt32() == 1;
+            var samples = new List<byte[]>();
+            while (Encoding.ASCII.GetString(reader.ReadBytes(7)) != "CCMXEND")
+            {
+                reader.BaseStream.Position -= 7;
+                int track = reader.ReadInt32();
+                reader.ReadBytes(12); // pts, flags
+                var data = new MemoryStream(reader.ReadBytes(reader.ReadInt32()));
+                if (audio[track]) continue;
+                using var inflated = new MemoryStream();
+                new ZLibStream(data, CompressionMode.Decompress).CopyTo(inflated);
+                samples.Add(inflated.ToArray());
+            }
+            return samples;
+        }
+
+        private static object Field(object owner, string name) =>
+            owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+        private static object Service(HostRun run) => Field(run.Host.Mod, "_service");
+
+        private static CinematicCameraInstance FirstCamera(HostRun run) => ((CameraRegistry)Field(Service(run), "_registry")).Cameras[0];
+
+        [Fact]
+        public void MenuTakeCountsDownThenSavesANamedClipRegisteredWithTheMediaIndex()
+        {
+            using var run = new HostRun(Small("Countdown = 1"));
+            run.Run("press Start Recording");
+            Assert.Contains("Spawn a camera first.", run.Log);
+
+            run.Run("press Spawn Camera", "frames 5", "press Start Recording", "frames 60");
+            Assert.Contains("Status: Recording in 3...", run.Run("menu"));
+            run.Run("frames 150");
+            Assert.Contains("Status: Recording. |", run.Run("menu"));
+
+            run.Run(Stop);
+            string clip = WaitForFiles(run, 1)[0];
+            Assert.Matches(Name + @"\.mp4$", Path.GetFileName(clip));
+            Assert.True(Registered(clip, "video/mp4"));
+            Assert.NotEmpty(VideoSamples(clip));
+            Assert.Empty(Directory.GetFiles(Path.Combine(run.Host.OutputDirectory, ".incomplete")));
+        }
+
+        [Fact]
+        public void TriggerOnAHeldCameraAndTheThumbstickChordRecordAndEmergencyStopSaves()
+        {
+            using var run = new HostRun(Small());
+            run.Run("press Spawn Camera", "frames 5", "grab right nearest", "frames 40",
+                "button right trigger down", "frames 2", "button right trigger up", "frames 30",
+                "button right trigger down", "frames 2", "button right trigger up");
+            WaitForFiles(run, 1);
+
+            run.Run("release right", "frames 10", "button left stick down", "button right stick down", "frames 2",
+                "button left stick up", "button right stick up", "frames 30", "press Record/Emergency Stop and Save");
+            Assert.All(WaitForFiles(run, 2), clip => Assert.True(Registered(clip, "video/mp4")));
+            Assert.Contains("Emergency stop: Emergency stop from the menu", run.Log);
+        }
+
+        [Fact]
+        public void TakeStopsAndSavesAtTheClipDurationLimit()
+        {
+            using var run = new HostRun(Small("ClipLimit = 0", "AudioMode = 0"));
+            run.Run("press Spawn Camera", "frames 5", "press Start Recording", "frames 10");
+
+            // The clip clock reads the wall clock: its origin goes a minute back, as if the take had run that long.
+            var clock = ((ClipRecordingSession)Field(Field(Service(run), "_recorder"), "_session")).Clock;
+            FieldInfo origin = typeof(RecordingClock).GetField("_originMicros", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            origin.SetValue(clock, (long)origin.GetValue(clock)! - 60_000_000L);
+            run.Run("frames 1");
+
+            Assert.Contains("Stopping the recording: Reached the maximum clip duration", run.Log);
+            Assert.True(Registered(WaitForFiles(run, 1)[0], "video/mp4"));
+        }
+
+        [Fact]
+        public void StoragePreflightRefusesATakeWhenSpaceIsShort()
+        {
+            JavaWorld.UsableSpace = 100L << 20;
+            try
+            {
+                using var run = new HostRun(Small());
+                run.Run("press Spawn Camera", "frames 5", "press Start Recording", "frames 5");
+                Assert.Contains("Not enough storage. 100.0 MB free is under the minimum for a 30 second clip.", run.Log);
+                Assert.Contains("Start Recording ()", run.Run("menu"));
+                Assert.Empty(Directory.GetFiles(run.Host.OutputDirectory, "*", SearchOption.AllDirectories));
+            }
+            finally
+            {
+                JavaWorld.UsableSpace = null;
+            }
+        }
+
+        [Fact]
+        public void BakedLookAndFisheyeChangeTheRecordedFrames()
+        {
+            using var run = new HostRun(Small());
+            run.Run("press Spawn Camera", "frames 5");
+            var takes = new List<string>();
+            void Take(params string[] changes)
+            {
+                run.Run(changes.Concat(new[] { "press Start Recording", "frames 20", Stop }).ToArray());
+                takes.Add(WaitForFiles(run, takes.Count + 1).Except(takes).Single());
+            }
+            Take();
+            Take("set Baked Visual Look Vhs1998");
+            Take("set Baked Visual Look None", "set Camera & Media/Fisheye Strength 1");
+
+            byte[] clean = VideoSamples(takes[0])[0];
+            Assert.NotEqual(clean, VideoSamples(takes[1])[0]);
+            // Fisheye: the lens renders the wider field the warp pulls from (62 degrees at strength 1 -> 106) and the
+            // clip takes the warp stage's output; over a plain fill only the stage's black clear shows there, as the
+            // stand-in's mesh draw paints nothing.
+            Assert.Equal(106f, ((UnityEngine.Camera)Field(Field(FirstCamera(run), "_lens"), "_camera")).fieldOfView, 3);
+            Assert.NotEqual(clean, VideoSamples(takes[2])[0]);
+        }
+
+        [Fact]
+        public void ViewfinderPreviewsTheLookOnlyWhenAskedTo()
+        {
+            using var run = new HostRun(Small());
+            run.Run("press Spawn Camera", "frames 30");
+            var camera = FirstCamera(run);
+            // The preview setting is on by default, but with no look chosen the viewfinder shows the lens picture.
+            Assert.IsType<RenderTexture>(Field(camera, "_rearScreenTexture"));
+
+            run.Run("set Baked Visual Look Vhs1998");
+            Until(run, () => Field(camera, "_rearScreenTexture") is Texture2D);
+            // The look (scan lines, date stamp, noise) breaks up the plain picture the lens renders.
+            byte[] pixels = Assert.IsType<Texture2D>(Field(camera, "_rearScreenTexture")).GetRawTextureData();
+            Assert.Contains(Enumerable.Range(0, pixels.Length / 4), p => BitConverter.ToInt32(pixels, p * 4) != BitConverter.ToInt32(pixels, 0));
+
+            run.Run("set Show Look On Viewfinder Off", "frames 30");
+            Assert.IsType<RenderTexture>(Field(camera, "_rearScreenTexture"));
+        }
+
+        [Fact]
+        public void MultiCamTakeRecordsEveryCameraToItsOwnTaggedClip()
+        {
+            using var run = new HostRun(Small("MultiCamRecording = true"));
+            // A single camera has no other angle to record along: its clip carries no camera tag.
+            run.Run("press Spawn Camera", "frames 60", "press Start Recording", "frames 20", Stop);
+            string lone = WaitForFiles(run, 1)[0];
+            Assert.DoesNotMatch(@"_Cam\d", lone);
+
+            run.Run("press Spawn Camera", "frames 5", "press Start Recording");
+            Until(run, () => run.Log.Contains("Multi-cam: camera 1 joined the take."));
+            run.Run("frames 30", Stop);
+            string[] angles = WaitForFiles(run, 3).Except(new[] { lone }).ToArray();
+            Assert.Equal(new[] { "_Cam1", "_Cam2" }, angles.Select(a => Regex.Match(a, @"_Cam\d").Value).OrderBy(t => t));
+            Assert.All(angles, clip =>
+            {
+                Assert.Matches(Name + @"_Cam\d\.mp4$", Path.GetFileName(clip));
+                Assert.True(Registered(clip, "video/mp4"));
+                Assert.NotEmpty(VideoSamples(clip));
+            });
+        }
+
+        [Fact]
+        public void PhotosFromTheMenuAndTheChordAreRegisteredJpegsOfThePhotoHeight()
+        {
+            using var run = new HostRun(Small("PhotoHeight = 360"));
+            run.Run("press Take Photo");
+            Assert.Contains("Spawn a camera first.", run.Log);
+
+            run.Run("press Spawn Camera", "frames 5", "press Take Photo");
+            WaitForFiles(run, 1, "*.jpg");
+            run.Run("frames 40", "button left a down", "button left trigger down", "frames 2", "button left a up", "button left trigger up");
+            Assert.All(WaitForFiles(run, 2, "*.jpg"), photo =>
+            {
+                Assert.Matches(Name.Replace("Camera_", "Camera_Photo_") + @"\.jpg$", Path.GetFileName(photo));
+                using var file = File.OpenRead(photo);
+                var info = StbImageSharp.ImageInfo.FromStream(file)!.Value;
+                Assert.Equal((640, 360), (info.Width, info.Height));
+                Assert.True(Registered(photo, "image/jpeg"));
+            });
+        }
+
+        [Fact]
+        public void AutoDirectorCutsOnJumpAndLandingOnlyWhileRecording()
+        {
+            using var run = new HostRun(Small("AutoDirector = true", "ShowDebugInfo = true"));
+            void Jump()
+            {
+                foreach (string y in new[] { "0.05", "0.1", "0.15", "0.2", "0.15", "0.1", "0.05", "0" })
+                    run.Run("move 0 " + y + " 0", "frames 1");
+                run.Run("frames 60");
+            }
+            run.Run("press Spawn Camera", "frames 5");
+            Jump();
+            Assert.DoesNotContain("Auto Director cut", run.Log);
+
+            // Without events a shot lasts over 8 s; the jump and the landing each cut within a second.
+            run.Run("press Start Recording", "frames 60");
+            Jump();
+            string[] cuts = Regex.Matches(run.Log, @"Auto Director cut camera 1 to (\w+)\.").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Equal(2, cuts.Length);
+            run.Run("press Options/Print Diagnostics to Log");
+            Assert.Contains("preset=" + cuts[1], run.Log);
+        }
+    }
+}
