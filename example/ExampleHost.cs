@@ -25,9 +25,12 @@ namespace BonelabCinematicCamera.Example
         public string ModPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "CinematicCamera.dll");
         public string Level { get; set; } = "Example Level";
         public string PlayerName { get; set; } = "Player";
+        /// <summary>The headset's android.os.Build MODEL and DEVICE; null leaves the stand-in's Quest 3.</summary>
+        public string Model { get; set; }
+        public string Device { get; set; }
 
         public const string Usage = "options: --data <dir> (default ./run)  --user-data <dir> (<data>/UserData)  "
-            + "--persistent <dir> (<data>/persistent)  --sdcard <dir> (<data>/sdcard)  --mod <dll>  --level <name>  --name <player>";
+            + "--persistent <dir> (<data>/persistent)  --sdcard <dir> (<data>/sdcard)  --mod <dll>  --level <name>  --name <player>  --model <headset model>  --device <codename>";
 
         /// <summary>Reads "--option value" pairs; throws ArgumentException on anything else.</summary>
         public static HostOptions Parse(string[] args)
@@ -46,6 +49,8 @@ namespace BonelabCinematicCamera.Example
                     case "--mod": options.ModPath = Path.GetFullPath(value); break;
                     case "--level": options.Level = value; break;
                     case "--name": options.PlayerName = value; break;
+                    case "--model": options.Model = value; break;
+                    case "--device": options.Device = value; break;
                     default: throw new ArgumentException("unknown option " + args[i]);
                 }
             }
@@ -91,6 +96,8 @@ namespace BonelabCinematicCamera.Example
             Application.persistentDataPath = persistent;
             Application.temporaryCachePath = Path.Combine(persistent, "cache");
             Player.Username = _options.PlayerName;
+            if (_options.Model != null) JavaWorld.SetBuildField("MODEL", _options.Model);
+            if (_options.Device != null) JavaWorld.SetBuildField("DEVICE", _options.Device);
             if (File.Exists(LogPath)) File.Delete(LogPath); // a fresh log each start, as the loader's latest log
 
             ModAssembly = Assembly.LoadFrom(_options.ModPath);
@@ -133,6 +140,7 @@ namespace BonelabCinematicCamera.Example
             Time.Advance(FrameSeconds);
             Mod.OnFixedUpdate();
             Mod.OnUpdate();
+            _fusionUpdate?.Invoke(); // LabFusion's frame, once loaded: received messages and spawns
             CrateSpawner.Update();
             Mod.OnLateUpdate();
             UnityEngine.Camera.RenderEnabledCameras();
@@ -145,6 +153,7 @@ namespace BonelabCinematicCamera.Example
             if (HasQuit) return;
             HasQuit = true;
             Mod.OnApplicationQuit();
+            MelonPreferences.Save(); // as the loader does at quit
         }
 
         /// <summary>Runs one typed command and returns what it prints.</summary>
@@ -237,8 +246,41 @@ namespace BonelabCinematicCamera.Example
             }
         }
 
-        /// <summary>Multiplayer: the LabFusion stand-in starts or joins a session here once it exists.</summary>
-        public string Fusion(string[] words) => "LabFusion not loaded";
+        private Action _fusionUpdate;
+        private Type _fusionSession;
+
+        /// <summary>
+        /// Multiplayer: loads LabFusion.dll from beside the host on first use, as the loader would when
+        /// that mod is installed (the mod binds to it on its next probe), then hosts, joins or leaves.
+        /// </summary>
+        public string Fusion(string[] words)
+        {
+            string usage = "usage: fusion host <port> [bind address] | fusion join <address>:<port> | fusion leave";
+            if (words.Length < 2) return usage;
+            if (_fusionSession == null)
+            {
+                _fusionSession = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "LabFusion.dll"))
+                    .GetType("LabFusion.Network.FusionSession", true);
+                _fusionUpdate = (Action)Delegate.CreateDelegate(typeof(Action), _fusionSession.GetMethod("Update"));
+            }
+            switch (words[1].ToLowerInvariant())
+            {
+                case "host" when words.Length > 2:
+                    object port = _fusionSession.GetMethod("Host").Invoke(null,
+                        new object[] { int.Parse(words[2], CultureInfo.InvariantCulture), _options.PlayerName, words.Length > 3 ? words[3] : "127.0.0.1" });
+                    return "hosting on port " + port + " as " + _options.PlayerName;
+                case "join" when words.Length > 2 && words[2].LastIndexOf(':') > 0:
+                    int cut = words[2].LastIndexOf(':');
+                    _fusionSession.GetMethod("Join").Invoke(null,
+                        new object[] { words[2].Substring(0, cut), int.Parse(words[2].Substring(cut + 1), CultureInfo.InvariantCulture), _options.PlayerName });
+                    return "joining " + words[2] + " as " + _options.PlayerName;
+                case "leave":
+                    _fusionSession.GetMethod("Leave").Invoke(null, null);
+                    return "left the session";
+                default:
+                    return usage;
+            }
+        }
 
         private static string Side(string[] w, int index)
         {

@@ -249,6 +249,8 @@ namespace BonelabCinematicCamera.Core
                     if (_recovery.Recover(clip, _mediaIndex, out savedPath))
                         ModLog.Info("Auto-saved crashed clip to MP4: " + savedPath);
                 }
+                // The menu's recovery page was filled before these clips were handled.
+                _menu.RebuildRecoveryPage();
             }
 
             ModLog.Info("Recordings: " + _storage.LocationDescription);
@@ -896,6 +898,8 @@ namespace BonelabCinematicCamera.Core
             for (int i = 0; i < 600 && _recorder.IsBusy; i++)
             {
                 _recorder.Tick(0.01f);
+                // The encoder thread drains on its own clock, so each tick gives it that 0.01 s.
+                if (_recorder.IsBusy) System.Threading.Thread.Sleep(10);
             }
             if (_recorder.IsBusy)
                 ModLog.Warn("The recording did not finish before the level changed; it will be offered for recovery on the next launch.");

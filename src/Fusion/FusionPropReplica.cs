@@ -1051,6 +1051,14 @@ namespace BonelabCinematicCamera.Fusion
         {
             if (_playback == null)
             {
+                // No direct stream (off, or nothing offered): the owner's frame stream is the
+                // only picture, so it is asked for as after a failed direct fetch.
+                if (GalleryTransferPolicy.ShouldRequestPreview(_lastGalleryState?.Mode == GalleryNetworkMode.Playing, true, false)
+                    && (_framePreviewRequestTimer -= deltaTime) <= 0f)
+                {
+                    _framePreviewRequestTimer = 2.0f;
+                    FusionPropNetwork.SendGalleryCommand(_entityId, GalleryCommand.RequestFrameStream, 0);
+                }
                 return false;
             }
 

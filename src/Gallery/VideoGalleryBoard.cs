@@ -936,6 +936,8 @@ namespace BonelabCinematicCamera.Gallery
                 _video.Pause();
                 _nativeAudio.Pause();
                 _pausedByUser = false;
+                // Else Tick takes the pause for a stall and restarts the clip from the start.
+                _observedPlaying = false;
                 DrawOverlay();
             }
         }

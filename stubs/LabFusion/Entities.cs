@@ -58,6 +58,37 @@ namespace LabFusion.Entities
         internal GameObject Root { get; }
         internal Vector3 SentPosition { get; set; }
         internal Quaternion SentRotation { get; set; }
+        internal bool HeldHere { get; set; }
+        internal byte RemoteHolder { get; private set; } = byte.MaxValue;
+
+        private Hand _remoteHand;
+
+        /// <summary>A hand of this process's player is on the prop (any hand but another player's).</summary>
+        internal bool IsHeldHere()
+        {
+            foreach (var host in Root.GetComponentsInChildren<InteractableHost>())
+                if (host._hands.Exists(h => h != null && h != _remoteHand)) return true;
+            return false;
+        }
+
+        /// <summary>Another player's hand on the prop, as their rig holds it in the real game.</summary>
+        internal void SetRemoteHold(byte holder, bool held)
+        {
+            var host = Root != null ? Root.GetComponentInChildren<InteractableHost>() : null;
+            if (held && _remoteHand == null && host != null)
+            {
+                _remoteHand = new GameObject("Remote player hand").AddComponent<Hand>();
+                host._hands.Add(_remoteHand);
+                RemoteHolder = holder;
+            }
+            else if (!held && _remoteHand != null && holder == RemoteHolder)
+            {
+                host?._hands.Remove(_remoteHand);
+                UnityEngine.Object.Destroy(_remoteHand.gameObject);
+                _remoteHand = null;
+                RemoteHolder = byte.MaxValue;
+            }
+        }
     }
 
     public sealed class EntityRegistry

@@ -23,7 +23,7 @@ namespace LabFusion.Network
     /// </summary>
     public static class FusionSession
     {
-        private enum Kind : byte { Hello = 1, Welcome, Players, Rpc, SpawnRequest, Spawned, Despawn, Owner, Pose }
+        private enum Kind : byte { Hello = 1, Welcome, Players, Rpc, SpawnRequest, Spawned, Despawn, Owner, Pose, Grab }
 
         private sealed class Peer
         {
@@ -56,6 +56,8 @@ namespace LabFusion.Network
 
         private static readonly ConcurrentQueue<(Peer From, byte[] Body)> Inbox = new();
         private static readonly List<Peer> Clients = new();
+        /// <summary>Despawned objects go on the next Update, as the game's pool takes them back, never inside the caller.</summary>
+        private static readonly List<GameObject> Despawned = new();
         private static TcpListener _listener;
         private static Peer _server;
         private static bool _isHost;
@@ -121,6 +123,10 @@ namespace LabFusion.Network
             _welcomed = false;
             LocalId = 0;
             NetworkPlayer.Players.Clear();
+            foreach (NetworkEntity entity in NetworkEntityManager.IDManager.RegisteredEntities.IDEntityLookup.Values)
+            {
+                entity.SetRemoteHold(entity.RemoteHolder, false);
+            }
             NetworkEntityManager.IDManager.RegisteredEntities.Clear();
             UnityVoiceReceiver.Instance.Stop();
         }
@@ -132,6 +138,8 @@ namespace LabFusion.Network
         /// </summary>
         public static void Update()
         {
+            foreach (GameObject root in Despawned) UnityEngine.Object.Destroy(root);
+            Despawned.Clear();
             while (Inbox.TryDequeue(out var item))
             {
                 if (item.From.Generation != _generation) continue;
@@ -148,6 +156,15 @@ namespace LabFusion.Network
             }
 
             if (!HasServer) return;
+            // A prop the local player takes hold of becomes theirs, and the others see their hand on it.
+            foreach (NetworkEntity entity in NetworkEntityManager.IDManager.RegisteredEntities.IDEntityLookup.Values)
+            {
+                bool held = entity.Root != null && entity.IsHeldHere();
+                if (held == entity.HeldHere) continue;
+                entity.HeldHere = held;
+                if (held && !entity.IsOwner) NetworkEntityManager.TakeOwnership(entity);
+                Send(Write(Kind.Grab, w => { w.Write(entity.ID); w.Write(LocalId); w.Write(held); }));
+            }
             foreach (NetworkEntity entity in NetworkEntityManager.IDManager.RegisteredEntities.IDEntityLookup.Values)
             {
                 if (!entity.IsOwner || entity.Root == null) continue;
@@ -305,12 +322,17 @@ namespace LabFusion.Network
                     break;
                 case Kind.Despawn:
                     NetworkEntity gone = NetworkEntityManager.IDManager.RegisteredEntities.Remove(reader.ReadUInt16());
-                    if (gone?.Root != null) UnityEngine.Object.Destroy(gone.Root);
+                    if (gone?.Root != null) Despawned.Add(gone.Root);
                     break;
                 case Kind.Owner:
                     NetworkEntity owned = NetworkEntityManager.IDManager.RegisteredEntities.GetEntity(reader.ReadUInt16());
                     byte newOwner = reader.ReadByte();
                     if (owned != null) owned.OwnerID = newOwner;
+                    break;
+                case Kind.Grab:
+                    NetworkEntity grabbed = NetworkEntityManager.IDManager.RegisteredEntities.GetEntity(reader.ReadUInt16());
+                    byte holder = reader.ReadByte();
+                    grabbed?.SetRemoteHold(holder, reader.ReadBoolean());
                     break;
                 case Kind.Pose:
                     NetworkEntity moved = NetworkEntityManager.IDManager.RegisteredEntities.GetEntity(reader.ReadUInt16());
@@ -334,6 +356,13 @@ namespace LabFusion.Network
             lock (Clients) known = Clients.Remove(peer);
             if (!known || peer.Name == null) return;
             NetworkPlayer.Players.RemoveAll(p => p.PlayerID == peer.Id);
+            foreach (NetworkEntity entity in NetworkEntityManager.IDManager.RegisteredEntities.IDEntityLookup.Values)
+            {
+                if (entity.RemoteHolder != peer.Id) continue;
+                byte[] release = Write(Kind.Grab, w => { w.Write(entity.ID); w.Write(peer.Id); w.Write(false); });
+                SendToClients(release, null);
+                Apply(release);
+            }
             SendToClients(PlayersMessage(), null);
             Log(peer.Name + " left");
         }

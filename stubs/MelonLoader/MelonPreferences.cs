@@ -14,9 +14,17 @@ namespace MelonLoader
         public static string? DefaultFilePath => string.IsNullOrEmpty(MelonEnvironment.UserDataDirectory)
             ? null : Path.Combine(MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
 
-        /// <summary>A fresh category each call; its stored values are read from the shared file.</summary>
+        static readonly Dictionary<string, MelonPreferences_Category> Categories = new Dictionary<string, MelonPreferences_Category>();
+
+        /// <summary>A fresh category each call; its stored values are read from the shared file. The latest per identifier is the one Save writes.</summary>
         public static MelonPreferences_Category CreateCategory(string identifier, string? display_name = null)
-            => new MelonPreferences_Category(identifier, display_name ?? identifier);
+            => Categories[identifier] = new MelonPreferences_Category(identifier, display_name ?? identifier);
+
+        /// <summary>Writes every category to its file; the loader calls it when the game quits.</summary>
+        public static void Save()
+        {
+            foreach (MelonPreferences_Category category in Categories.Values) category.SaveToFile(false);
+        }
     }
 
     public sealed class MelonPreferences_Category
