@@ -28,14 +28,16 @@ namespace BonelabCinematicCamera.Example
         /// <summary>The headset's android.os.Build MODEL and DEVICE; null leaves the stand-in's Quest 3.</summary>
         public string Model { get; set; }
         public string Device { get; set; }
+        /// <summary>Frames come at 60 a second of real time, as in the game (the recorder's clock and threads run on it); off, as fast as they run.</summary>
+        public bool RealTime { get; set; }
 
         public const string Usage = "options: --data <dir> (default ./run)  --user-data <dir> (<data>/UserData)  "
-            + "--persistent <dir> (<data>/persistent)  --sdcard <dir> (<data>/sdcard)  --mod <dll>  --level <name>  --name <player>  --model <headset model>  --device <codename>";
+            + "--persistent <dir> (<data>/persistent)  --sdcard <dir> (<data>/sdcard)  --mod <dll>  --level <name>  --name <player>  --model <headset model>  --device <codename>  --speed <realtime|fast> (realtime)";
 
         /// <summary>Reads "--option value" pairs; throws ArgumentException on anything else.</summary>
         public static HostOptions Parse(string[] args)
         {
-            var options = new HostOptions();
+            var options = new HostOptions { RealTime = true };
             for (int i = 0; i < args.Length; i += 2)
             {
                 if (i + 1 >= args.Length) throw new ArgumentException("missing value for " + args[i]);
@@ -51,6 +53,7 @@ namespace BonelabCinematicCamera.Example
                     case "--name": options.PlayerName = value; break;
                     case "--model": options.Model = value; break;
                     case "--device": options.Device = value; break;
+                    case "--speed": options.RealTime = value != "fast"; break;
                     default: throw new ArgumentException("unknown option " + args[i]);
                 }
             }
@@ -67,6 +70,7 @@ namespace BonelabCinematicCamera.Example
         public const float FrameSeconds = 1f / 60f;
 
         private readonly HostOptions _options;
+        private readonly System.Diagnostics.Stopwatch _frameClock = System.Diagnostics.Stopwatch.StartNew();
 
         public ExampleHost(HostOptions options) => _options = options;
 
@@ -146,6 +150,10 @@ namespace BonelabCinematicCamera.Example
             UnityEngine.Camera.RenderEnabledCameras();
             Rig.controllerRig.leftController.ClearEdges();
             Rig.controllerRig.rightController.ClearEdges();
+            if (!_options.RealTime) return;
+            double rest = FrameSeconds - _frameClock.Elapsed.TotalSeconds;
+            if (rest > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(rest));
+            _frameClock.Restart();
         }
 
         public void Quit()

@@ -32,7 +32,7 @@ namespace BonelabCinematicCamera.Tests
                 File.WriteAllText(Path.Combine(config, "CinematicCamera.cfg"), "[CinematicCamera]\n" + string.Join("\n", settings) + "\n");
                 string host = Path.Combine(AppContext.BaseDirectory, "CinematicCamera.Example.dll");
                 _process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-                    new[] { host, "--data", Data, "--name", "Alice" }) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+                    new[] { host, "--data", Data, "--name", "Alice", "--speed", "fast" }) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
                 _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
                 _process.BeginOutputReadLine();
             }
