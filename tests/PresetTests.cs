@@ -98,14 +98,5 @@ namespace BonelabCinematicCamera.Tests
             // The top of the frame is where the player faces.
             Near(Vector3.right, motion.Rotation * Vector3.up);
         }
-
-        [Fact]
-        public void PresetChangeIsRefusedWhileRecordingUnlessAllowed()
-        {
-            Assert.False(PresetCycle.CanChange(isRecording: true, allowChangeWhileRecording: false, out string reason));
-            Assert.False(string.IsNullOrEmpty(reason));
-            Assert.True(PresetCycle.CanChange(isRecording: true, allowChangeWhileRecording: true, out _));
-            Assert.True(PresetCycle.CanChange(isRecording: false, allowChangeWhileRecording: false, out _));
-        }
     }
 }

@@ -6,9 +6,7 @@ using Xunit;
 
 namespace BonelabCinematicCamera.Tests
 {
-    // The MelonLoader stand-in's CreateCategory makes a fresh category each call and fills it from the
-    // file, so a second ModSettings on the same folder sees only what was written to CinematicCamera.cfg,
-    // as the mod does after a real restart (the real loader would hand back the live category in-process).
+    // Saving and reading back across a restart, and Reset Settings, are tested through the menu in JobsStartTests.
     public class SettingsTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "cc-settings-" + Guid.NewGuid().ToString("N"));
@@ -23,23 +21,6 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void SavedRowsAreReadBackOnTheNextStart()
-        {
-            var settings = new ModSettings(_dir)
-            {
-                ClipLimit = ClipDurationLimit.TenMinutes,
-                MicrophoneGain = 2.5f,
-                PreciseTimer = true,
-            };
-            settings.Save();
-
-            var restarted = new ModSettings(_dir);
-            Assert.Equal(ClipDurationLimit.TenMinutes, restarted.ClipLimit);
-            Assert.Equal(2.5f, restarted.MicrophoneGain);
-            Assert.True(restarted.PreciseTimer);
-        }
-
-        [Fact]
         public void HandEditedOutOfRangeValuesReadBackInRange()
         {
             Directory.CreateDirectory(_dir);
@@ -50,23 +31,6 @@ namespace BonelabCinematicCamera.Tests
             Assert.Equal(8f, settings.OrbitRadius);
             // An unknown enum value falls back to the first value, not the nearest.
             Assert.Equal(ClipDurationLimit.OneMinute, settings.ClipLimit);
-        }
-
-        [Fact]
-        public void ResetToDefaultsRestoresAndSavesTheDefaults()
-        {
-            var settings = new ModSettings(_dir) { ClipLimit = ClipDurationLimit.OneMinute, OrbitRadius = 5f, PreciseTimer = true };
-            settings.Save();
-            int changes = 0;
-            settings.SettingsChanged += () => changes++;
-
-            settings.ResetToDefaults();
-
-            var restarted = new ModSettings(_dir);
-            Assert.Equal(ClipDurationLimit.FiveMinutes, restarted.ClipLimit);
-            Assert.Equal(2.2f, restarted.OrbitRadius);
-            Assert.False(restarted.PreciseTimer);
-            Assert.Equal(1, changes);
         }
 
         [Fact]
