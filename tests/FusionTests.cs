@@ -41,6 +41,13 @@ namespace BonelabCinematicCamera.Tests
             public string Log => File.ReadAllText(Path.Combine(Data, "UserData", "MelonLoader.log"));
             public string[] Clips => Directory.GetFiles(Path.Combine(Data, "sdcard", "Movies", "BonelabCinematicCamera"), "*.mp4");
 
+            /// <summary>Runs frames until a saved clip is there (bounded): the encoder's worker drains in real time.</summary>
+            public string[] SavedClips()
+            {
+                for (int i = 0; i < 100 && Clips.Length == 0; i++) Run("frames 10");
+                return Clips;
+            }
+
             /// <summary>Runs the commands; an unknown marker command ends the wait.</summary>
             public string Run(params string[] commands)
             {
@@ -140,8 +147,8 @@ namespace BonelabCinematicCamera.Tests
                 Press(owner, viewer, "a"); // refused while recording
                 Assert.Equal(firstPreset, camera.LastCameraState.PresetName);
                 Press(owner, viewer, "trigger");
+                Assert.Single(owner.SavedClips());
                 Frames(owner, viewer, 30);
-                Assert.Single(owner.Clips);
                 Assert.False(camera.LastCameraState.Recording);
 
                 Press(owner, viewer, "a");
@@ -171,7 +178,7 @@ namespace BonelabCinematicCamera.Tests
             {
                 owner.Run("press Cinematic Camera/Spawn Camera", "frames 30", "press Cinematic Camera/Start Recording", "frames 90",
                     "press Cinematic Camera/Stop and Save", "frames 30");
-                string clip = Path.GetFileNameWithoutExtension(Assert.Single(owner.Clips));
+                string clip = Path.GetFileNameWithoutExtension(Assert.Single(owner.SavedClips()));
                 Connect(owner, viewer);
                 owner.Run("press Video Gallery/Spawn Video Gallery");
                 Frames(owner, viewer, 60);
