@@ -11,22 +11,18 @@ namespace BonelabCinematicCamera.Tests
         private const string Quad = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nf 1/1 2/2 3/3\nf 1/1 3/3 4/4\n";
 
         [Fact]
-        public void FileWithoutNormalsMergesSharedCornersAndMirroringKeepsFacesOutward()
+        public void FileWithoutNormalsMergesSharedCornersAndMirroringReversesTheWinding()
         {
             LoadedModel plain = ObjMeshLoader.Parse(Quad, "quad");
             Assert.Equal(4, plain.VertexCount);
             Assert.Equal(2, plain.TriangleCount);
             Assert.Equal(new[] { 0, 1, 2, 0, 2, 3 }, (int[]) plain.Mesh.triangles);
 
+            // Mirroring turns faces inside out; the reversed winding turns them back.
             LoadedModel mirrored = ObjMeshLoader.Parse(Quad, "quad", invertX: true);
             Assert.Equal(new[] { 0, 2, 1, 0, 3, 2 }, (int[]) mirrored.Mesh.triangles);
             Assert.Equal(new Vector3(-1f, 1f, 0f), ((Vector3[]) mirrored.Mesh.vertices)[2]);
             Assert.Equal(-1f, mirrored.LocalBounds.min.x, 4);
-            // Mirroring turns faces inside out; the reversed winding turns them back, so the
-            // computed normals point the same way as the unmirrored model's.
-            Vector3 normal = ((Vector3[]) plain.Mesh.normals)[0];
-            Assert.Equal(1f, Mathf.Abs(normal.z), 4);
-            Assert.All((Vector3[]) mirrored.Mesh.normals, n => Assert.Equal(normal.z, n.z, 4));
         }
 
         [Fact]

@@ -1,10 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using BonelabCinematicCamera.Fusion;
 using Xunit;
 
@@ -27,9 +26,7 @@ namespace BonelabCinematicCamera.Tests
 
             public Peer(params string[] settings)
             {
-                Data = Path.Combine(Path.GetTempPath(), "cc-peer-" + Guid.NewGuid().ToString("N"));
-                string config = Directory.CreateDirectory(Path.Combine(Data, "UserData", "CinematicCamera")).FullName;
-                File.WriteAllText(Path.Combine(config, "CinematicCamera.cfg"), "[CinematicCamera]\n" + string.Join("\n", settings) + "\n");
+                Data = HostRun.NewData(settings);
                 string host = Path.Combine(AppContext.BaseDirectory, "CinematicCamera.Example.dll");
                 _process = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
                     new[] { host, "--data", Data, "--name", "Alice", "--speed", "fast" }) { RedirectStandardInput = true, RedirectStandardOutput = true })!;
@@ -44,7 +41,7 @@ namespace BonelabCinematicCamera.Tests
             /// <summary>Runs frames until a saved clip is there (bounded): the encoder's worker drains in real time.</summary>
             public string[] SavedClips()
             {
-                for (int i = 0; i < 100 && Clips.Length == 0; i++) Run("frames 10");
+                HostRun.Until(() => Clips.Length > 0, () => Run("frames 10"));
                 return Clips;
             }
 
@@ -54,16 +51,15 @@ namespace BonelabCinematicCamera.Tests
                 string mark = "unknown command 'mark" + ++_marks + "'";
                 foreach (string command in commands) _process.StandardInput.WriteLine(command);
                 _process.StandardInput.WriteLine("mark" + _marks);
-                for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 60 && !_process.HasExited;)
+                string Output() { lock (_output) return _output.ToString(); }
+                if (!HostRun.Until(() => Output().Contains(mark), () => { if (_process.HasExited) throw new InvalidOperationException("the peer exited: " + Output()); }))
+                    throw new TimeoutException("the peer did not answer: " + Output());
+                lock (_output)
                 {
-                    lock (_output)
-                    {
-                        string text = _output.ToString();
-                        if (text.Contains(mark)) { _output.Clear(); return text; }
-                    }
-                    Thread.Sleep(10);
+                    string text = _output.ToString();
+                    _output.Clear();
+                    return text;
                 }
-                throw new TimeoutException("the peer did not answer: " + _output);
             }
 
             public void Quit()
@@ -91,19 +87,23 @@ namespace BonelabCinematicCamera.Tests
             }
         }
 
-        /// <summary>The owner hosts, the viewer joins; both run until the mod has found LabFusion (it looks every 5 s).</summary>
+        /// <summary>Both run frames until the condition holds (bounded): messages go between the processes in real time.</summary>
+        private static void Until(Peer owner, HostRun viewer, Func<bool> condition) =>
+            HostRun.Until(condition, () => Frames(owner, viewer, 10));
+
+        /// <summary>
+        /// The owner hosts, the viewer joins; both run until each mod has found LabFusion (it looks every 5 s)
+        /// and the viewer sees both players.
+        /// </summary>
         private static void Connect(Peer owner, HostRun viewer)
         {
             string port = Regex.Match(owner.Run("fusion host 0"), @"hosting on port (\d+)").Groups[1].Value;
             viewer.Run("fusion join 127.0.0.1:" + port);
-            Frames(owner, viewer, 320);
+            const string ready = "Fusion prop transport ready";
+            Until(owner, viewer, () => owner.Log.Contains(ready) && FusionPropNetwork.IsConnected && FusionCompatibility.PlayerCount == 2);
         }
 
-        private static FusionReplicaManager Replicas(HostRun run)
-        {
-            object service = run.Host.Mod.GetType().GetField("_service", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(run.Host.Mod)!;
-            return (FusionReplicaManager)service.GetType().GetField("_fusionReplicas", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!;
-        }
+        private static FusionReplicaManager Replicas(HostRun run) => (FusionReplicaManager)HostRun.Field(run.Service, "_fusionReplicas");
 
         private static void Press(Peer owner, HostRun viewer, string button)
         {
@@ -131,33 +131,39 @@ namespace BonelabCinematicCamera.Tests
                 Connect(owner, viewer);
                 // A second press while the shared spawn is under way is refused: one camera reaches the viewer.
                 owner.Run("press Cinematic Camera/Spawn Camera", "press Cinematic Camera/Spawn Camera");
+                Until(owner, viewer, () => viewer.Log.Contains("Fusion replica ready: Camera 1 owned by 'Alice'."));
                 Frames(owner, viewer, 60);
                 Assert.Contains("A camera is still being spawned.", owner.Log);
                 Assert.Contains("Fusion replica ready: Camera 1 owned by 'Alice'.", viewer.Log);
 
                 viewer.Run("grab right nearest"); // asks the owner for the camera's state
                 Frames(owner, viewer, 60);
+                Until(owner, viewer, () => Replicas(viewer).Replicas.Any(r => r.LastCameraState != null));
                 camera = Assert.Single(Replicas(viewer).Replicas);
                 Assert.False(camera.LastCameraState.Recording);
                 string firstPreset = camera.LastCameraState.PresetName;
 
                 Press(owner, viewer, "trigger");
+                Until(owner, viewer, () => camera.LastCameraState.Recording);
                 Assert.Contains("Player toggled recording on camera 1.", owner.Log);
                 Assert.True(camera.LastCameraState.Recording);
                 Press(owner, viewer, "a"); // refused while recording
                 Assert.Equal(firstPreset, camera.LastCameraState.PresetName);
                 Press(owner, viewer, "trigger");
                 Assert.Single(owner.SavedClips());
-                Frames(owner, viewer, 30);
+                Until(owner, viewer, () => !camera.LastCameraState.Recording);
                 Assert.False(camera.LastCameraState.Recording);
 
                 Press(owner, viewer, "a");
+                Until(owner, viewer, () => camera.LastCameraState.PresetName != firstPreset);
                 Assert.NotEqual(firstPreset, camera.LastCameraState.PresetName);
                 Press(owner, viewer, "b"); // the viewer's freeze is reported to the owner, whose state says so
+                Until(owner, viewer, () => camera.LastCameraState.Frozen);
                 Assert.True(camera.LastCameraState.Frozen);
 
                 owner.Run("set Lock Camera to Owner On");
                 Press(owner, viewer, "trigger");
+                Until(owner, viewer, () => owner.Log.Contains("Ignored remote camera command"));
                 Assert.Contains("Ignored remote camera command 'ToggleRecord' from Player: Camera is locked to owner.", owner.Log);
                 Assert.False(camera.LastCameraState.Recording);
             }
@@ -181,7 +187,7 @@ namespace BonelabCinematicCamera.Tests
                 string clip = Path.GetFileNameWithoutExtension(Assert.Single(owner.SavedClips()));
                 Connect(owner, viewer);
                 owner.Run("press Video Gallery/Spawn Video Gallery");
-                Frames(owner, viewer, 60);
+                Until(owner, viewer, () => Replicas(viewer).Replicas.Any(r => r.LastGalleryState?.PageItems.Count > 0));
                 Assert.Contains("Fusion replica ready: Gallery 1 owned by 'Alice'.", viewer.Log);
                 board = Assert.Single(Replicas(viewer).Replicas);
                 Assert.Equal(GalleryNetworkMode.Browser, board.LastGalleryState.Mode);
@@ -191,23 +197,24 @@ namespace BonelabCinematicCamera.Tests
                 Press(owner, viewer, "trigger"); // squeezed with the grab: the grab's cooldown drops it
                 Assert.DoesNotContain("Starting playback", owner.Log);
                 Press(owner, viewer, "trigger");
+                Until(owner, viewer, () => board.LastGalleryState.Mode == GalleryNetworkMode.Playing);
                 Assert.Contains("Starting playback: '" + clip + "'", owner.Log);
                 Assert.Equal(GalleryNetworkMode.Playing, board.LastGalleryState.Mode);
-                Frames(owner, viewer, 120);
-                var frameId = typeof(FusionPropReplica).GetField("_lastVideoFrameId", BindingFlags.NonPublic | BindingFlags.Instance)!;
-                Assert.True((int)frameId.GetValue(board)! > 0); // JPEG frames arrived and were decoded
+                Until(owner, viewer, () => (int)HostRun.Field(board, "_lastVideoFrameId") > 0);
+                Assert.True((int)HostRun.Field(board, "_lastVideoFrameId") > 0); // JPEG frames arrived and were decoded
 
                 owner.Run("set Lock Board to Owner On");
                 Press(owner, viewer, "trigger");
+                Until(owner, viewer, () => owner.Log.Contains("Ignored remote gallery command"));
                 Assert.Contains("Ignored remote gallery command 'TogglePlayback': Gallery is locked or private.", owner.Log);
                 Assert.Equal(GalleryNetworkMode.Playing, board.LastGalleryState.Mode);
                 owner.Run("set Video Gallery/Private On");
-                Frames(owner, viewer, 60);
+                Until(owner, viewer, () => board.LastGalleryState.TotalClips == 0);
                 Assert.Equal(0, board.LastGalleryState.TotalClips);
 
                 owner.Quit(); // the host leaves with the board out: it is despawned and the session ends
                 Assert.DoesNotContain("Error during shutdown", owner.Log);
-                viewer.Run("frames 30");
+                viewer.Until(() => Replicas(viewer).Count == 0);
                 Assert.Equal(0, Replicas(viewer).Count);
             }
             finally

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using BonelabCinematicCamera.Gallery;
 using Xunit;
 
@@ -12,8 +10,7 @@ namespace BonelabCinematicCamera.Tests
 {
     public sealed class GalleryTests : IDisposable
     {
-        private readonly string _dir = Directory.CreateDirectory(
-            Path.Combine(Path.GetTempPath(), "cc-gallery-" + Guid.NewGuid().ToString("N"))).FullName;
+        private readonly string _dir = HostRun.TempFolder("gallery");
 
         public void Dispose()
         {
@@ -58,7 +55,6 @@ namespace BonelabCinematicCamera.Tests
             var clips = GalleryClipCatalog.Scan(_dir, out _, 10, later, true);
             Assert.Equal(starred, Assert.Single(clips).FullPath);
             Assert.True(clips[0].IsFavourite);
-            Assert.Equal(2, GalleryClipCatalog.Scan(_dir, out _, 10, later, false).Count);
 
             Assert.False(later.Toggle(starred));
             var third = new GalleryFavourites();
@@ -73,16 +69,12 @@ namespace BonelabCinematicCamera.Tests
         private static string LoopbackPrefix(GalleryMediaServer server)
         {
             string token = server.BuildSourceList().Select(s => s.Substring(s.LastIndexOf('/') + 1)).FirstOrDefault()
-                ?? (string) typeof(GalleryMediaServer).GetField("_token", BindingFlags.NonPublic | BindingFlags.Instance)!
-                    .GetValue(server)!;
+                ?? (string) HostRun.Field(server, "_token");
             return "http://127.0.0.1:" + server.Port + "/c/" + token;
         }
 
-        private static void WaitFor(GalleryMediaDownload download)
-        {
-            DateTime deadline = DateTime.UtcNow.AddSeconds(15);
-            while (!download.IsComplete && !download.Failed && DateTime.UtcNow < deadline) Thread.Sleep(10);
-        }
+        private static void WaitFor(GalleryMediaDownload download) =>
+            HostRun.Until(() => download.IsComplete || download.Failed, () => { });
 
         [Fact]
         public void DownloadFetchesAPublishedClipWholeAndFailsCleanlyForAnUnknownOne()

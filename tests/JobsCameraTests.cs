@@ -26,7 +26,7 @@ namespace BonelabCinematicCamera.Tests
             run.Run(commands.SelectMany(c => c.Split('\n')).ToArray());
 
         static string Saved(HostRun run, string key) =>
-            File.ReadLines(Path.Combine(run.Data, "UserData", "CinematicCamera", "CinematicCamera.cfg"))
+            File.ReadLines(run.SettingsFile)
                 .First(l => l.StartsWith(key + " = ")).Substring(key.Length + 3);
 
         [Fact]
@@ -114,13 +114,19 @@ namespace BonelabCinematicCamera.Tests
             Assert.Equal(2f, body.position.y, 2);
             flat.y = 0f;
             Assert.Equal(3f, flat.magnitude, 2);
+            // It looks at the player's centre, Orbit Look-At Height (1.35 m) above the feet.
+            Near((new Vector3(3f, 1.35f, 2f) - body.position).normalized, body.rotation * Vector3.forward);
 
             Do(run, "set Dolly Follow/Follow Distance 2.5", "set Dolly Follow/Follow Height 1.2",
                 "set Current Camera Preset DollyFollow", "frames 90");
             Near(new Vector3(0.5f, 1.2f, 2f), body.position);
+            Near((head - body.position).normalized, body.rotation * Vector3.forward);
 
             Do(run, "set Top Down/Height 4", "set Current Camera Preset TopDown", "frames 90");
             Near(new Vector3(3f, 4f, 2f), body.position);
+            // Looking down, with the top of the frame where the player faces.
+            Near(Vector3.down, body.rotation * Vector3.forward);
+            Near(Vector3.right, body.rotation * Vector3.up);
             Assert.DoesNotContain("[ERROR]", run.Log);
         }
 

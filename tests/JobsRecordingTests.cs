@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using BonelabCinematicCamera.Camera;
 using BonelabCinematicCamera.Recording;
 using UnityEngine;
@@ -23,54 +20,18 @@ namespace BonelabCinematicCamera.Tests
         /// <summary>Settings for small, cheap takes: 360p at 30 fps.</summary>
         private static string[] Small(params string[] more) => new[] { "Resolution = 1", "FrameRate = 2" }.Concat(more).ToArray();
 
-        /// <summary>Runs frames until <paramref name="done"/> holds; the encoder and look threads keep the wall clock.</summary>
-        private static void Until(HostRun run, Func<bool> done)
-        {
-            for (int i = 0; i < 300 && !done(); i++)
-            {
-                run.Run("frames 5");
-                Thread.Sleep(5);
-            }
-        }
-
         private static string[] WaitForFiles(HostRun run, int count, string pattern = "*.mp4")
         {
             string[] Files() => Directory.GetFiles(run.Host.OutputDirectory, pattern).OrderBy(f => f, StringComparer.Ordinal).ToArray();
-            Until(run, () => Files().Length >= count);
+            run.Until(() => Files().Length >= count);
             Assert.Equal(count, Files().Length);
             return Files();
         }
 
-        private static bool Registered(string path, string mime) => JavaWorld.MediaScans.Contains(new JavaWorld.MediaScan(path, mime));
+        private static List<byte[]> VideoSamples(string path) =>
+            HostRun.ReadClip(path).Samples.Where(s => !s.Audio).Select(s => s.Data).ToList();
 
-        /// <summary>A clip's video samples (stand-in muxer container), inflated as the encoder stand-in deflates them.</summary>
-        private static List<byte[]> VideoSamples(string path)
-        {
-            using var reader = new BinaryReader(File.OpenRead(path));
-            reader.ReadBytes(16); // "CCMX", width, height, frame rate
-            var audio = new bool[reader.ReadInt32()];
-            for (int t = 0; t < audio.Length; t++) audio[t] = reader.ReadInt32() == 1;
-            var samples = new List<byte[]>();
-            while (Encoding.ASCII.GetString(reader.ReadBytes(7)) != "CCMXEND")
-            {
-                reader.BaseStream.Position -= 7;
-                int track = reader.ReadInt32();
-                reader.ReadBytes(12); // pts, flags
-                var data = new MemoryStream(reader.ReadBytes(reader.ReadInt32()));
-                if (audio[track]) continue;
-                using var inflated = new MemoryStream();
-                new ZLibStream(data, CompressionMode.Decompress).CopyTo(inflated);
-                samples.Add(inflated.ToArray());
-            }
-            return samples;
-        }
-
-        private static object Field(object owner, string name) =>
-            owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
-
-        private static object Service(HostRun run) => Field(run.Host.Mod, "_service");
-
-        private static CinematicCameraInstance FirstCamera(HostRun run) => ((CameraRegistry)Field(Service(run), "_registry")).Cameras[0];
+        private static CinematicCameraInstance FirstCamera(HostRun run) => ((CameraRegistry)HostRun.Field(run.Service, "_registry")).Cameras[0];
 
         [Fact]
         public void MenuTakeCountsDownThenSavesANamedClipRegisteredWithTheMediaIndex()
@@ -87,7 +48,7 @@ namespace BonelabCinematicCamera.Tests
             run.Run(Stop);
             string clip = WaitForFiles(run, 1)[0];
             Assert.Matches(Name + @"\.mp4$", Path.GetFileName(clip));
-            Assert.True(Registered(clip, "video/mp4"));
+            Assert.True(HostRun.Registered(clip, "video/mp4"));
             Assert.NotEmpty(VideoSamples(clip));
             Assert.Empty(Directory.GetFiles(Path.Combine(run.Host.OutputDirectory, ".incomplete")));
         }
@@ -103,7 +64,7 @@ namespace BonelabCinematicCamera.Tests
 
             run.Run("release right", "frames 10", "button left stick down", "button right stick down", "frames 2",
                 "button left stick up", "button right stick up", "frames 30", "press Record/Emergency Stop and Save");
-            Assert.All(WaitForFiles(run, 2), clip => Assert.True(Registered(clip, "video/mp4")));
+            Assert.All(WaitForFiles(run, 2), clip => Assert.True(HostRun.Registered(clip, "video/mp4")));
             Assert.Contains("Emergency stop: Emergency stop from the menu", run.Log);
         }
 
@@ -114,13 +75,13 @@ namespace BonelabCinematicCamera.Tests
             run.Run("press Spawn Camera", "frames 5", "press Start Recording", "frames 10");
 
             // The clip clock reads the wall clock: its origin goes a minute back, as if the take had run that long.
-            var clock = ((ClipRecordingSession)Field(Field(Service(run), "_recorder"), "_session")).Clock;
+            var clock = ((ClipRecordingSession)HostRun.Field(HostRun.Field(run.Service, "_recorder"), "_session")).Clock;
             FieldInfo origin = typeof(RecordingClock).GetField("_originMicros", BindingFlags.NonPublic | BindingFlags.Instance)!;
             origin.SetValue(clock, (long)origin.GetValue(clock)! - 60_000_000L);
             run.Run("frames 1");
 
             Assert.Contains("Stopping the recording: Reached the maximum clip duration", run.Log);
-            Assert.True(Registered(WaitForFiles(run, 1)[0], "video/mp4"));
+            Assert.True(HostRun.Registered(WaitForFiles(run, 1)[0], "video/mp4"));
         }
 
         [Fact]
@@ -161,7 +122,7 @@ namespace BonelabCinematicCamera.Tests
             // Fisheye: the lens renders the wider field the warp pulls from (62 degrees at strength 1 -> 106) and the
             // clip takes the warp stage's output; over a plain fill only the stage's black clear shows there, as the
             // stand-in's mesh draw paints nothing.
-            Assert.Equal(106f, ((UnityEngine.Camera)Field(Field(FirstCamera(run), "_lens"), "_camera")).fieldOfView, 3);
+            Assert.Equal(106f, ((UnityEngine.Camera)HostRun.Field(HostRun.Field(FirstCamera(run), "_lens"), "_camera")).fieldOfView, 3);
             Assert.NotEqual(clean, VideoSamples(takes[2])[0]);
         }
 
@@ -172,16 +133,16 @@ namespace BonelabCinematicCamera.Tests
             run.Run("press Spawn Camera", "frames 30");
             var camera = FirstCamera(run);
             // The preview setting is on by default, but with no look chosen the viewfinder shows the lens picture.
-            Assert.IsType<RenderTexture>(Field(camera, "_rearScreenTexture"));
+            Assert.IsType<RenderTexture>(HostRun.Field(camera, "_rearScreenTexture"));
 
             run.Run("set Baked Visual Look Vhs1998");
-            Until(run, () => Field(camera, "_rearScreenTexture") is Texture2D);
+            run.Until(() => HostRun.Field(camera, "_rearScreenTexture") is Texture2D);
             // The look (scan lines, date stamp, noise) breaks up the plain picture the lens renders.
-            byte[] pixels = Assert.IsType<Texture2D>(Field(camera, "_rearScreenTexture")).GetRawTextureData();
+            byte[] pixels = Assert.IsType<Texture2D>(HostRun.Field(camera, "_rearScreenTexture")).GetRawTextureData();
             Assert.Contains(Enumerable.Range(0, pixels.Length / 4), p => BitConverter.ToInt32(pixels, p * 4) != BitConverter.ToInt32(pixels, 0));
 
             run.Run("set Show Look On Viewfinder Off", "frames 30");
-            Assert.IsType<RenderTexture>(Field(camera, "_rearScreenTexture"));
+            Assert.IsType<RenderTexture>(HostRun.Field(camera, "_rearScreenTexture"));
         }
 
         [Fact]
@@ -194,14 +155,14 @@ namespace BonelabCinematicCamera.Tests
             Assert.DoesNotMatch(@"_Cam\d", lone);
 
             run.Run("press Spawn Camera", "frames 5", "press Start Recording");
-            Until(run, () => run.Log.Contains("Multi-cam: camera 1 joined the take."));
+            run.Until(() => run.Log.Contains("Multi-cam: camera 1 joined the take."));
             run.Run("frames 30", Stop);
             string[] angles = WaitForFiles(run, 3).Except(new[] { lone }).ToArray();
             Assert.Equal(new[] { "_Cam1", "_Cam2" }, angles.Select(a => Regex.Match(a, @"_Cam\d").Value).OrderBy(t => t));
             Assert.All(angles, clip =>
             {
                 Assert.Matches(Name + @"_Cam\d\.mp4$", Path.GetFileName(clip));
-                Assert.True(Registered(clip, "video/mp4"));
+                Assert.True(HostRun.Registered(clip, "video/mp4"));
                 Assert.NotEmpty(VideoSamples(clip));
             });
         }
@@ -222,7 +183,7 @@ namespace BonelabCinematicCamera.Tests
                 using var file = File.OpenRead(photo);
                 var info = StbImageSharp.ImageInfo.FromStream(file)!.Value;
                 Assert.Equal((640, 360), (info.Width, info.Height));
-                Assert.True(Registered(photo, "image/jpeg"));
+                Assert.True(HostRun.Registered(photo, "image/jpeg"));
             });
         }
 

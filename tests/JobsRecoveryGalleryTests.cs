@@ -27,8 +27,8 @@ namespace BonelabCinematicCamera.Tests
             return bytes.ToArray();
         }
 
-        /// <summary>A take's .part and journal as ClipRecordingSession leaves them, written an hour ago.</summary>
-        private static void LeaveTake(ExampleHost host, string name, bool finalised)
+        /// <summary>A take's .part and journal as ClipRecordingSession leaves them, written an hour ago by an earlier launch or now by this one.</summary>
+        private static void LeaveTake(ExampleHost host, string name, bool finalised, bool earlierLaunch = true)
         {
             string part = Path.Combine(host.OutputDirectory, ".incomplete", name + ClipNaming.TempExtension);
             Directory.CreateDirectory(Path.GetDirectoryName(part)!);
@@ -40,7 +40,7 @@ namespace BonelabCinematicCamera.Tests
                 State = (finalised ? RecordingState.Saving : RecordingState.Recording).ToString()
             }.ToJson());
             foreach (string file in new[] { part, part + ClipNaming.ManifestExtension })
-                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
+                File.SetLastWriteTimeUtc(file, earlierLaunch ? DateTime.UtcNow.AddHours(-1) : DateTime.UtcNow);
         }
 
         private static IEnumerable<Element> Elements(Page page, HashSet<Page> seen)
@@ -65,12 +65,6 @@ namespace BonelabCinematicCamera.Tests
         private static void Tap(HostRun run, string button) =>
             run.Run("button right " + button + " down", "frames 2", "button right " + button + " up", "frames 60");
 
-        /// <summary>Runs frames until the log shows the text (the encoder drains on its own thread).</summary>
-        private static void FramesUntil(HostRun run, string text)
-        {
-            for (int i = 0; i < 100 && !run.Log.Contains(text); i++) run.Run("frames 5");
-        }
-
         /// <summary>Where the gallery's player is in its clip.</summary>
         private static double ClipTime() => UnityEngine.Object.FindObjectsOfType<UnityEngine.Video.VideoPlayer>().Single().time;
 
@@ -87,6 +81,7 @@ namespace BonelabCinematicCamera.Tests
             // The start publishes the finished take; the page shows only what is left.
             Assert.Contains("Auto-saved crashed clip to MP4: " + Path.Combine(output, Name(1) + ".mp4"), run.Log);
             Assert.Equal(Clip(2), File.ReadAllBytes(Path.Combine(output, Name(1) + ".mp4")));
+            Assert.True(HostRun.Registered(Path.Combine(output, Name(1) + ".mp4"), "video/mp4"));
             Assert.Equal(new[] { "Rescan", "Unusable " + Name(2) + " (00:02, 24 B) unfinished", "Discard All" }, RecoveryRows());
 
             // Takes found by a rescan: one recovered from its row, one whose file the user deleted by hand.
@@ -101,13 +96,15 @@ namespace BonelabCinematicCamera.Tests
             run.Run("press Recover Interrupted Clips/Recover " + Name(4));
             Assert.False(File.Exists(Path.Combine(output, Name(4) + ".mp4")));
 
+            // A take this launch is still writing is neither listed by the rescan each row action ends in, nor discarded.
+            LeaveTake(run.Host, Name(6), false, earlierLaunch: false);
             run.Run("press Recover Interrupted Clips/Unusable " + Name(2));
             Assert.Contains("Discarded " + Name(2) + ".", run.Log);
             Assert.Equal(new[] { "Rescan", "Unusable " + Name(5) + " (00:02, 24 B) unfinished", "Discard All" }, RecoveryRows());
             run.Run("press Recover Interrupted Clips/Discard All");
             Assert.Contains("Discarded 1 leftover clip(s).", run.Log);
             Assert.Equal(new[] { "No interrupted clips found" }, RecoveryRows());
-            Assert.Empty(Files(incomplete));
+            Assert.Equal(new[] { Name(6) + ClipNaming.TempExtension, Name(6) + ClipNaming.TempExtension + ClipNaming.ManifestExtension }, Files(incomplete));
             Assert.Equal(new[] { Name(1) + ".mp4", Name(3) + ".mp4" }, Files(output));
         }
 
@@ -159,7 +156,7 @@ namespace BonelabCinematicCamera.Tests
             Tap(run, "trigger");
             Assert.Contains("Cannot play video while recording.", run.Log);
             run.Run("press Cinematic Camera/Stop and Save");
-            FramesUntil(run, "Saved " + output);
+            run.Until(() => run.Log.Contains("Saved " + output));
             run.Run("frames 70");
             Assert.Equal("Gallery: Playing", Row("Gallery: "));
             Assert.InRange(ClipTime(), paused + 0.5, paused + 2);

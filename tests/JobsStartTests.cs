@@ -1,12 +1,9 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
-using BonelabCinematicCamera.Core;
 using BonelabCinematicCamera.Example;
 using BonelabCinematicCamera.UI;
 using UnityEngine;
@@ -18,44 +15,10 @@ namespace BonelabCinematicCamera.Tests
     public class JobsStartTests
     {
         static readonly Color32 Red = new Color32(255, 35, 35, 255), White = new Color32(255, 255, 255, 255), Gold = new Color32(255, 215, 55, 255);
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-
-        static string Cfg(string data) => Path.Combine(data, "UserData", "CinematicCamera", "CinematicCamera.cfg");
 
         /// <summary>The menu row, as the host prints it, that starts with the text.</summary>
         static string Row(ExampleHost host, string start) =>
             host.Execute("menu").Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith(start, StringComparison.Ordinal));
-
-        static object Field(object owner, string name) => owner.GetType().GetField(name, Private)!.GetValue(owner)!;
-
-        /// <summary>Launches the game on a data folder (after quitting the run's, when given), runs the commands and quits.</summary>
-        static string[] Launch(string data, HostRun? previous, params string[] commands)
-        {
-            if (previous != null)
-            {
-                previous.Host.Quit();
-                UnityEngine.Object.Destroy(previous.Host.Floor);
-                UnityEngine.Object.Destroy(previous.Host.Rig.gameObject);
-            }
-            // A new game process for the mod: its log's repeat limiter starts empty (as HostRun does).
-            ((IDictionary)typeof(ModLog).GetField("Repeats", Private)!.GetValue(null)!).Clear();
-            var host = new ExampleHost(new HostOptions { DataDirectory = data });
-            host.Start();
-            try { return commands.Select(host.Execute).ToArray(); }
-            finally
-            {
-                host.Quit();
-                UnityEngine.Object.Destroy(host.Floor);
-                UnityEngine.Object.Destroy(host.Rig.gameObject);
-            }
-        }
-
-        /// <summary>Frames until the condition holds (bounded): frames take no wall time here, the encoder's worker does.</summary>
-        static bool RunUntil(HostRun run, Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++) run.Run("frames 10");
-            return condition();
-        }
 
         /// <summary>
         /// The first candidate whose drawing by the project's own canvas gives exactly the pixels of that colour
@@ -89,28 +52,27 @@ namespace BonelabCinematicCamera.Tests
             Assert.StartsWith("Status: Ready | Cameras: 0/3", Row(run.Host, "Status:"));
             Assert.Contains("Cinematic Camera v1.15.2 initialised.", run.Log);
             Assert.Contains("Recordings: " + run.Host.OutputDirectory, run.Log);
-            Assert.False(File.Exists(Cfg(run.Data)));
+            Assert.False(File.Exists(run.SettingsFile));
 
             // The loader saves every preference at quit, so the file then holds every entry.
             run.Host.Quit();
-            string cfg = File.ReadAllText(Cfg(run.Data));
+            string cfg = File.ReadAllText(run.SettingsFile);
             Assert.StartsWith("[CinematicCamera]", cfg);
             Assert.Contains("MaxCameras = 3", cfg);
             Assert.Contains("LockGalleryToOwner = false", cfg);
 
             // A file where the settings folder should be: the mod starts and keeps its settings in the shared file.
-            string blocked = Path.Combine(Path.GetTempPath(), "cc-blocked-" + Guid.NewGuid().ToString("N"));
-            try
+            using var blocked = new HostRun(host =>
             {
-                Directory.CreateDirectory(Path.Combine(blocked, "UserData"));
-                File.WriteAllText(Path.Combine(blocked, "UserData", "CinematicCamera"), "");
-                Assert.Contains("Cameras: 0/3", Launch(blocked, null, "set Options/Precise Timer on", "menu")[1]);
-                string log = File.ReadAllText(Path.Combine(blocked, "UserData", "MelonLoader.log"));
-                Assert.Contains("falling back to the shared one", log);
-                Assert.Contains("Cinematic Camera v1.15.2 initialised.", log);
-                Assert.Contains("PreciseTimer = true", File.ReadAllText(Path.Combine(blocked, "UserData", "MelonPreferences.cfg")));
-            }
-            finally { Directory.Delete(blocked, true); }
+                Directory.CreateDirectory(host.UserDataDirectory);
+                File.WriteAllText(Path.Combine(host.UserDataDirectory, "CinematicCamera"), "");
+            });
+            blocked.Run("set Options/Precise Timer on");
+            Assert.Contains("Cameras: 0/3", blocked.Run("menu"));
+            blocked.Host.Quit();
+            Assert.Contains("falling back to the shared one", blocked.Log);
+            Assert.Contains("Cinematic Camera v1.15.2 initialised.", blocked.Log);
+            Assert.Contains("PreciseTimer = true", File.ReadAllText(Path.Combine(blocked.Host.UserDataDirectory, "MelonPreferences.cfg")));
         }
 
         [Fact]
@@ -121,15 +83,17 @@ namespace BonelabCinematicCamera.Tests
                 "set Camera & Media/Field of View 75", "set Options/Precise Timer on", "set Advanced/Maximum Cameras 5");
             Assert.Equal("Quest 3: manual 640x360 @ 60 ()", Row(run.Host, "Quest 3:")); // the headset row follows at once
 
-            string[] menus = Launch(run.Data, run, "menu", "press Options/Reset Settings", "dialog no", "menu",
-                "press Options/Reset Settings", "dialog yes", "menu");
+            run.Restart();
+            string[] menus = new[] { "menu", "press Options/Reset Settings", "dialog no", "menu",
+                "press Options/Reset Settings", "dialog yes", "menu" }.Select(run.Host.Execute).ToArray();
             foreach (string row in new[] { "Countdown Timer = ThreeSeconds", "Resolution = Res360p", "Field of View = 75", "Precise Timer = On", "Status: Ready | Cameras: 0/5 ()" })
                 Assert.Contains(row, menus[0]);
             // Declining keeps the settings; confirming restores the defaults (the status row counts against the limit).
             Assert.Contains("Status: Ready | Cameras: 0/5 ()", menus[3]);
             Assert.Contains("Status: Ready | Cameras: 0/3 ()", menus[6]);
 
-            string restored = Launch(run.Data, null, "menu")[0];
+            run.Restart();
+            string restored = run.Run("menu");
             foreach (string row in new[] { "Countdown Timer = Off", "Resolution = Res1440x1440", "Field of View = 62", "Precise Timer = Off" })
                 Assert.Contains(row, restored);
         }
@@ -138,8 +102,8 @@ namespace BonelabCinematicCamera.Tests
         public void J14_MenuBadgeAndRearReadoutShowTheTakesStateAndTime()
         {
             using var run = new HostRun("Resolution = 1", "FrameRate = 2");
-            object service = Field(run.Host.Mod, "_service");
-            Texture2D Badge() => ((HudCanvas)Field(Field(service, "_recordingHud"), "_canvas")).Texture;
+            object service = run.Service;
+            Texture2D Badge() => ((HudCanvas)HostRun.Field(HostRun.Field(service, "_recordingHud"), "_canvas")).Texture;
             bool BadgeShown() => UnityEngine.Object.FindObjectsOfType<GameObject>().Any(o => o.name == "RecordingHud" && o.GetComponent<MeshRenderer>().enabled);
 
             // Recording with no camera starts nothing: the status stays ready and no badge shows.
@@ -149,8 +113,8 @@ namespace BonelabCinematicCamera.Tests
             Assert.Matches(@"^Storage: [\d.]+ (B|KB|MB|GB) free \(\)$", Row(run.Host, "Storage:"));
 
             run.Run("press Cinematic Camera/Spawn Camera", "frames 20");
-            object camera = ((Camera.CameraRegistry)Field(service, "_registry")).Cameras.Single();
-            Texture2D Readout() => (Texture2D)((Camera.CameraReadout)Field(camera, "_readout")).Texture;
+            object camera = ((Camera.CameraRegistry)HostRun.Field(service, "_registry")).Cameras.Single();
+            Texture2D Readout() => (Texture2D)((Camera.CameraReadout)HostRun.Field(camera, "_readout")).Texture;
             // The readout's first line: scale height / 64, margin 3 × scale, label after the lamp, clock right-aligned.
             // The badge: label at (40, 25) at 2×, clock right-aligned at 430.
             int h = Readout().height, w = Readout().width, s = h / 64, m = 3 * s;
@@ -175,7 +139,7 @@ namespace BonelabCinematicCamera.Tests
             Assert.NotNull(Shown(Readout(), White, line, (c, t) => c.DrawTextRight(w - m, m, t, White, s), seconds.Select(n => "00:" + n).ToArray()));
 
             run.Run("press Cinematic Camera/Stop and Save");
-            Assert.True(RunUntil(run, () => Row(run.Host, "Status:").StartsWith("Status: Saved", StringComparison.Ordinal)));
+            Assert.True(run.Until(() => Row(run.Host, "Status:").StartsWith("Status: Saved", StringComparison.Ordinal)));
             run.Run("frames 20");
             Match saved = Regex.Match(Row(run.Host, "Status:"), @"^Status: Saved (BONELAB_Camera_[\d_-]+) \(00:(\d\d)\) \| Cameras: 1/3 \(\)$");
             Assert.True(saved.Success, Row(run.Host, "Status:"));
@@ -191,7 +155,7 @@ namespace BonelabCinematicCamera.Tests
         public void J15_PrintDiagnosticsAndTheArmedSelfTestReportEvenWhenATakeIsStoppedByHand()
         {
             using var run = new HostRun("DiagnosticSelfTestRuns = 2", "DiagnosticSelfTestSeconds = 3", "Resolution = 1", "FrameRate = 2");
-            bool Until(string text) => RunUntil(run, () => run.Log.Contains(text));
+            bool Until(string text) => run.Until(() => run.Log.Contains(text));
             run.Run("press Options/Print Diagnostics to Log");
             Assert.Contains("Diagnostics:\nCinematic Camera 1.15.2\n", run.Log);
             Assert.Contains("\nCameras: 0/3\n", run.Log);
@@ -215,43 +179,34 @@ namespace BonelabCinematicCamera.Tests
             Assert.Matches(@"\[SELFTEST\] take 2 saved: .*BONELAB_Camera_[\d_-]+\.mp4 status 'Saved ", run.Log);
             Assert.Equal(2, Directory.GetFiles(run.Host.OutputDirectory, "*.mp4").Length);
             // Done: it disarms itself in the settings file, so the next start records nothing.
-            Assert.Contains("DiagnosticSelfTestRuns = 0", File.ReadAllText(Cfg(run.Data)));
+            Assert.Contains("DiagnosticSelfTestRuns = 0", File.ReadAllText(run.SettingsFile));
         }
 
         [Fact]
         public void J19_AutomaticResolutionAndFrameRateFollowTheDetectedHeadset()
         {
-            FieldInfo resolved = typeof(ModSettings).Assembly.GetType("BonelabCinematicCamera.Quest.HeadsetIdentity")!.GetField("_resolved", Private)!;
             try
             {
-                // Detection caches once per process (one launch of the game), so each start here clears it.
-                resolved.SetValue(null, false);
-                JavaWorld.SetBuildField("MODEL", "Quest 3S");
-                JavaWorld.SetBuildField("DEVICE", "panther");
+                // Detection runs once a process (one launch of the game), so each start here clears it.
+                HostRun.Headset("Quest 3S", "panther");
                 using var run = new HostRun("Resolution = 0", "FrameRate = 0");
                 Assert.Contains("Headset detected: Quest 3S (model 'Quest 3S', device 'panther'). Automatic settings: Res540p at Fps60.", run.Log);
                 Assert.Equal("Quest 3S: auto 960x540 @ 60 ()", Row(run.Host, "Quest 3S:"));
 
                 run.Run("press Cinematic Camera/Spawn Camera", "frames 10", "press Cinematic Camera/Start Recording", "frames 10",
                     "press Cinematic Camera/Stop and Save");
-                Assert.True(RunUntil(run, () => Directory.GetFiles(run.Host.OutputDirectory, "*.mp4").Length > 0));
-                using (var reader = new BinaryReader(File.OpenRead(Directory.GetFiles(run.Host.OutputDirectory, "*.mp4").Single())))
-                {
-                    reader.ReadBytes(4); // the stand-in muxer's "CCMX", then width, height, frame rate
-                    Assert.Equal((960, 540, 60f), (reader.ReadInt32(), reader.ReadInt32(), reader.ReadSingle()));
-                }
+                Assert.True(run.Until(() => Directory.GetFiles(run.Host.OutputDirectory, "*.mp4").Length > 0));
+                var clip = HostRun.ReadClip(Directory.GetFiles(run.Host.OutputDirectory, "*.mp4").Single());
+                Assert.Equal((960, 540, 60f), (clip.Width, clip.Height, clip.FrameRate));
 
                 // A headset the mod does not know gets the portable defaults; nothing refuses to run.
-                resolved.SetValue(null, false);
-                JavaWorld.SetBuildField("MODEL", "Pico 4");
-                JavaWorld.SetBuildField("DEVICE", "phoenix");
-                Assert.Contains("unrecognised headset: auto 960x540 @ 30", Launch(run.Data, run, "menu")[0]);
+                HostRun.Headset("Pico 4", "phoenix");
+                run.Restart();
+                Assert.Contains("unrecognised headset: auto 960x540 @ 30", run.Run("menu"));
             }
             finally
             {
-                JavaWorld.SetBuildField("MODEL", "Quest 3");
-                JavaWorld.SetBuildField("DEVICE", "eureka");
-                resolved.SetValue(null, false);
+                HostRun.Headset("Quest 3", "eureka");
             }
         }
     }

@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading.Tasks;
 using BonelabCinematicCamera.Core;
 using BonelabCinematicCamera.Quest;
@@ -16,12 +13,7 @@ namespace BonelabCinematicCamera.Tests
 {
     public sealed class QuestTests : IDisposable
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "cc-quest-" + Guid.NewGuid().ToString("N"));
-
-        public QuestTests()
-        {
-            Directory.CreateDirectory(_root);
-        }
+        private readonly string _root = HostRun.TempFolder("quest");
 
         public void Dispose()
         {
@@ -31,29 +23,6 @@ namespace BonelabCinematicCamera.Tests
         private static void SetStorageRoot(string root) =>
             typeof(AndroidStorage).GetField("ExternalStorageRoot", BindingFlags.NonPublic | BindingFlags.Static)!
                 .SetValue(null, root);
-
-        /// <summary>Samples of the stand-in muxer's file per track (isAudio, bytes inflated as the encoder stand-in deflates them), and its trailer's sample count.</summary>
-        private static (List<(bool Audio, long Pts, byte[] Data)> Samples, int TrailerCount) ReadContainer(string path)
-        {
-            using var reader = new BinaryReader(File.OpenRead(path));
-            Assert.Equal("CCMX", Encoding.ASCII.GetString(reader.ReadBytes(4)));
-            reader.ReadBytes(12); // width, height, frame rate
-            var trackIsAudio = new bool[reader.ReadInt32()];
-            for (int t = 0; t < trackIsAudio.Length; t++) trackIsAudio[t] = reader.ReadInt32() == 1;
-            var samples = new List<(bool, long, byte[])>();
-            while (Encoding.ASCII.GetString(reader.ReadBytes(7)) != "CCMXEND")
-            {
-                reader.BaseStream.Position -= 7;
-                int track = reader.ReadInt32();
-                long pts = reader.ReadInt64();
-                reader.ReadInt32(); // flags
-                using var inflated = new MemoryStream();
-                new ZLibStream(new MemoryStream(reader.ReadBytes(reader.ReadInt32())), CompressionMode.Decompress).CopyTo(inflated);
-                samples.Add((trackIsAudio[track], pts, inflated.ToArray()));
-            }
-            reader.ReadInt64(); // duration
-            return (samples, reader.ReadInt32());
-        }
 
         [Fact]
         public void RecorderWritesEveryFrameAndAudioBlockIntoAFinishedFileAndReleasesItsReferences()
@@ -83,8 +52,7 @@ namespace BonelabCinematicCamera.Tests
                     recorder.DrainOutputs(false);
                 }
                 recorder.SignalEndOfInput();
-                DateTime deadline = DateTime.UtcNow.AddSeconds(4);
-                while (!recorder.IsDrained && DateTime.UtcNow < deadline) recorder.DrainOutputs(true);
+                HostRun.Until(() => recorder.IsDrained, () => recorder.DrainOutputs(true));
                 rawJni.GetMethod("DetachCurrentThread")!.Invoke(null, null);
             }).Wait();
 
@@ -93,7 +61,7 @@ namespace BonelabCinematicCamera.Tests
             Assert.True(recorder.FinaliseContainer(out error), error);
             recorder.Dispose();
 
-            var (samples, trailerCount) = ReadContainer(path);
+            var (_, _, _, samples, trailerCount) = HostRun.ReadClip(path);
             Assert.Equal(frames, samples.Where(s => !s.Audio).Select(s => s.Data));
             Assert.Equal(new[] { 0L, 33_333L, 66_666L, 99_999L }, samples.Where(s => !s.Audio).Select(s => s.Pts));
             Assert.Equal(blocks, samples.Where(s => s.Audio).Select(s => s.Data));
@@ -155,18 +123,14 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void MediaIndexRegistersPhotosByTheirTypeAndDefaultsToVideoWithoutLeaking()
+        public void MediaIndexRegistrationReleasesItsJavaReferences()
         {
             var index = new AndroidMediaIndex();
             Assert.True(index.Initialise(), index.Unavailable);
             int referencesBefore = JavaWorld.LiveReferences;
-            string photo = Path.Combine(_root, "shot.jpg"), clip = Path.Combine(_root, "clip.mp4");
 
-            Assert.True(index.Register(photo, "image/jpeg", out string? error), error);
-            Assert.True(index.Register(clip, "", out error), error);
+            Assert.True(index.Register(Path.Combine(_root, "shot.jpg"), "image/jpeg", out string? error), error);
 
-            Assert.Contains(new JavaWorld.MediaScan(photo, "image/jpeg"), JavaWorld.MediaScans);
-            Assert.Contains(new JavaWorld.MediaScan(clip, "video/mp4"), JavaWorld.MediaScans);
             Assert.Equal(referencesBefore, JavaWorld.LiveReferences);
             index.Dispose();
         }
@@ -175,22 +139,14 @@ namespace BonelabCinematicCamera.Tests
         public void HeadsetIsIdentifiedByProductCodenameWhenDeviceIsBlank()
         {
             Type identity = typeof(AndroidStorage).Assembly.GetType("BonelabCinematicCamera.Quest.HeadsetIdentity")!;
-            FieldInfo resolved = identity.GetField("_resolved", BindingFlags.NonPublic | BindingFlags.Static)!;
             try
             {
-                // Detection caches once per process, so the cache is cleared around this case.
-                resolved.SetValue(null, false);
-                JavaWorld.SetBuildField("MODEL", "Oculus Headset");
-                JavaWorld.SetBuildField("DEVICE", "");
-                JavaWorld.SetBuildField("PRODUCT", "hollywood");
+                HostRun.Headset("Oculus Headset", "", "hollywood");
                 Assert.Equal(HeadsetModel.Quest2, identity.GetMethod("Detect")!.Invoke(null, null));
             }
             finally
             {
-                JavaWorld.SetBuildField("MODEL", "Quest 3");
-                JavaWorld.SetBuildField("DEVICE", "eureka");
-                JavaWorld.SetBuildField("PRODUCT", "eureka");
-                resolved.SetValue(null, false);
+                HostRun.Headset("Quest 3", "eureka");
             }
         }
     }

@@ -9,7 +9,7 @@ namespace BonelabCinematicCamera.Tests
     // Saving and reading back across a restart, and Reset Settings, are tested through the menu in JobsStartTests.
     public class SettingsTests : IDisposable
     {
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "cc-settings-" + Guid.NewGuid().ToString("N"));
+        readonly string _dir = HostRun.TempFolder("settings");
         readonly string _userData = MelonEnvironment.UserDataDirectory;
 
         public SettingsTests() { MelonEnvironment.UserDataDirectory = _dir; }
@@ -23,7 +23,6 @@ namespace BonelabCinematicCamera.Tests
         [Fact]
         public void HandEditedOutOfRangeValuesReadBackInRange()
         {
-            Directory.CreateDirectory(_dir);
             File.WriteAllText(Path.Combine(_dir, "CinematicCamera.cfg"),
                 "[CinematicCamera]\nOrbitRadius = 50\nClipLimit = 9\n");
 

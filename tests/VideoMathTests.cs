@@ -48,9 +48,9 @@ namespace BonelabCinematicCamera.Tests
             return yuv;
         }
 
+        // VHS 1998 is seen in a recorded take in JobsRecordingTests.
         [Theory]
         [InlineData(BakedVisualLook.Bodycam)]
-        [InlineData(BakedVisualLook.Vhs1998)]
         [InlineData(BakedVisualLook.Cctv)]
         [InlineData(BakedVisualLook.Cinema)]
         [InlineData(BakedVisualLook.NightOps)]

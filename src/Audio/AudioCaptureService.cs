@@ -211,7 +211,7 @@ namespace BonelabCinematicCamera.Audio
         /// </summary>
         public int FillPcmBlock(byte[] dst, int samplesPerChannel)
         {
-            if (!_started || dst == null) return 0;
+            if (!_started) return 0;
             int frames = Math.Min(samplesPerChannel, dst.Length / 4);
             if (frames <= 0) return 0;
             if (_mixLeft.Length < frames) { _mixLeft = new float[frames]; _mixRight = new float[frames]; }

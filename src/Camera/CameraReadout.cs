@@ -99,7 +99,9 @@ namespace BonelabCinematicCamera.Camera
             // instead.
             var clock = state == RecordingState.Countdown
                 ? model.CountdownSeconds.ToString()
-                : FormatClock(model.Elapsed, model.PreciseTimer);
+                : model.PreciseTimer
+                    ? RecordingClock.FormatPrecise(model.Elapsed)
+                    : RecordingClock.FormatShort(model.Elapsed);
             DrawShadowedRight(canvas.Width - margin, y, clock, state == RecordingState.Recording ? TextWhite : stateColour, scale);
 
             // Line 1: the preset.
@@ -174,20 +176,6 @@ namespace BonelabCinematicCamera.Camera
                     // Preparing, stopping, encoding, saving and recovering are all "busy".
                     return TextWhite;
             }
-        }
-
-        /// <summary>MM:SS, or MM:SS.mmm with the precise timer. Minutes are not capped at 59.</summary>
-        private static string FormatClock(TimeSpan elapsed, bool precise)
-        {
-            if (elapsed < TimeSpan.Zero)
-            {
-                elapsed = TimeSpan.Zero;
-            }
-
-            var minutes = (long)elapsed.TotalMinutes;
-            return precise
-                ? $"{minutes:00}:{elapsed.Seconds:00}.{elapsed.Milliseconds:000}"
-                : $"{minutes:00}:{elapsed.Seconds:00}";
         }
 
         /// <summary>Cuts text to one line of at most <paramref name="maxChars"/> characters.</summary>

@@ -36,9 +36,7 @@ namespace BonelabCinematicCamera.Gallery
         {
             get
             {
-                float aspect = Aspect > 0.05f ? Aspect
-                    : Width > 0 && Height > 0 ? Width / (float) Height
-                    : 16f / 9f;
+                float aspect = Aspect > 0.05f ? Aspect : 16f / 9f;
                 // The shapes the recorder offers, nearest first within 3%.
                 if (Near(aspect, 16f / 9f)) return "16:9 WIDE";
                 if (Near(aspect, 4f / 3f)) return "4:3 CLASSIC";

@@ -37,7 +37,6 @@ namespace BonelabCinematicCamera.Gallery
 
         public bool IsFavourite(string fullPath)
         {
-            if (string.IsNullOrEmpty(fullPath)) return false;
             EnsureLoaded();
             return _names.Contains(Path.GetFileName(fullPath));
         }
@@ -45,7 +44,6 @@ namespace BonelabCinematicCamera.Gallery
         /// <summary>Stars or unstars a clip and saves the list; returns the new state.</summary>
         public bool Toggle(string fullPath)
         {
-            if (string.IsNullOrEmpty(fullPath)) return false;
             EnsureLoaded();
             string name = Path.GetFileName(fullPath);
             bool nowFavourite = !_names.Remove(name);

@@ -27,7 +27,6 @@ namespace BonelabCinematicCamera.Gallery
         private readonly string _url;
         private readonly string _destination;
         private readonly object _gate = new object();
-        private Thread _thread;
         private TcpClient _client;
         private volatile bool _cancelled;
         private volatile bool _complete;
@@ -63,9 +62,7 @@ namespace BonelabCinematicCamera.Gallery
 
         public void Start()
         {
-            if (_thread != null) return;
-            _thread = new Thread(Run) { Name = "GalleryMediaDownload", IsBackground = true };
-            _thread.Start();
+            new Thread(Run) { Name = "GalleryMediaDownload", IsBackground = true }.Start();
         }
 
         private void Run()
@@ -170,7 +167,7 @@ namespace BonelabCinematicCamera.Gallery
             int filled = 0;
             while (filled < MaximumHeadBytes)
             {
-                int read = stream.Read(buffer, filled, Math.Min(buffer.Length, MaximumHeadBytes) - filled);
+                int read = stream.Read(buffer, filled, MaximumHeadBytes - filled);
                 if (read <= 0) break;
                 int searchFrom = Math.Max(0, filled - 3);
                 filled += read;

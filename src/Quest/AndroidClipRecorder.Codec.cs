@@ -37,30 +37,16 @@ public sealed partial class AndroidClipRecorder
     /// </summary>
     private bool TryCreateVideoCodec(VideoProfile profile, int colourFormat, out string? error)
     {
-        error = null;
-        nint mime = nint.Zero, format = nint.Zero;
-        try
-        {
-            mime = Jni.NewString(VideoMime);
-            format = Jni.CallStaticObject(_java.MediaFormatClass, _java.CreateVideoFormat,
-                Jni.Object(mime), Jni.Int(profile.Width), Jni.Int(profile.Height));
-            SetFormatInt(format, "color-format", colourFormat);
-            SetFormatInt(format, "bitrate", profile.BitrateBitsPerSecond);
-            SetFormatInt(format, "frame-rate", profile.FrameRate);
-            SetFormatInt(format, "i-frame-interval", KeyFrameIntervalSeconds);
-
-            _videoCodec = StartEncoder(mime, format);
-        }
-        catch (Exception ex)
-        {
-            error = ModLog.Describe(ex);
+        if (!TryStartEncoder(VideoMime, _java.CreateVideoFormat, profile.Width, profile.Height,
+                new[]
+                {
+                    ("color-format", colourFormat),
+                    ("bitrate", profile.BitrateBitsPerSecond),
+                    ("frame-rate", profile.FrameRate),
+                    ("i-frame-interval", KeyFrameIntervalSeconds),
+                },
+                out _videoCodec, out error))
             return false;
-        }
-        finally
-        {
-            Jni.ReleaseLocal(ref format);
-            Jni.ReleaseLocal(ref mime);
-        }
 
         ReadInputGeometry(profile, colourFormat);
         // The probe may trim Stride and SliceHeight to what the input buffers really hold.
@@ -74,55 +60,59 @@ public sealed partial class AndroidClipRecorder
     /// </summary>
     private bool CreateAudioCodec(out string? error)
     {
+        return TryStartEncoder(AudioMime, _java.CreateAudioFormat, AudioSampleRate, AudioChannelCount,
+            new[]
+            {
+                ("aac-profile", AacProfileLow),
+                ("bitrate", AudioBitrate),
+                ("max-input-size", AudioInputBufferBytes),
+            },
+            out _audioCodec, out error);
+    }
+
+    /// <summary>
+    /// Builds the format with MediaFormat's static <paramref name="createFormat"/>(mime, first,
+    /// second) and the given integer keys, then creates, configures and starts an encoder for it.
+    /// The codec comes back as a global reference the caller owns. An encoder that refuses the
+    /// format is released before the error is returned, so a refused attempt holds no codec
+    /// instance; devices have few.
+    /// </summary>
+    private bool TryStartEncoder(string mimeType, nint createFormat, int first, int second,
+        (string Key, int Value)[] keys, out nint codec, out string? error)
+    {
+        codec = nint.Zero;
         error = null;
-        nint mime = nint.Zero, format = nint.Zero;
+        nint mime = nint.Zero, format = nint.Zero, created = nint.Zero;
         try
         {
-            mime = Jni.NewString(AudioMime);
-            format = Jni.CallStaticObject(_java.MediaFormatClass, _java.CreateAudioFormat,
-                Jni.Object(mime), Jni.Int(AudioSampleRate), Jni.Int(AudioChannelCount));
-            SetFormatInt(format, "aac-profile", AacProfileLow);
-            SetFormatInt(format, "bitrate", AudioBitrate);
-            SetFormatInt(format, "max-input-size", AudioInputBufferBytes);
+            mime = Jni.NewString(mimeType);
+            format = Jni.CallStaticObject(_java.MediaFormatClass, createFormat,
+                Jni.Object(mime), Jni.Int(first), Jni.Int(second));
+            foreach ((string key, int value) in keys) SetFormatInt(format, key, value);
 
-            _audioCodec = StartEncoder(mime, format);
+            created = Jni.CallStaticObject(_java.MediaCodecClass, _java.CreateEncoderByType, Jni.Object(mime));
+            if (created == nint.Zero) throw new JniException("createEncoderByType returned no encoder");
+            // No surface and no crypto: frames arrive as bytes in the codec's input buffers.
+            Jni.CallVoid(created, _java.CodecConfigure, Jni.Object(format), Jni.Object(nint.Zero),
+                Jni.Object(nint.Zero), Jni.Int(ConfigureFlagEncode));
+            Jni.CallVoid(created, _java.CodecStart);
+            codec = Jni.Globalise(created);
+            // Globalise has deleted the local reference, so finally must not release it again.
+            created = nint.Zero;
             return true;
         }
         catch (Exception ex)
         {
+            SafeCall(created, _java.CodecRelease, "refused codec release");
             error = ModLog.Describe(ex);
             return false;
         }
         finally
         {
+            Jni.ReleaseLocal(ref created);
             Jni.ReleaseLocal(ref format);
             Jni.ReleaseLocal(ref mime);
         }
-    }
-
-    /// <summary>
-    /// Creates, configures and starts an encoder for the format and returns it as a global
-    /// reference the caller owns. An encoder that refuses the format is released before the
-    /// error is thrown on, so a refused attempt holds no codec instance; devices have few.
-    /// </summary>
-    private nint StartEncoder(nint mime, nint format)
-    {
-        nint codec = Jni.CallStaticObject(_java.MediaCodecClass, _java.CreateEncoderByType, Jni.Object(mime));
-        if (codec == nint.Zero) throw new JniException("createEncoderByType returned no encoder");
-        try
-        {
-            // No surface and no crypto: frames arrive as bytes in the codec's input buffers.
-            Jni.CallVoid(codec, _java.CodecConfigure, Jni.Object(format), Jni.Object(nint.Zero),
-                Jni.Object(nint.Zero), Jni.Int(ConfigureFlagEncode));
-            Jni.CallVoid(codec, _java.CodecStart);
-        }
-        catch
-        {
-            SafeCall(codec, _java.CodecRelease, "refused codec release");
-            Jni.ReleaseLocal(ref codec);
-            throw;
-        }
-        return Jni.Globalise(codec);
     }
 
     /// <summary>

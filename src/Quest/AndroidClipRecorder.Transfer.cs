@@ -25,7 +25,6 @@ public sealed partial class AndroidClipRecorder
     /// </summary>
     private bool PrepareSafeBulkStaging(bool isAudio, int bytes)
     {
-        if (bytes <= 0) return false;
         // Audio blocks are 4 KB; a pointer path saves nothing there and is kept off by policy.
         if (isAudio && !EncoderTransferPolicy.AllowAudioPointerWrites) return false;
 
@@ -129,7 +128,7 @@ public sealed partial class AndroidClipRecorder
         // A stream without its own staging buffer (audio, or a held sample being flushed) uses
         // Java arrays. So does a frame larger than the staging buffer.
         if (!ready || !_direct.Available || staging == nint.Zero || address == nint.Zero) return false;
-        if (count <= 0 || count > capacity || count > source.Length) return false;
+        if (count <= 0 || count > capacity) return false;
 
         nint cleared = nint.Zero, limited = nint.Zero, put = nint.Zero;
         try

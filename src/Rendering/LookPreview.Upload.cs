@@ -12,7 +12,7 @@ public sealed partial class LookPreview
     private unsafe void Upload()
     {
         int bytes = ColorConverter.RequiredRgbaBytes(_width, _height);
-        if (_texture == null || _output.Length < bytes)
+        if (_texture == null)
         {
             // The texture was released under the frame; drop the frame and start over.
             _state = Idle;

@@ -16,14 +16,9 @@ namespace BonelabCinematicCamera.UI
 
         /// <summary>One column of a glyph: bit n is lit when row n (counted from the top) is set.</summary>
         /// <param name="character">The character; lower case draws as upper case, unknown ones are blank.</param>
-        /// <param name="column">0 (left) to 4 (right); anything else is blank.</param>
+        /// <param name="column">0 (left) to 4 (right).</param>
         public static int Column(char character, int column)
         {
-            if (column < 0 || column >= GlyphColumns)
-            {
-                return 0;
-            }
-
             // The shared table is stored by rows with bit 4 as the leftmost column, so the
             // column is gathered one row at a time.
             int mask = 1 << (GlyphColumns - 1 - column);
@@ -43,7 +38,7 @@ namespace BonelabCinematicCamera.UI
         /// <returns>6 × scale per character before the first line break, including the trailing gap; 0 for empty text.</returns>
         public static int MeasureWidth(string text, int scale)
         {
-            if (string.IsNullOrEmpty(text) || scale <= 0)
+            if (string.IsNullOrEmpty(text))
             {
                 return 0;
             }

@@ -17,10 +17,10 @@ namespace BonelabCinematicCamera.Util
         private const int FallbackHudLayer = 30;
 
         /// <summary>
-        /// Layers the mod's own masks treat as game content (ObstacleAvoidance): 8, 9, 10, 21
-        /// and 31. These are never taken even if they happen to have no name.
+        /// Layers the mod's own masks treat as game content (ObstacleAvoidance): 8, 9, 10 and 21.
+        /// These are never taken even if they happen to have no name.
         /// </summary>
-        private const int GameContentLayers = (1 << 8) | (1 << 9) | (1 << 10) | (1 << 21) | (1 << 31);
+        private const int GameContentLayers = (1 << 8) | (1 << 9) | (1 << 10) | (1 << 21);
 
         private static int _hudLayer = -1;
 

@@ -6,9 +6,6 @@ namespace BoneLib.Notifications
     public enum NotificationType
     {
         Information,
-        Warning,
-        Error,
-        Success,
     }
 
     public class Notification

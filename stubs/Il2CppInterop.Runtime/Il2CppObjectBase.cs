@@ -8,9 +8,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         /// <summary>This object as <typeparamref name="T"/>, or null when it is not one.</summary>
         public T? TryCast<T>() where T : class => this as T;
 
-        public T Cast<T>() where T : class
-            => this as T ?? throw new InvalidCastException("Cannot cast " + GetType().FullName + " to " + typeof(T).FullName + ".");
-
         public Il2CppSystem.Type GetIl2CppType() => new Il2CppSystem.Type(GetType());
     }
 }

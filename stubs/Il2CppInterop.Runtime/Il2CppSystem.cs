@@ -1,6 +1,4 @@
 // Stand-in for Il2CppInterop.Runtime's Il2CppSystem namespace (not the game's runtime library): Object with boxing, Type, Action, List.
-using System.Collections;
-using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppSystem
@@ -12,16 +10,12 @@ namespace Il2CppSystem
 
         public static Object? Box(object? value) => value == null ? null : new Object { ManagedValue = value };
 
-        public T Unbox<T>() => (T)ManagedValue!;
-
         public override string ToString() => ManagedValue?.ToString() ?? base.ToString()!;
 
         public static implicit operator Object?(string? value) => Box(value);
         public static implicit operator Object(int value) => Box(value)!;
         public static implicit operator Object(bool value) => Box(value)!;
         public static implicit operator Object(float value) => Box(value)!;
-        public static implicit operator Object(long value) => Box(value)!;
-        public static implicit operator Object(double value) => Box(value)!;
     }
 
     public class Type : Object
@@ -35,44 +29,10 @@ namespace Il2CppSystem
         public override string ToString() => FullName ?? Name;
     }
 
-    public sealed class Action : Object
-    {
-        readonly System.Action _call;
-
-        public Action(System.Delegate target)
-        {
-            _call = target as System.Action ?? (System.Action)System.Delegate.CreateDelegate(typeof(System.Action), target.Target, target.Method);
-        }
-
-        public void Invoke() => _call();
-
-        public static implicit operator Action?(System.Action? value) => value == null ? null : new Action(value);
-        public static Action? operator +(Action? a, Action? b) => a == null ? b : b == null ? a : new Action(a._call + b._call);
-        public static Action? operator -(Action? a, Action? b)
-        {
-            System.Action? left = a?._call - b?._call;
-            return left == null ? null : new Action(left);
-        }
-    }
-
+    // Only passed as null (AsyncGPUReadback's callback): nothing makes one.
     public sealed class Action<T> : Object
     {
-        readonly System.Action<T> _call;
-
-        public Action(System.Delegate target)
-        {
-            _call = target as System.Action<T> ?? (System.Action<T>)System.Delegate.CreateDelegate(typeof(System.Action<T>), target.Target, target.Method);
-        }
-
-        public void Invoke(T arg) => _call(arg);
-
-        public static implicit operator Action<T>?(System.Action<T>? value) => value == null ? null : new Action<T>(value);
-        public static Action<T>? operator +(Action<T>? a, Action<T>? b) => a == null ? b : b == null ? a : new Action<T>(a._call + b._call);
-        public static Action<T>? operator -(Action<T>? a, Action<T>? b)
-        {
-            System.Action<T>? left = a?._call - b?._call;
-            return left == null ? null : new Action<T>(left);
-        }
+        private Action() { }
     }
 
     public sealed class Action<T1, T2> : Object
@@ -86,7 +46,6 @@ namespace Il2CppSystem
 
         public void Invoke(T1 arg1, T2 arg2) => _call(arg1, arg2);
 
-        public static implicit operator Action<T1, T2>?(System.Action<T1, T2>? value) => value == null ? null : new Action<T1, T2>(value);
         public static Action<T1, T2>? operator +(Action<T1, T2>? a, Action<T1, T2>? b) => a == null ? b : b == null ? a : new Action<T1, T2>(a._call + b._call);
         public static Action<T1, T2>? operator -(Action<T1, T2>? a, Action<T1, T2>? b)
         {
@@ -98,24 +57,9 @@ namespace Il2CppSystem
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public class List<T> : Object, IEnumerable<T>
+    // Grips are given one (their target colliders); nothing reads it back.
+    public class List<T> : Object
     {
-        readonly System.Collections.Generic.List<T> _items = new System.Collections.Generic.List<T>();
-
-        public int Count => _items.Count;
-
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
-
-        public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
-        public bool Contains(T item) => _items.Contains(item);
-        public void Clear() => _items.Clear();
-
-        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Add(T item) { }
     }
 }

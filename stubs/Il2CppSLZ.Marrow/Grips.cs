@@ -13,7 +13,6 @@ namespace Il2CppSLZ.Marrow
     [Flags]
     public enum InteractionOptions
     {
-        None = 0,
         Grippable = 1 << 0,
         Pinchable = 1 << 1,
         ForceHand = 1 << 2,

@@ -8,7 +8,6 @@ namespace Il2CppSLZ.Marrow
     public class Hand : MonoBehaviour
     {
         public Handedness handedness;
-        public BaseController controller;
         public LayerMask hoverLayerMask;
         public GameObject m_CurrentAttachedGO;
 

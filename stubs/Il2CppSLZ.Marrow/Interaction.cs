@@ -8,7 +8,6 @@ namespace Il2CppSLZ.Marrow.Interaction
 {
     public enum Handedness
     {
-        UNDEFINED = 0,
         LEFT = 1,
         RIGHT = 2,
     }

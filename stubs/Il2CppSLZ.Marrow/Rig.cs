@@ -84,7 +84,6 @@ namespace Il2CppSLZ.Marrow
         {
             var hand = Child(parent, name, controller.transform.localPosition).AddComponent<Hand>();
             hand.handedness = side;
-            hand.controller = controller;
             return hand;
         }
 

@@ -16,7 +16,6 @@ namespace LabFusion.Entities
 
     public interface IMarrowEntityExtender
     {
-        MarrowEntity MarrowEntity { get; }
     }
 
     /// <summary>The extender that ties an entity to its spawned crate.</summary>

@@ -2,8 +2,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using LabFusion.Entities;
-using LabFusion.Player;
-using LabFusion.RPC;
 using UnityEngine;
 
 namespace LabFusion.Network
@@ -64,18 +62,13 @@ namespace LabFusion.Network
     public static class SpawnResponseMessage
     {
         /// <summary>
-        /// Runs in every process once the spawned crate exists: registers its entity and, in the
-        /// spawner's process, calls the request's callback. Mods patch it, so it is never inlined.
+        /// Runs in every process once the spawned crate exists: registers its entity. Mods patch
+        /// it, so it is never inlined.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void OnSpawnFinished(SpawnResponseData response, GameObject spawned)
         {
-            var entity = new NetworkEntity(response.EntityID, response.OwnerID, response.SpawnData, spawned);
-            NetworkEntityManager.IDManager.RegisteredEntities.Add(entity);
-            if (response.OwnerID == PlayerIDManager.LocalSmallID)
-            {
-                NetworkAssetSpawner.Finish(response.SpawnData.TrackerID, spawned, entity);
-            }
+            NetworkEntityManager.IDManager.RegisteredEntities.Add(new NetworkEntity(response.EntityID, response.OwnerID, response.SpawnData, spawned));
         }
     }
 }

@@ -10,7 +10,6 @@ namespace LabFusion.Player
     {
         public static byte LocalSmallID => FusionSession.LocalId;
         public static byte LocalID => FusionSession.LocalId;
-        public static string LocalUsername => FusionSession.PlayerName;
         public static int PlayerCount => NetworkPlayer.Players.Count;
     }
 

@@ -57,7 +57,8 @@ namespace LabFusion.RPC
             public Spawnable Spawnable;
             public Vector3 Position;
             public Quaternion Rotation;
-            public Action<SpawnCallbackInfo> SpawnCallback;
+            // The mod sets none: it learns of the spawn through OnSpawnFinished.
+            public Delegate SpawnCallback;
             public bool SpawnEffect;
             public EntitySource SpawnSource;
         }
@@ -68,15 +69,8 @@ namespace LabFusion.RPC
             public bool DespawnEffect;
         }
 
-        public struct SpawnCallbackInfo
-        {
-            public GameObject Spawned;
-            public NetworkEntity Entity;
-        }
-
         /// <summary>The tracker the next spawn of this process carries; each spawn moves it on.</summary>
         private static uint _lastTrackedSpawnable;
-        private static readonly Dictionary<uint, Action<SpawnCallbackInfo>> Callbacks = new Dictionary<uint, Action<SpawnCallbackInfo>>();
 
         /// <summary>Asks the host to spawn the crate in every process, owned by this player.</summary>
         public static void Spawn(SpawnRequestInfo info)
@@ -87,19 +81,12 @@ namespace LabFusion.RPC
             }
             uint tracker = _lastTrackedSpawnable++;
             FusionSession.RequestSpawn(info.Spawnable.Barcode, info.Position, info.Rotation, tracker);
-            if (info.SpawnCallback != null) Callbacks[tracker] = info.SpawnCallback;
         }
 
         /// <summary>Asks the host to remove the entity and its object in every process.</summary>
         public static void Despawn(DespawnRequestInfo info)
         {
             FusionSession.RequestDespawn(info.EntityID);
-        }
-
-        internal static void Finish(uint tracker, GameObject spawned, NetworkEntity entity)
-        {
-            if (!Callbacks.Remove(tracker, out Action<SpawnCallbackInfo> callback)) return;
-            callback(new SpawnCallbackInfo { Spawned = spawned, Entity = entity });
         }
     }
 }

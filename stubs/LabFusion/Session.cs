@@ -74,7 +74,7 @@ namespace LabFusion.Network
         internal static bool IsHost => _isHost;
 
         /// <summary>Hosts a session on the port (0 picks a free one) and returns the port.</summary>
-        public static int Host(int port, string playerName, string bindAddress = "127.0.0.1")
+        public static int Host(int port, string playerName, string bindAddress)
         {
             Leave();
             PlayerName = playerName;
@@ -446,33 +446,14 @@ namespace LabFusion.Network
             q = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         }
 
-        // RPC parameters: the values the mod sends (strings), plus byte arrays and a few primitives.
+        // RPC parameters: the mod sends strings.
         private static void WriteValue(BinaryWriter w, object value)
         {
-            switch (value)
-            {
-                case null: w.Write((byte)0); break;
-                case string s: w.Write((byte)1); w.Write(s); break;
-                case byte[] b: w.Write((byte)2); w.Write(b.Length); w.Write(b); break;
-                case int i: w.Write((byte)3); w.Write(i); break;
-                case long l: w.Write((byte)4); w.Write(l); break;
-                case bool f: w.Write((byte)5); w.Write(f); break;
-                case float x: w.Write((byte)6); w.Write(x); break;
-                default: throw new NotSupportedException("An RPC parameter of type " + value.GetType().Name + " cannot be sent.");
-            }
+            if (value is not string s) throw new NotSupportedException("An RPC parameter of type " + value?.GetType().Name + " cannot be sent.");
+            w.Write(s);
         }
 
-        private static object ReadValue(BinaryReader r) => r.ReadByte() switch
-        {
-            0 => null,
-            1 => r.ReadString(),
-            2 => r.ReadBytes(r.ReadInt32()),
-            3 => r.ReadInt32(),
-            4 => r.ReadInt64(),
-            5 => r.ReadBoolean(),
-            6 => r.ReadSingle(),
-            _ => throw new InvalidDataException("Unknown RPC parameter type."),
-        };
+        private static object ReadValue(BinaryReader r) => r.ReadString();
 
         internal static void Log(string message) => Console.WriteLine("[LabFusion] " + message);
     }

@@ -9,8 +9,9 @@ namespace MelonLoader
     {
         static readonly object Gate = new object();
 
-        /// <summary>Log file; when null, "MelonLoader.log" in <see cref="MelonEnvironment.UserDataDirectory"/>.</summary>
-        public static string? LogFilePath { get; set; }
+        /// <summary>The log file: "MelonLoader.log" in <see cref="MelonEnvironment.UserDataDirectory"/>.</summary>
+        public static string? LogFilePath => string.IsNullOrEmpty(MelonEnvironment.UserDataDirectory)
+            ? null : Path.Combine(MelonEnvironment.UserDataDirectory, "MelonLoader.log");
 
         public static void Msg(string message) => Write(null, "", message);
         public static void Warning(string message) => Write(null, "WARNING", message);
@@ -25,8 +26,6 @@ namespace MelonLoader
             {
                 Console.WriteLine(line);
                 string? path = LogFilePath;
-                if (path == null && !string.IsNullOrEmpty(MelonEnvironment.UserDataDirectory))
-                    path = Path.Combine(MelonEnvironment.UserDataDirectory, "MelonLoader.log");
                 if (path == null) return;
                 try
                 {

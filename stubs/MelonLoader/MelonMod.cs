@@ -10,13 +10,9 @@ namespace MelonLoader
     {
         MelonLogger.Instance? _logger;
 
-        /// <summary>Named after the assembly's MelonInfo name (the type name when there is none); a host may replace it.</summary>
-        public MelonLogger.Instance LoggerInstance
-        {
-            get => _logger ??= new MelonLogger.Instance(
-                GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>()?.Name ?? GetType().Name);
-            set => _logger = value;
-        }
+        /// <summary>Named after the assembly's MelonInfo name (the type name when there is none).</summary>
+        public MelonLogger.Instance LoggerInstance => _logger ??= new MelonLogger.Instance(
+            GetType().Assembly.GetCustomAttribute<MelonInfoAttribute>()?.Name ?? GetType().Name);
 
         public virtual void OnInitializeMelon() { }
         public virtual void OnUpdate() { }
@@ -34,28 +30,17 @@ namespace MelonLoader
             SystemType = type;
             Name = name;
             Version = version;
-            Author = author;
-            DownloadLink = downloadLink;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
-        public string? DownloadLink { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string? developer = null, string? name = null)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string? Developer { get; }
-        public string? Name { get; }
+        public MelonGameAttribute(string? developer = null, string? name = null) { }
     }
 }
 

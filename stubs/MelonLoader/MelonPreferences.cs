@@ -18,7 +18,7 @@ namespace MelonLoader
 
         /// <summary>A fresh category each call; its stored values are read from the shared file. The latest per identifier is the one Save writes.</summary>
         public static MelonPreferences_Category CreateCategory(string identifier, string? display_name = null)
-            => Categories[identifier] = new MelonPreferences_Category(identifier, display_name ?? identifier);
+            => Categories[identifier] = new MelonPreferences_Category(identifier);
 
         /// <summary>Writes every category to its file; the loader calls it when the game quits.</summary>
         public static void Save()
@@ -32,16 +32,14 @@ namespace MelonLoader
         readonly List<MelonPreferences_Entry> _entries = new List<MelonPreferences_Entry>();
         Dictionary<string, string> _stored;
 
-        internal MelonPreferences_Category(string identifier, string displayName)
+        internal MelonPreferences_Category(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
             FilePath = MelonPreferences.DefaultFilePath;
             _stored = PreferencesFile.ReadSection(FilePath, identifier);
         }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
         public string? FilePath { get; private set; }
         public IReadOnlyList<MelonPreferences_Entry> Entries => _entries;
 
@@ -58,7 +56,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string? display_name = null, string? description = null)
         {
             if (GetEntry(identifier) is MelonPreferences_Entry<T> existing) return existing;
-            var entry = new MelonPreferences_Entry<T>(this, identifier, default_value, display_name ?? identifier, description);
+            var entry = new MelonPreferences_Entry<T>(identifier, default_value);
             if (_stored.TryGetValue(identifier, out string? raw)) entry.Load(raw);
             _entries.Add(entry);
             return entry;
@@ -78,18 +76,9 @@ namespace MelonLoader
 
     public abstract class MelonPreferences_Entry
     {
-        protected MelonPreferences_Entry(MelonPreferences_Category category, string identifier, string displayName, string? description)
-        {
-            Category = category;
-            Identifier = identifier;
-            DisplayName = displayName;
-            Description = description;
-        }
+        protected MelonPreferences_Entry(string identifier) { Identifier = identifier; }
 
-        public MelonPreferences_Category Category { get; }
         public string Identifier { get; }
-        public string DisplayName { get; }
-        public string? Description { get; }
 
         public abstract void ResetToDefault();
         internal abstract string Save();
@@ -98,8 +87,7 @@ namespace MelonLoader
 
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(MelonPreferences_Category category, string identifier, T defaultValue, string displayName, string? description)
-            : base(category, identifier, displayName, description)
+        internal MelonPreferences_Entry(string identifier, T defaultValue) : base(identifier)
         {
             DefaultValue = defaultValue;
             Value = defaultValue;

@@ -38,9 +38,9 @@ namespace BonelabCinematicCamera.Recording.Recovery
         }
 
         /// <summary>Size of the <c>.part</c>, or -1 when it is gone.</summary>
-        internal long PartBytes
+        private long PartBytes
         {
-            get { return PartPath == null ? -1 : Quest.AndroidStorage.FileSize(PartPath); }
+            get { return Quest.AndroidStorage.FileSize(PartPath); }
         }
 
         /// <summary>The menu row text after "Recover " or "Unusable ".</summary>

@@ -36,7 +36,7 @@ namespace BonelabCinematicCamera.Recording.Recovery
         {
             _found.Clear();
             string directory = _storage.WorkingDirectory;
-            if (string.IsNullOrEmpty(directory) || !Directory.Exists(directory)) return 0;
+            if (!Directory.Exists(directory)) return 0;
             try
             {
                 var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -110,16 +110,11 @@ namespace BonelabCinematicCamera.Recording.Recovery
         /// </summary>
         public bool Recover(RecoverableClip clip, AndroidMediaIndex mediaIndex, out string result)
         {
-            if (clip == null || !clip.CanRecover)
+            if (!clip.CanRecover)
             {
-                result = clip == null || clip.Handled
+                result = clip.Handled
                     ? "That clip was already handled."
                     : "That clip was not finished and cannot be recovered.";
-                return false;
-            }
-            if (string.IsNullOrEmpty(_storage.OutputDirectory))
-            {
-                result = "No recording folder is available.";
                 return false;
             }
 
@@ -146,7 +141,7 @@ namespace BonelabCinematicCamera.Recording.Recovery
         /// <summary>Deletes a clip's <c>.part</c> and journal.</summary>
         public bool Discard(RecoverableClip clip, out string message)
         {
-            if (clip == null || clip.Handled)
+            if (clip.Handled)
             {
                 message = "That clip was already handled.";
                 return false;

@@ -1,6 +1,7 @@
 // Stand-in for BoneLib (the game's modding library), not the real library: BoneMenu elements.
 using System;
 using System.Globalization;
+using System.Numerics;
 using UnityEngine;
 
 namespace BoneLib.BoneMenu
@@ -43,96 +44,75 @@ namespace BoneLib.BoneMenu
         public override string ValueText => ">";
     }
 
-    public class IntElement : Element
+    /// <summary>A row that holds a value and hands every new one to its callback.</summary>
+    public abstract class ValueElement<T> : Element
     {
-        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : base(name, color)
+        private readonly Action<T> _callback;
+
+        protected ValueElement(string name, Color color, T value, Action<T> callback) : base(name, color)
         {
             Value = value;
-            Increment = increment;
-            MinValue = min;
-            MaxValue = max;
-            Callback = callback;
+            _callback = callback;
         }
 
-        public int Value { get; private set; }
-        public int Increment { get; }
-        public int MinValue { get; }
-        public int MaxValue { get; }
-        public Action<int> Callback { get; }
+        public T Value { get; private set; }
+
+        public virtual void SetValue(T value)
+        {
+            Value = value;
+            _callback?.Invoke(Value);
+        }
+    }
+
+    /// <summary>A number that a press steps by its increment, kept within its range (IntElement, FloatElement).</summary>
+    public abstract class NumberElement<T> : ValueElement<T> where T : struct, INumber<T>
+    {
+        private readonly T _increment, _min, _max;
+        private readonly NumberStyles _styles;
+
+        protected NumberElement(string name, Color color, T value, T increment, T min, T max, Action<T> callback, NumberStyles styles)
+            : base(name, color, value, callback)
+        {
+            _increment = increment;
+            _min = min;
+            _max = max;
+            _styles = styles;
+        }
+
+        /// <summary>Clamps to the range, keeps it and hands it to the callback.</summary>
+        public override void SetValue(T value) => base.SetValue(T.Clamp(value, _min, _max));
+
+        public override void Press() => SetValue(Value + _increment);
+
+        public override bool TrySetValue(string text)
+        {
+            if (!T.TryParse(text, _styles, CultureInfo.InvariantCulture, out T value)) return false;
+            SetValue(value);
+            return true;
+        }
+    }
+
+    public class IntElement : NumberElement<int>
+    {
+        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback)
+            : base(name, color, value, increment, min, max, callback, NumberStyles.Integer) { }
 
         public override string ValueText => Value.ToString(CultureInfo.InvariantCulture);
-
-        /// <summary>Clamps to the range, keeps it and hands it to the callback.</summary>
-        public void SetValue(int value)
-        {
-            Value = Math.Clamp(value, MinValue, MaxValue);
-            Callback?.Invoke(Value);
-        }
-
-        public override void Press() => SetValue(Value + Increment);
-
-        public override bool TrySetValue(string text)
-        {
-            if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value)) return false;
-            SetValue(value);
-            return true;
-        }
     }
 
-    public class FloatElement : Element
+    public class FloatElement : NumberElement<float>
     {
-        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
-        {
-            Value = value;
-            Increment = increment;
-            MinValue = min;
-            MaxValue = max;
-            Callback = callback;
-        }
-
-        public float Value { get; private set; }
-        public float Increment { get; }
-        public float MinValue { get; }
-        public float MaxValue { get; }
-        public Action<float> Callback { get; }
+        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback)
+            : base(name, color, value, increment, min, max, callback, NumberStyles.Float) { }
 
         public override string ValueText => Value.ToString("0.###", CultureInfo.InvariantCulture);
-
-        /// <summary>Clamps to the range, keeps it and hands it to the callback.</summary>
-        public void SetValue(float value)
-        {
-            Value = Math.Clamp(value, MinValue, MaxValue);
-            Callback?.Invoke(Value);
-        }
-
-        public override void Press() => SetValue(Value + Increment);
-
-        public override bool TrySetValue(string text)
-        {
-            if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value)) return false;
-            SetValue(value);
-            return true;
-        }
     }
 
-    public class BoolElement : Element
+    public class BoolElement : ValueElement<bool>
     {
-        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
-        {
-            Value = value;
-            Callback = callback;
-        }
-
-        public bool Value { get; private set; }
-        public Action<bool> Callback { get; }
+        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color, value, callback) { }
 
         public override string ValueText => Value ? "On" : "Off";
-
-        public void SetValue(bool value)
-        {
-            Value = value;
-            Callback?.Invoke(Value);
-        }
 
         public override void Press() => SetValue(!Value);
 
@@ -146,24 +126,11 @@ namespace BoneLib.BoneMenu
         }
     }
 
-    public class EnumElement : Element
+    public class EnumElement : ValueElement<Enum>
     {
-        public EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color)
-        {
-            Value = value;
-            Callback = callback;
-        }
-
-        public Enum Value { get; private set; }
-        public Action<Enum> Callback { get; }
+        public EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color, value, callback) { }
 
         public override string ValueText => Value.ToString();
-
-        public void SetValue(Enum value)
-        {
-            Value = value;
-            Callback?.Invoke(Value);
-        }
 
         /// <summary>Steps to the enum's next value, wrapping to the first.</summary>
         public override void Press()
@@ -182,24 +149,9 @@ namespace BoneLib.BoneMenu
         }
     }
 
+    // Only named by a type check: no page makes one.
     public class StringElement : Element
     {
-        public StringElement(string name, Color color, string value, Action<string> callback) : base(name, color)
-        {
-            Value = value;
-            Callback = callback;
-        }
-
-        public string Value { get; private set; }
-        public Action<string> Callback { get; }
-
-        public override string ValueText => Value;
-
-        public override bool TrySetValue(string text)
-        {
-            Value = text;
-            Callback?.Invoke(Value);
-            return true;
-        }
+        private StringElement() : base("", default) { }
     }
 }

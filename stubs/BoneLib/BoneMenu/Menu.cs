@@ -7,8 +7,6 @@ namespace BoneLib.BoneMenu
     /// <summary>A yes/no question waiting for the player.</summary>
     public sealed class Dialog
     {
-        public string Title;
-        public string Message;
         public Action Confirm;
         public Action Deny;
     }
@@ -20,7 +18,7 @@ namespace BoneLib.BoneMenu
 
         public static void DisplayDialog(string title, string message, Texture2D icon, Action confirmAction, Action denyAction)
         {
-            PendingDialog = new Dialog { Title = title, Message = message, Confirm = confirmAction, Deny = denyAction };
+            PendingDialog = new Dialog { Confirm = confirmAction, Deny = denyAction };
             Console.WriteLine("[Dialog] " + title + ": " + message);
         }
 

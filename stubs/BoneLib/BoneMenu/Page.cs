@@ -15,11 +15,9 @@ namespace BoneLib.BoneMenu
         public Page(string name, Color color)
         {
             Name = name;
-            Color = color;
         }
 
         public string Name { get; }
-        public Color Color { get; set; }
         public IReadOnlyList<Element> Elements => _elements;
 
         /// <summary>Makes a sub-page; with createLink, a link to it is added here.</summary>

@@ -15,7 +15,7 @@ namespace UnityEngine
     /// </summary>
     public class AndroidJavaObject : Il2CppSystem.Object, IDisposable
     {
-        private protected IntPtr _raw;
+        private IntPtr _raw;
 
         public AndroidJavaObject(string className, Il2CppReferenceArray<Il2CppSystem.Object> args)
         {
@@ -27,8 +27,6 @@ namespace UnityEngine
 
         private protected static JClass ClassOrThrow(string className) =>
             JavaWorld.ClassNamed(className) ?? throw new AndroidJavaException("java.lang.ClassNotFoundException: " + className);
-
-        public IntPtr GetRawObject() => _raw;
 
         private protected object Self => JavaWorld.Deref(_raw) ?? throw new AndroidJavaException("java.lang.NullPointerException: disposed object");
 
@@ -71,7 +69,5 @@ namespace UnityEngine
     public class AndroidJavaClass : AndroidJavaObject
     {
         public AndroidJavaClass(string className) : base(JavaWorld.NewRef(ClassOrThrow(className))) { }
-
-        public IntPtr GetRawClass() => _raw;
     }
 }

@@ -14,18 +14,12 @@ namespace UnityEngine
         static readonly Dictionary<string, string?> BuildFields = new Dictionary<string, string?>
         {
             ["MODEL"] = "Quest 3", ["DEVICE"] = "eureka", ["PRODUCT"] = "eureka",
-            ["BOARD"] = "eureka", ["MANUFACTURER"] = "Oculus", ["BRAND"] = "oculus",
+            ["BOARD"] = "eureka",
         };
         static readonly List<MediaScan> Scans = new List<MediaScan>();
 
-        /// <summary>Sets an android.os.Build string field (MODEL, DEVICE, PRODUCT, BOARD, MANUFACTURER...); null makes it null.</summary>
+        /// <summary>Sets an android.os.Build string field (MODEL, DEVICE, PRODUCT, BOARD); null makes it null.</summary>
         public static void SetBuildField(string name, string? value) { lock (Gate) BuildFields[name] = value; }
-
-        /// <summary>What Settings.Secure "bluetooth_name" returns (null by default).</summary>
-        public static string? BluetoothName { get; set; }
-
-        /// <summary>What NetworkSecurityPolicy.isCleartextTrafficPermitted returns (false, as a recent game build).</summary>
-        public static bool CleartextTrafficPermitted { get; set; }
 
         /// <summary>What java.io.File getUsableSpace returns for every path; null (the default) gives the real disk's free space.</summary>
         public static long? UsableSpace { get; set; }
@@ -38,8 +32,7 @@ namespace UnityEngine
             Define("java/lang/Object").M("toString", "()Ljava/lang/String;", (self, _) => self!.ToString());
             Define("java/lang/Class");
             Define("java/lang/String");
-            Define("java/lang/Throwable")
-                .M("getMessage", "()Ljava/lang/String;", (self, _) => ((JThrowable)self!).Message);
+            Define("java/lang/Throwable");
 
             // Real figures of this process: the managed heap stands for the Java heap, the rest of
             // the private memory for the native heap.
@@ -93,7 +86,7 @@ namespace UnityEngine
                 .M("<init>", "()V", (_, _) => new JMediaPlayer())
                 .M("setDataSource", "(Ljava/lang/String;)V", (self, a) => ((JMediaPlayer)self!).Path = (string)a[0]!)
                 .M("setAudioStreamType", "(I)V", (_, _) => null)
-                .M("setLooping", "(Z)V", (self, a) => ((JMediaPlayer)self!).Looping = (bool)a[0]!)
+                .M("setLooping", "(Z)V", (_, _) => null)
                 .M("setVolume", "(FF)V", (_, _) => null)
                 .M("prepare", "()V", (self, _) => ((JMediaPlayer)self!).Prepare())
                 .M("start", "()V", (self, _) => ((JMediaPlayer)self!).Move("prepared", "started", "paused"))
@@ -103,13 +96,14 @@ namespace UnityEngine
                 .M("getCurrentPosition", "()I", (self, _) => ((JMediaPlayer)self!).PositionMs)
                 .M("release", "()V", (self, _) => ((JMediaPlayer)self!).State = "released");
 
+            // Cleartext traffic is refused, as in a recent game build.
             Define("android/security/NetworkSecurityPolicy")
                 .S("getInstance", "()Landroid/security/NetworkSecurityPolicy;", _ => JPolicy.Instance)
-                .M("isCleartextTrafficPermitted", "()Z", (_, _) => CleartextTrafficPermitted);
+                .M("isCleartextTrafficPermitted", "()Z", (_, _) => false);
 
+            // No setting (the headset's "bluetooth_name" among them) has a value.
             Define("android/provider/Settings$Secure").S("getString",
-                "(Landroid/content/ContentResolver;Ljava/lang/String;)Ljava/lang/String;",
-                a => (string?)a[1] == "bluetooth_name" ? BluetoothName : null);
+                "(Landroid/content/ContentResolver;Ljava/lang/String;)Ljava/lang/String;", _ => null);
         }
     }
 
@@ -153,7 +147,6 @@ namespace UnityEngine
     internal sealed class JMediaPlayer : JObject
     {
         public string? Path;
-        public bool Looping;
         public int PositionMs;
         public string State = "idle";
         public JMediaPlayer() : base("android/media/MediaPlayer") { }

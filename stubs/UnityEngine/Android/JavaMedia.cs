@@ -24,12 +24,10 @@ namespace UnityEngine
                 .S("createAudioFormat", "(Ljava/lang/String;II)Landroid/media/MediaFormat;",
                     a => new JMediaFormat().With("mime", a[0]).With("sample-rate", a[1]).With("channel-count", a[2]))
                 .M("setInteger", "(Ljava/lang/String;I)V", (self, a) => Fmt(self).With((string)a[0]!, a[1]))
-                .M("setString", "(Ljava/lang/String;Ljava/lang/String;)V", (self, a) => Fmt(self).With((string)a[0]!, a[1]))
                 .M("setByteBuffer", "(Ljava/lang/String;Ljava/nio/ByteBuffer;)V", (self, a) => Fmt(self).With((string)a[0]!, a[1]))
                 .M("containsKey", "(Ljava/lang/String;)Z", (self, a) => Fmt(self).Values.ContainsKey((string)a[0]!))
                 .M("getInteger", "(Ljava/lang/String;)I", (self, a) => Fmt(self).Values.TryGetValue((string)a[0]!, out object? v) && v is int
                     ? v : throw Error("java/lang/NullPointerException", "no integer " + a[0]))
-                .M("getString", "(Ljava/lang/String;)Ljava/lang/String;", (self, a) => Fmt(self).Values.GetValueOrDefault((string)a[0]!) as string)
                 .M("getByteBuffer", "(Ljava/lang/String;)Ljava/nio/ByteBuffer;", (self, a) => Fmt(self).Values.GetValueOrDefault((string)a[0]!) as JByteBuffer);
 
             Define("android/media/MediaCodec")
@@ -54,12 +52,6 @@ namespace UnityEngine
 
             Define("android/media/MediaCodec$BufferInfo")
                 .M("<init>", "()V", (_, _) => new JBufferInfo())
-                .M("set", "(IIJI)V", (self, a) =>
-                {
-                    JBufferInfo info = Info(self);
-                    info.Offset = (int)a[0]!; info.Size = (int)a[1]!; info.PresentationTimeUs = (long)a[2]!; info.Flags = (int)a[3]!;
-                    return null;
-                })
                 .F("offset", "I", self => Info(self).Offset, (self, v) => Info(self).Offset = (int)v!)
                 .F("size", "I", self => Info(self).Size, (self, v) => Info(self).Size = (int)v!)
                 .F("presentationTimeUs", "J", self => Info(self).PresentationTimeUs, (self, v) => Info(self).PresentationTimeUs = (long)v!)
@@ -68,7 +60,6 @@ namespace UnityEngine
             Define("android/media/MediaMuxer")
                 .M("<init>", "(Ljava/lang/String;I)V", (_, a) => new JMediaMuxer((string)a[0]!, (int)a[1]!))
                 .M("addTrack", "(Landroid/media/MediaFormat;)I", (self, a) => Muxer(self).AddTrack((JMediaFormat)a[0]!))
-                .M("setOrientationHint", "(I)V", (_, _) => null)
                 .M("start", "()V", (self, _) => Muxer(self).Start())
                 .M("writeSampleData", "(ILjava/nio/ByteBuffer;Landroid/media/MediaCodec$BufferInfo;)V",
                     (self, a) => Muxer(self).WriteSample((int)a[0]!, (JByteBuffer)a[1]!, (JBufferInfo)a[2]!))

@@ -86,7 +86,6 @@ namespace UnityEngine
 
         internal static nint TakeOccurred() => _pending == null ? IntPtr.Zero : NewRef(_pending);
         internal static void ClearPending() => _pending = null;
-        internal static JThrowable? Pending => _pending;
 
         internal static JavaThrow Error(string className, string? message) =>
             new JavaThrow(new JThrowable(className, message));

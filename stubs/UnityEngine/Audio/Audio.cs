@@ -45,7 +45,7 @@ namespace UnityEngine
 
     public static class AudioSettings
     {
-        public static int outputSampleRate { get; set; } = 48000;
+        public static int outputSampleRate { get; } = 48000;
 
         // The audio clock runs with the host's clock.
         public static double dspTime => Time.unscaledTimeAsDouble;

@@ -19,7 +19,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
@@ -55,19 +54,6 @@ namespace UnityEngine
         {
             foreach (Component c in m_Components) if (c is T t && !c.m_Destroyed) return t;
             return default;
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c;
-            return null;
-        }
-
-        public Il2CppArrayBase<T> GetComponents<T>()
-        {
-            var list = new List<T>();
-            Collect(list);
-            return list.ToArray();
         }
 
         private void Collect<T>(List<T> list)
@@ -108,8 +94,6 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : default;
         }
 
-        public Il2CppArrayBase<T> GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
         public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -144,19 +128,9 @@ namespace UnityEngine
             set { if (m_GameObject is not null) m_GameObject.name = value; else base.name = value; }
         }
 
-        public string tag { get => m_GameObject?.tag; set => m_GameObject.tag = value; }
-
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public Il2CppArrayBase<T> GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
-        public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
 
         // A destroyed component leaves its GameObject.
         internal override void OnDestroying()

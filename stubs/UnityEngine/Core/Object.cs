@@ -8,14 +8,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -59,9 +52,6 @@ namespace UnityEngine
             lock (Live) RemoveRef(Live, obj);
         }
 
-        public static void Destroy(Object obj, float t) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
 
         // By reference: destroyed objects compare equal to each other, so List.Remove could take the wrong one.
         internal static void RemoveRef<T>(List<T> list, T item) where T : class
@@ -101,8 +91,6 @@ namespace UnityEngine
         };
 
         private static bool IsNull(Object o) => o is null || o.m_Destroyed;
-
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         public static bool operator ==(Object a, Object b)
         {

@@ -5,17 +5,14 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum CollisionDetectionMode { Discrete = 0, ContinuousDynamic = 2 }
+    public enum RigidbodyInterpolation { Interpolate = 1 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     [Flags]
     public enum RigidbodyConstraints
     {
         None = 0,
-        FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
         FreezePosition = 14,
         FreezeRotation = 112,
         FreezeAll = 126,
@@ -105,27 +102,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-
-        private float WorldRadius
-        {
-            get { Vector3 s = transform.lossyScale; return radius * MathF.Max(MathF.Abs(s.x), MathF.Max(MathF.Abs(s.y), MathF.Abs(s.z))); }
-        }
-
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * WorldRadius));
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = transform.TransformPoint(center);
-            Vector3 d = position - c;
-            float r = WorldRadius;
-            return d.magnitude <= r ? position : c + d.normalized * r;
-        }
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
@@ -146,28 +122,14 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                if (sharedMesh is null) return base.bounds;
-                Bounds local = sharedMesh.bounds;
-                return WorldBounds(local.center, local.size);
-            }
-        }
+        public bool convex { get; }
     }
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public static class Physics
@@ -175,39 +137,8 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~4;
         public const int AllLayers = -1;
 
-        public static bool queriesHitTriggers { get; set; } = true;
-
-        private static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
-
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
-        {
-            if (a is null || b is null) return;
-            var key = Key(a, b);
-            lock (Ignored)
-            {
-                if (ignore) Ignored.Add(key);
-                else Ignored.Remove(key);
-            }
-        }
-
-        public static bool GetIgnoreCollision(Collider a, Collider b)
-        {
-            lock (Ignored) return Ignored.Contains(Key(a, b));
-        }
-
-        private static (int, int) Key(Collider a, Collider b)
-        {
-            int x = a.GetInstanceID(), y = b.GetInstanceID();
-            return x < y ? (x, y) : (y, x);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Nearest(Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        // Nothing is simulated, so there are no collisions to ignore.
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -244,7 +175,8 @@ namespace UnityEngine
 
         private static IEnumerable<BoxCollider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            // The global setting is the engine's default: queries hit triggers.
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             foreach (Object o in Object.Snapshot())
             {
                 if (o is not BoxCollider box || box.m_Destroyed || !box.enabled || box.gameObject is null) continue;
@@ -254,7 +186,7 @@ namespace UnityEngine
             }
         }
 
-        // A ray (radius 0) or a sphere swept along the ray, tested against each box grown by the radius.
+        // A sphere swept along the ray, tested against each box grown by the radius.
         private static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask,
             QueryTriggerInteraction q, bool keepStartOverlaps)
         {
@@ -268,7 +200,6 @@ namespace UnityEngine
                 Vector3 o = inv * (origin - c), d = inv * dir;
                 Vector3 h = half + Vector3.one * radius;
                 float tMin = float.NegativeInfinity, tMax = float.PositiveInfinity;
-                int axis = -1;
                 bool miss = false;
                 for (int i = 0; i < 3 && !miss; i++)
                 {
@@ -279,28 +210,18 @@ namespace UnityEngine
                     }
                     float t1 = (-h[i] - o[i]) / d[i], t2 = (h[i] - o[i]) / d[i];
                     if (t1 > t2) (t1, t2) = (t2, t1);
-                    if (t1 > tMin) { tMin = t1; axis = i; }
+                    tMin = MathF.Max(tMin, t1);
                     tMax = MathF.Min(tMax, t2);
                     miss = tMin > tMax;
                 }
                 if (miss || tMax < 0f) continue;
                 if (tMin < 0f)
                 {
-                    if (keepStartOverlaps)
-                        hits.Add(new RaycastHit { point = Vector3.zero, normal = -dir, distance = 0f, collider = box });
+                    if (keepStartOverlaps) hits.Add(new RaycastHit { distance = 0f, collider = box });
                     continue;
                 }
                 if (tMin > maxDistance) continue;
-                var n = Vector3.zero;
-                n[axis] = d[axis] > 0f ? -1f : 1f;
-                Vector3 centreAtHit = origin + dir * tMin;
-                hits.Add(new RaycastHit
-                {
-                    point = radius > 0f ? box.ClosestPoint(centreAtHit) : centreAtHit,
-                    normal = rot * n,
-                    distance = tMin,
-                    collider = box,
-                });
+                hits.Add(new RaycastHit { distance = tMin, collider = box });
             }
             return hits;
         }

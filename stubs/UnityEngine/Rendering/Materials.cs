@@ -67,11 +67,9 @@ namespace UnityEngine
         public static void DisableKeyword(string keyword) { lock (GlobalKeywords) GlobalKeywords.Remove(keyword); }
     }
 
+    // Nothing is drawn, so the values and keywords set on a material are not kept.
     public class Material : Object
     {
-        private readonly Dictionary<(int, string), object> _values = new Dictionary<(int, string), object>();
-        private readonly HashSet<string> _keywords = new HashSet<string>();
-
         public Material(Shader shader) { this.shader = shader; }
 
         public Material(Material source)
@@ -79,8 +77,6 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             renderQueue = source.renderQueue;
-            _values = new Dictionary<(int, string), object>(source._values);
-            _keywords = new HashSet<string>(source._keywords);
         }
 
         public Shader shader { get; set; }
@@ -88,14 +84,14 @@ namespace UnityEngine
 
         public bool HasProperty(int nameID) => shader != null && shader.Declares(nameID);
 
-        public void SetFloat(int nameID, float value) => _values[(nameID, "")] = value;
-        public void SetColor(int nameID, Color value) => _values[(nameID, "")] = value;
-        public void SetTexture(int nameID, Texture value) => _values[(nameID, "")] = value;
-        public void SetTextureScale(int nameID, Vector2 value) => _values[(nameID, "scale")] = value;
-        public void SetTextureOffset(int nameID, Vector2 value) => _values[(nameID, "offset")] = value;
+        public void SetFloat(int nameID, float value) { }
+        public void SetColor(int nameID, Color value) { }
+        public void SetTexture(int nameID, Texture value) { }
+        public void SetTextureScale(int nameID, Vector2 value) { }
+        public void SetTextureOffset(int nameID, Vector2 value) { }
 
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
 
         // Nothing is drawn; the pass is always ready.
         public bool SetPass(int pass) => true;
@@ -106,8 +102,6 @@ namespace UnityEngine.Rendering
 {
     public enum BlendMode
     {
-        Zero = 0,
-        One = 1,
         SrcAlpha = 5,
         OneMinusSrcAlpha = 10,
     }
@@ -115,7 +109,5 @@ namespace UnityEngine.Rendering
     public enum CullMode
     {
         Off = 0,
-        Front = 1,
-        Back = 2,
     }
 }

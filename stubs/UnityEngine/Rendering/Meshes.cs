@@ -9,8 +9,6 @@ namespace UnityEngine
     {
         private Vector3[] _vertices = Array.Empty<Vector3>();
         private Vector3[] _normals = Array.Empty<Vector3>();
-        private Vector4[] _tangents = Array.Empty<Vector4>();
-        private Vector2[] _uv = Array.Empty<Vector2>();
         private int[] _triangles = Array.Empty<int>();
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
@@ -24,7 +22,7 @@ namespace UnityEngine
         }
 
         public Il2CppStructArray<Vector3> normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])((Vector3[])value).Clone(); }
-        public Il2CppStructArray<Vector2> uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])((Vector2[])value).Clone(); }
+        public Il2CppStructArray<Vector2> uv { get; set; }
 
         public Il2CppStructArray<int> triangles
         {
@@ -67,17 +65,8 @@ namespace UnityEngine
             _normals = sum;
         }
 
-        // A unit tangent across each vertex's normal (enough for a mesh nothing draws).
-        public void RecalculateTangents()
-        {
-            _tangents = new Vector4[_vertices.Length];
-            for (int i = 0; i < _tangents.Length; i++)
-            {
-                Vector3 n = i < _normals.Length ? _normals[i] : Vector3.forward;
-                Vector3 t = Vector3.Cross(n, Mathf.Abs(n.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-                _tangents[i] = new Vector4(t.x, t.y, t.z, 1f);
-            }
-        }
+        // Nothing draws the mesh, so there are no tangents to keep.
+        public void RecalculateTangents() { }
     }
 
     public class MeshFilter : Component
@@ -87,8 +76,6 @@ namespace UnityEngine
 
     public enum MotionVectorGenerationMode
     {
-        Camera = 0,
-        Object = 1,
         ForceNoMotion = 2,
     }
 
@@ -147,8 +134,6 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
     }
 
     public enum LightProbeUsage

@@ -19,7 +19,7 @@ namespace UnityEngine.Rendering
     public static class GraphicsSettings
     {
         // The game runs the Universal Render Pipeline.
-        public static RenderPipelineAsset currentRenderPipeline { get; set; } = new Universal.UniversalRenderPipelineAsset { name = "UniversalRenderPipelineAsset" };
+        public static RenderPipelineAsset currentRenderPipeline { get; } = new Universal.UniversalRenderPipelineAsset { name = "UniversalRenderPipelineAsset" };
     }
 }
 
@@ -32,20 +32,16 @@ namespace UnityEngine.Rendering.Universal
     public enum CameraRenderType
     {
         Base = 0,
-        Overlay = 1,
     }
 
     public enum AntialiasingMode
     {
         None = 0,
-        FastApproximateAntialiasing = 1,
-        SubpixelMorphologicalAntiAliasing = 2,
     }
 
     public enum CameraOverrideOption
     {
         Off = 0,
-        On = 1,
         UsePipelineSettings = 2,
     }
 
