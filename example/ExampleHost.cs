@@ -71,6 +71,7 @@ namespace BonelabCinematicCamera.Example
 
         private readonly HostOptions _options;
         private readonly System.Diagnostics.Stopwatch _frameClock = System.Diagnostics.Stopwatch.StartNew();
+        private long _pacedFrames;
 
         public ExampleHost(HostOptions options) => _options = options;
 
@@ -151,9 +152,9 @@ namespace BonelabCinematicCamera.Example
             Rig.controllerRig.leftController.ClearEdges();
             Rig.controllerRig.rightController.ClearEdges();
             if (!_options.RealTime) return;
-            double rest = FrameSeconds - _frameClock.Elapsed.TotalSeconds;
+            // Frame n is due at n/60 s of the host's clock, so the game clock keeps to real time.
+            double rest = ++_pacedFrames * (double)FrameSeconds - _frameClock.Elapsed.TotalSeconds;
             if (rest > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(rest));
-            _frameClock.Restart();
         }
 
         public void Quit()

@@ -63,6 +63,15 @@ namespace BonelabCinematicCamera.Tests
                 Assert.Equal("CinematicCamera_2", run.Host.Rig.physicsRig.leftHand.m_CurrentAttachedGO.name);
                 Near(Head + new Vector3(0f, -0.15f, 0.55f), Body().position);
             }
+
+            // Remove Nearest Camera removes the camera nearest the head, not the newest one.
+            using (var run = new HostRun())
+            {
+                Do(run, "press Cinematic Camera/Spawn Camera", "move 5 0 5", "frames 30", "press Cinematic Camera/Spawn Camera",
+                    "move 0 0 0", "frames 5", "press Remove Nearest Camera", "frames 5");
+                var left = ((Camera.CameraRegistry)HostRun.Field(run.Service, "_registry")).Cameras.Single();
+                Near(new Vector3(5f, 1.45f, 5.55f), left.Transform.position);
+            }
         }
 
         [Fact]

@@ -892,9 +892,9 @@ namespace BonelabCinematicCamera.Core
 
         private void DriveRecorderToCompletion()
         {
-            // Runs at most 600 fake ticks of 0.01 s (6 s of recorder time) synchronously inside
-            // the event. If the recorder is still busy after that, the clip is left to recovery on
-            // the next launch rather than blocking the load.
+            // Runs at most 600 ticks of 0.01 s, each followed by a 10 ms wait (6 s in all),
+            // synchronously inside the event. If the recorder is still busy after that, the clip
+            // is left to recovery on the next launch rather than blocking the load.
             for (int i = 0; i < 600 && _recorder.IsBusy; i++)
             {
                 _recorder.Tick(0.01f);
@@ -1091,7 +1091,11 @@ namespace BonelabCinematicCamera.Core
 
             // Recording must finish before the encoder and recorders go away; an unfinalised clip
             // loses its moov atom and cannot be played back afterwards.
-            if (_recorder != null && _recorder.IsBusy) { _recorder.EmergencyStop("The mod is shutting down"); DriveRecorderToCompletion(); }
+            if (_recorder != null && _recorder.IsBusy)
+            {
+                _recorder.EmergencyStop("The mod is shutting down");
+                DriveRecorderToCompletion();
+            }
             StopExtraAngles("The mod is shutting down");
             if (_multiCam != null) _multiCam.Dispose();
             if (_recorder != null) _recorder.Dispose();

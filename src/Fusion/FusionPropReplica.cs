@@ -303,7 +303,8 @@ namespace BonelabCinematicCamera.Fusion
                 StopShowingVideoFrames();
                 StopDirectPlayback();
             }
-            else
+            // While browsing, UpdateDirectPlayback prefetches the highlighted clip.
+            if (watchingVideo || state.Mode == GalleryNetworkMode.Browser)
             {
                 UpdateDirectPlayback(state);
             }
@@ -429,6 +430,16 @@ namespace BonelabCinematicCamera.Fusion
             // state waits the full 15 s.
             _lastDirectAttempt = UnityEngine.Time.unscaledTime;
             _playback.Play(state.MediaSources, state.MediaKey, AspectFromTag(state.AspectRatio));
+        }
+
+        private void RequestFrameStream(float deltaTime)
+        {
+            _framePreviewRequestTimer -= deltaTime;
+            if (_framePreviewRequestTimer <= 0f)
+            {
+                _framePreviewRequestTimer = 2.0f;
+                FusionPropNetwork.SendGalleryCommand(_entityId, GalleryCommand.RequestFrameStream, 0);
+            }
         }
 
         private void StopDirectPlayback()
@@ -1053,11 +1064,9 @@ namespace BonelabCinematicCamera.Fusion
             {
                 // No direct stream (off, or nothing offered): the owner's frame stream is the
                 // only picture, so it is asked for as after a failed direct fetch.
-                if (GalleryTransferPolicy.ShouldRequestPreview(_lastGalleryState?.Mode == GalleryNetworkMode.Playing, true, false)
-                    && (_framePreviewRequestTimer -= deltaTime) <= 0f)
+                if (GalleryTransferPolicy.ShouldRequestPreview(_lastGalleryState?.Mode == GalleryNetworkMode.Playing, true, false))
                 {
-                    _framePreviewRequestTimer = 2.0f;
-                    FusionPropNetwork.SendGalleryCommand(_entityId, GalleryCommand.RequestFrameStream, 0);
+                    RequestFrameStream(deltaTime);
                 }
                 return false;
             }
@@ -1087,12 +1096,7 @@ namespace BonelabCinematicCamera.Fusion
                 {
                     StopDirectPlayback();
                 }
-                _framePreviewRequestTimer -= deltaTime;
-                if (_framePreviewRequestTimer <= 0f)
-                {
-                    _framePreviewRequestTimer = 2.0f;
-                    FusionPropNetwork.SendGalleryCommand(_entityId, GalleryCommand.RequestFrameStream, 0);
-                }
+                RequestFrameStream(deltaTime);
                 return false;
             }
             if (_playback.Failed)

@@ -1227,7 +1227,8 @@ namespace BonelabCinematicCamera.Menu
 
         private void RemoveNearest()
         {
-            var camera = _registry.ResolveActive();
+            var head = BoneLib.Player.Head;
+            var camera = head != null ? _registry.FindNearest(head.position) : _registry.ResolveActive();
             if (camera == null)
             {
                 Notify("There are no cameras to remove.");

@@ -202,6 +202,8 @@ namespace BonelabCinematicCamera.Recording
             for (var pass = 0; pass < maxIterations && BusyAngles > 0; pass++)
             {
                 TickAngles(step);
+                // As DriveRecorderToCompletion does, each pass gives the encoder threads that step.
+                if (BusyAngles > 0) System.Threading.Thread.Sleep((int)(step * 1000f));
             }
             if (BusyAngles > 0)
             {

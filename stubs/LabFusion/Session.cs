@@ -356,15 +356,20 @@ namespace LabFusion.Network
             lock (Clients) known = Clients.Remove(peer);
             if (!known || peer.Name == null) return;
             NetworkPlayer.Players.RemoveAll(p => p.PlayerID == peer.Id);
+            // The player's holds end, and what they owned passes to the host (this process).
             foreach (NetworkEntity entity in NetworkEntityManager.IDManager.RegisteredEntities.IDEntityLookup.Values)
             {
-                if (entity.RemoteHolder != peer.Id) continue;
-                byte[] release = Write(Kind.Grab, w => { w.Write(entity.ID); w.Write(peer.Id); w.Write(false); });
-                SendToClients(release, null);
-                Apply(release);
+                if (entity.RemoteHolder == peer.Id) Relay(Write(Kind.Grab, w => { w.Write(entity.ID); w.Write(peer.Id); w.Write(false); }));
+                if (entity.OwnerID == peer.Id) Relay(Write(Kind.Owner, w => { w.Write(entity.ID); w.Write(LocalId); }));
             }
             SendToClients(PlayersMessage(), null);
             Log(peer.Name + " left");
+        }
+
+        private static void Relay(byte[] body)
+        {
+            SendToClients(body, null);
+            Apply(body);
         }
 
         private static void AcceptLoop(TcpListener listener, int generation)
