@@ -81,9 +81,6 @@ namespace BonelabCinematicCamera.Example
         public GameObject Floor { get; private set; }
         public string LevelName { get; private set; }
         public bool HasQuit { get; private set; }
-        /// <summary>Thumbstick positions; the controller stand-in has no axes, so the host keeps them.</summary>
-        public Vector2 LeftStick { get; set; }
-        public Vector2 RightStick { get; set; }
 
         public string DataDirectory => _options.DataDirectory;
         public string UserDataDirectory => _options.UserDataDirectory ?? Path.Combine(DataDirectory, "UserData");
@@ -212,10 +209,6 @@ namespace BonelabCinematicCamera.Example
                     controller.SetButton(button, w[3].ToLowerInvariant() == "down");
                     return Side(w, 1) + " " + button + " " + w[3].ToLowerInvariant();
                 }
-                case "stick":
-                    var stick = new Vector2(Number(w[2]), Number(w[3]));
-                    if (Side(w, 1) == "left") LeftStick = stick; else RightStick = stick;
-                    return Side(w, 1) + " stick " + stick;
                 case "move":
                     Rig.Teleport(new Vector3(Number(w[1]), Number(w[2]), Number(w[3])), Rig.transform.rotation);
                     return "player at " + Rig.transform.position;

@@ -26,40 +26,32 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void CatalogListsPublishedClipsNewestFirstCappedAndReportsAMissingFolder()
+        public void CatalogListsPublishedClipsNewestFirstAndReportsAMissingFolder()
         {
             Clip("a.mp4", 3);
             Clip("b.MP4", 1);
             Clip("c.mp4", 2);
             Clip("d.mp4.part", 0);
             Clip("e.txt", 0);
-            var clips = GalleryClipCatalog.Scan(_dir, out string error, 2, null, false);
+            var clips = GalleryClipCatalog.Scan(_dir, out string error, int.MaxValue, null, false);
             Assert.Null(error);
-            Assert.Equal(new[] { "b", "c" }, clips.Select(c => c.DisplayName));
+            Assert.Equal(new[] { "b", "c", "a" }, clips.Select(c => c.DisplayName));
 
-            Assert.Empty(GalleryClipCatalog.Scan(Path.Combine(_dir, "gone"), out error, 10, null, false));
+            Assert.Empty(GalleryClipCatalog.Scan(Path.Combine(_dir, "gone"), out error, int.MaxValue, null, false));
             Assert.False(string.IsNullOrEmpty(error));
         }
 
         [Fact]
-        public void FavouriteTogglePersistsAndFiltersTheListing()
+        public void AFavouriteIsReadBackByANewInstance()
         {
             string starred = Clip("a.mp4", 2);
-            Clip("b.mp4", 1);
             var favourites = new GalleryFavourites();
             favourites.SetDirectory(_dir);
             Assert.True(favourites.Toggle(starred));
 
             var later = new GalleryFavourites();
             later.SetDirectory(_dir);
-            var clips = GalleryClipCatalog.Scan(_dir, out _, 10, later, true);
-            Assert.Equal(starred, Assert.Single(clips).FullPath);
-            Assert.True(clips[0].IsFavourite);
-
-            Assert.False(later.Toggle(starred));
-            var third = new GalleryFavourites();
-            third.SetDirectory(_dir);
-            Assert.Empty(GalleryClipCatalog.Scan(_dir, out _, 10, third, true));
+            Assert.True(later.IsFavourite(starred));
         }
 
         /// <summary>

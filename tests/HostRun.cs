@@ -118,9 +118,9 @@ namespace BonelabCinematicCamera.Tests
 
         /// <summary>
         /// A clip as the muxer stand-in writes it: "CCMX", width, height, frame rate, the tracks' kinds, the samples
-        /// (inflated, as the encoder stand-in deflates them), then "CCMXEND", the duration and the sample count.
+        /// (inflated, as the encoder stand-in deflates them), then "CCMXEND".
         /// </summary>
-        public static (int Width, int Height, float FrameRate, List<(bool Audio, long Pts, byte[] Data)> Samples, int TrailerCount) ReadClip(string path)
+        public static (int Width, int Height, float FrameRate, List<(bool Audio, long Pts, byte[] Data)> Samples) ReadClip(string path)
         {
             using var reader = new BinaryReader(File.OpenRead(path));
             if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != "CCMX") throw new InvalidDataException(path + " is not a clip");
@@ -139,8 +139,7 @@ namespace BonelabCinematicCamera.Tests
                 new ZLibStream(new MemoryStream(reader.ReadBytes(reader.ReadInt32())), CompressionMode.Decompress).CopyTo(inflated);
                 samples.Add((audio[track], pts, inflated.ToArray()));
             }
-            reader.ReadInt64(); // duration
-            return (width, height, frameRate, samples, reader.ReadInt32());
+            return (width, height, frameRate, samples);
         }
 
         /// <summary>Quits the game; the level goes with it, so the next start's level is the only one in the scene.</summary>

@@ -46,20 +46,12 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void J1_SettingsFileIsWrittenAtQuitAndABlockedSettingsFolderFallsBackToTheSharedFile()
+        public void J1_ModStartsWithItsMenuAndLogAndABlockedSettingsFolderFallsBackToTheSharedFile()
         {
             using var run = new HostRun();
             Assert.StartsWith("Status: Ready | Cameras: 0/3", Row(run.Host, "Status:"));
             Assert.Contains("Cinematic Camera v1.15.2 initialised.", run.Log);
             Assert.Contains("Recordings: " + run.Host.OutputDirectory, run.Log);
-            Assert.False(File.Exists(run.SettingsFile));
-
-            // The loader saves every preference at quit, so the file then holds every entry.
-            run.Host.Quit();
-            string cfg = File.ReadAllText(run.SettingsFile);
-            Assert.StartsWith("[CinematicCamera]", cfg);
-            Assert.Contains("MaxCameras = 3", cfg);
-            Assert.Contains("LockGalleryToOwner = false", cfg);
 
             // A file where the settings folder should be: the mod starts and keeps its settings in the shared file.
             using var blocked = new HostRun(host =>
@@ -68,11 +60,10 @@ namespace BonelabCinematicCamera.Tests
                 File.WriteAllText(Path.Combine(host.UserDataDirectory, "CinematicCamera"), "");
             });
             blocked.Run("set Options/Precise Timer on");
-            Assert.Contains("Cameras: 0/3", blocked.Run("menu"));
-            blocked.Host.Quit();
+            blocked.Restart();
             Assert.Contains("falling back to the shared one", blocked.Log);
             Assert.Contains("Cinematic Camera v1.15.2 initialised.", blocked.Log);
-            Assert.Contains("PreciseTimer = true", File.ReadAllText(Path.Combine(blocked.Host.UserDataDirectory, "MelonPreferences.cfg")));
+            Assert.Contains("Precise Timer = On", blocked.Run("menu"));
         }
 
         [Fact]

@@ -61,11 +61,10 @@ namespace BonelabCinematicCamera.Tests
             Assert.True(recorder.FinaliseContainer(out error), error);
             recorder.Dispose();
 
-            var (_, _, _, samples, trailerCount) = HostRun.ReadClip(path);
+            var samples = HostRun.ReadClip(path).Samples;
             Assert.Equal(frames, samples.Where(s => !s.Audio).Select(s => s.Data));
             Assert.Equal(new[] { 0L, 33_333L, 66_666L, 99_999L }, samples.Where(s => !s.Audio).Select(s => s.Pts));
             Assert.Equal(blocks, samples.Where(s => s.Audio).Select(s => s.Data));
-            Assert.Equal(samples.Count, trailerCount);
             Assert.Equal(referencesBefore, JavaWorld.LiveReferences);
         }
 

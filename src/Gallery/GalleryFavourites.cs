@@ -79,11 +79,7 @@ namespace BonelabCinematicCamera.Gallery
             if (path == null) return;
             try
             {
-                // Written whole through a temporary file, so a crash mid-write keeps the old list.
-                string temporary = path + ".tmp";
-                File.WriteAllLines(temporary, _names);
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(temporary, path);
+                File.WriteAllLines(path, _names);
             }
             catch (Exception exception)
             {

@@ -317,7 +317,10 @@ public sealed class VideoGalleryManager : IDisposable
             _board.PauseForRecording();
         }
         // The first tick after the take ends resumes a clip that was not paused by the user.
-        else if (_recorderWasBusy) _board.ResumeAfterRecording();
+        else if (_recorderWasBusy)
+        {
+            _board.ResumeAfterRecording();
+        }
         _recorderWasBusy = _recorder.IsBusy;
         _board.Tick(deltaTime);
 

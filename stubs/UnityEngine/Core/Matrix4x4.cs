@@ -1,12 +1,9 @@
-// Stand-in for Unity's UnityEngine (not the real engine): 4x4 matrix (column vectors, m<row><column>); only the identity is asked for.
+// Stand-in for Unity's UnityEngine (not the real engine): 4x4 matrix; only the identity is asked for, so only its diagonal is held.
 namespace UnityEngine
 {
     public struct Matrix4x4
     {
-        public float m00, m10, m20, m30;
-        public float m01, m11, m21, m31;
-        public float m02, m12, m22, m32;
-        public float m03, m13, m23, m33;
+        public float m00, m11, m22, m33;
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
     }

@@ -1,9 +1,7 @@
 // Stand-in for Unity's UnityEngine.Video (not the real engine): a player that reads a clip's size, frame rate and length from the container the MediaMuxer stand-in writes, and plays by the clock.
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Text;
-using System.Threading.Tasks;
 
 namespace UnityEngine.Video
 {
@@ -35,11 +33,9 @@ namespace UnityEngine.Video
         // a finished file ends with "CCMXEND", int64 duration in microseconds, int32 sample count.
         private const int HeaderBytes = 16;
         private const int TrailerBytes = 19;
-        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
 
         private string _url = "";
-        private volatile ClipInfo _clip;
-        private Task _preparing;
+        private ClipInfo _clip;
         private bool _playing;
         private double _anchorTime;
         private double _anchorClock;
@@ -71,7 +67,6 @@ namespace UnityEngine.Video
             {
                 _url = value ?? "";
                 _clip = null;
-                _preparing = null;
                 _playing = false;
                 _anchorTime = 0;
             }
@@ -107,22 +102,11 @@ namespace UnityEngine.Video
 
         private bool ReachedEnd() => !isLooping && _clip.Length > 0 && time >= _clip.Length;
 
-        // A local file is read at once; an http url is read in the background (its first bytes and
-        // its last bytes, by range requests).
+        // The url is a local file path (shared clips are played from a downloaded copy).
         public void Prepare()
         {
-            if (_clip != null || _preparing != null || string.IsNullOrEmpty(_url)) return;
-            string u = _url;
-            if (u.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || u.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            {
-                _preparing = Task.Run(() =>
-                {
-                    ClipInfo info = Parse(FetchRange(u, "bytes=0-" + (HeaderBytes - 1), false), FetchRange(u, "bytes=-" + TrailerBytes, true));
-                    if (info != null && _url == u) _clip = info;
-                });
-                return;
-            }
-            string path = u.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ? new Uri(u).LocalPath : u;
+            if (_clip != null || string.IsNullOrEmpty(_url)) return;
+            string path = _url;
             if (!File.Exists(path)) return;
             using FileStream f = File.OpenRead(path);
             var head = new byte[Math.Min(HeaderBytes, f.Length)];
@@ -133,28 +117,9 @@ namespace UnityEngine.Video
             _clip = Parse(head, tail);
         }
 
-        private static byte[] FetchRange(string u, string range, bool tail)
-        {
-            try
-            {
-                var request = new HttpRequestMessage(HttpMethod.Get, u);
-                request.Headers.TryAddWithoutValidation("Range", range);
-                using HttpResponseMessage response = Http.Send(request);
-                if (!response.IsSuccessStatusCode) return null;
-                byte[] body = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
-                int want = tail ? TrailerBytes : HeaderBytes;
-                if (body.Length <= want) return body;
-                return tail ? body[^want..] : body[..want];
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
-
         private static ClipInfo Parse(byte[] head, byte[] tail)
         {
-            if (head == null || head.Length < HeaderBytes || Encoding.ASCII.GetString(head, 0, 4) != "CCMX") return null;
+            if (head.Length < HeaderBytes || Encoding.ASCII.GetString(head, 0, 4) != "CCMX") return null;
             var info = new ClipInfo
             {
                 Width = BitConverter.ToInt32(head, 4),
@@ -162,7 +127,7 @@ namespace UnityEngine.Video
                 FrameRate = BitConverter.ToSingle(head, 12),
             };
             // A file without its trailer was never finished: its length is unknown (0).
-            if (tail != null && tail.Length == TrailerBytes && Encoding.ASCII.GetString(tail, 0, 7) == "CCMXEND")
+            if (tail.Length == TrailerBytes && Encoding.ASCII.GetString(tail, 0, 7) == "CCMXEND")
                 info.Length = BitConverter.ToInt64(tail, 7) / 1_000_000.0;
             return info;
         }
