@@ -240,6 +240,13 @@ namespace LabFusion.Network
             }
         }
 
+        /// <summary>Host only: sends a message to every joiner and acts on it here.</summary>
+        private static void Relay(byte[] body)
+        {
+            SendToClients(body, null);
+            Apply(body);
+        }
+
         /// <summary>Host only: relays a message from a joiner (or from the host itself when from is null).</summary>
         private static void Route(byte[] body, Peer from)
         {
@@ -267,12 +274,10 @@ namespace LabFusion.Network
                     ReadPose(reader, out Vector3 position, out Quaternion rotation);
                     byte[] spawned = SpawnedMessage(_nextEntityId++, owner, tracker, barcode, position, rotation);
                     if (_nextEntityId == 0) _nextEntityId = 1;
-                    SendToClients(spawned, null);
-                    Apply(spawned);
+                    Relay(spawned);
                     break;
                 case Kind.Despawn:
-                    SendToClients(body, null);
-                    Apply(body);
+                    Relay(body);
                     break;
                 default:
                     // RPCs, ownership and poses go to everyone but their sender.
@@ -364,12 +369,6 @@ namespace LabFusion.Network
             }
             SendToClients(PlayersMessage(), null);
             Log(peer.Name + " left");
-        }
-
-        private static void Relay(byte[] body)
-        {
-            SendToClients(body, null);
-            Apply(body);
         }
 
         private static void AcceptLoop(TcpListener listener, int generation)
