@@ -305,7 +305,7 @@ public static class CrateChassis
                 box.isTrigger = false;
                 // The centre is overwritten, but Vector3.Max grows each axis on its own. An
                 // existing 0.5 on one axis survives a 0.22 floor.
-                box.center = centre;
+                box.center = box.transform.InverseTransformPoint(root.transform.TransformPoint(centre));
                 // Never smaller than what the mod computed.
                 box.size = Vector3.Max(box.size, floored);
             }
