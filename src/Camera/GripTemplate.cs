@@ -171,9 +171,9 @@ namespace BonelabCinematicCamera.Camera
                     // not the wrapper reference.
                     if (exclude != null && grip.GetInstanceID() == exclude.GetInstanceID()) continue;
 
-                    // Only the curve is required here. A donor without a hand-joint configuration
-                    // is still accepted, and its null configuration is copied.
+                    // Both the curve and a hand-joint configuration are required here.
                     if (grip.handleAmplifyCurve == null) continue;
+                    if (grip._handJointConfig == null) continue;
 
                     return grip;
                 }
