@@ -27,7 +27,7 @@ namespace BonelabCinematicCamera.Camera
                 return null;
             }
 
-            var set = new HandleSet();
+            var set = new HandleSet { Grab = grab };
             try
             {
                 Bounds model = assets.ModelBounds;
@@ -254,6 +254,7 @@ namespace BonelabCinematicCamera.Camera
         {
             private readonly List<GameObject> _objects = new List<GameObject>();
             private bool _disposed;
+            internal GrabComponents Grab;
 
             public List<Grip> Grips { get; } = new List<Grip>();
             public int Count => _objects.Count;
@@ -280,6 +281,24 @@ namespace BonelabCinematicCamera.Camera
                     return;
                 }
                 _disposed = true;
+
+                if (Grab?.Host != null)
+                {
+                    try
+                    {
+                        var hostGrips = Grab.Host._grips;
+                        for (int g = 0; hostGrips != null && g < Grips.Count; g++)
+                        {
+                            if (Grips[g] != null)
+                            {
+                                hostGrips.Remove(Grips[g]);
+                            }
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }
 
                 for (int i = 0; i < _objects.Count; i++)
                 {
