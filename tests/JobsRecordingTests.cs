@@ -208,6 +208,15 @@ namespace BonelabCinematicCamera.Tests
             Assert.Equal(2, cuts.Length);
             run.Run("press Options/Print Diagnostics to Log");
             Assert.Contains("preset=" + cuts[1], run.Log);
+
+            // Walking off while the camera is in hand and going on after letting it go is no impact.
+            run.Run("grab right nearest", "frames 5");
+            for (int step = 1; step <= 40; step++)
+            {
+                run.Run("move " + step * 0.05f + " 0 0", "frames 1");
+                if (step == 20) run.Run("release right");
+            }
+            Assert.Equal(2, Regex.Matches(run.Log, "Auto Director cut").Count);
         }
     }
 }

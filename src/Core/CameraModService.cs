@@ -357,6 +357,7 @@ namespace BonelabCinematicCamera.Core
             // or frozen camera simply keeps holding its shot.
             if (camera.IsHeld || camera.IsFrozen)
             {
+                _directorMotionPrimed = false;
                 return;
             }
 
