@@ -171,6 +171,11 @@ namespace BonelabCinematicCamera.Tests
             Assert.Equal(2, Directory.GetFiles(run.Host.OutputDirectory, "*.mp4").Length);
             // Done: it disarms itself in the settings file, so the next start records nothing.
             Assert.Contains("DiagnosticSelfTestRuns = 0", File.ReadAllText(run.SettingsFile));
+
+            // A take longer than the step timeout runs its full length.
+            using var longTake = new HostRun("DiagnosticSelfTestRuns = 1", "DiagnosticSelfTestSeconds = 50", "Resolution = 1", "FrameRate = 2");
+            Assert.True(longTake.Until(() => longTake.Log.Contains("[SELFTEST] complete") || longTake.Log.Contains("[SELFTEST] aborted")));
+            Assert.Contains("[SELFTEST] take 1: stopping after 50.0 s", longTake.Log);
         }
 
         [Fact]

@@ -169,7 +169,7 @@ namespace BonelabCinematicCamera.Core
                         _recorder.StopAndSave("Self-test take finished");
                         Enter(Step.Finishing);
                     }
-                    else if (_stepTime > StepTimeoutSeconds)
+                    else if (!_recorder.IsRecording && _stepTime > StepTimeoutSeconds)
                     {
                         Abort("the take never started recording");
                     }
