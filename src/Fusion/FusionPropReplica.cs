@@ -322,7 +322,7 @@ namespace BonelabCinematicCamera.Fusion
 
         public void ApplyVideoFrame(GalleryFramePayload frame)
         {
-            if (_disposed || _kind != FusionPropKind.Gallery)
+            if (_disposed || _kind != FusionPropKind.Gallery || _showingDirectVideo)
             {
                 return;
             }
