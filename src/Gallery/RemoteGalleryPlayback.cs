@@ -364,7 +364,7 @@ namespace BonelabCinematicCamera.Gallery
                 // gives a delta of -9.5, which exceeds 5, so the player jumps to 0.3. In the
                 // opposite case (local already wrapped to 0.2 s, owner still at 9.7 s), nothing
                 // happens until the owner wraps too. Seeking across the whole clip would cause a
-                // visible jump back.
+                // visible jump back. Any other large drift is an ordinary seek, corrected below.
                 if (length > 1.0 && Math.Abs(delta) > length * 0.5)
                 {
                     if (currentTime >= length - 0.5 && ownerTime < 1.5)
@@ -377,9 +377,14 @@ namespace BonelabCinematicCamera.Gallery
                             _audio.SeekTo((int)(ownerTime * 1000.0));
                             _audio.Resume();
                         }
+
+                        return;
                     }
 
-                    return;
+                    if (currentTime < 1.5 && ownerTime >= length - 0.5)
+                    {
+                        return;
+                    }
                 }
 
                 // Drift over 1.2 s re-seeks both picture and sound to the owner. Smaller drift is
@@ -533,20 +538,22 @@ namespace BonelabCinematicCamera.Gallery
 
         private bool SourcesMatch(IReadOnlyList<string> sources)
         {
-            if (sources.Count != _sources.Count)
-            {
-                return false;
-            }
-
+            int matched = 0;
             for (int index = 0; index < sources.Count; index++)
             {
-                if (!string.Equals(sources[index], _sources[index], StringComparison.Ordinal))
+                if (string.IsNullOrWhiteSpace(sources[index]))
+                {
+                    continue;
+                }
+
+                if (matched >= _sources.Count ||
+                    !string.Equals(sources[index], _sources[matched++], StringComparison.Ordinal))
                 {
                     return false;
                 }
             }
 
-            return true;
+            return matched == _sources.Count;
         }
 
         private void AdvanceSource(float aspect)
@@ -833,13 +840,14 @@ namespace BonelabCinematicCamera.Gallery
 
                 _video.Play();
 
-                if (!_muted)
+                // Sound is opened from the same address the picture uses, whether a remote URL
+                // or a cached file. When muted at this point, it is opened and left paused.
+                _audio.Open(_video.url);
+                _audio.Play();
+                _audio.SeekTo((int)(start * 1000.0));
+                if (_muted)
                 {
-                    // Sound is opened from the same address the picture uses, whether a remote URL
-                    // or a cached file. When muted at this point, no audio is opened.
-                    _audio.Open(_video.url);
-                    _audio.Play();
-                    _audio.SeekTo((int)(start * 1000.0));
+                    _audio.Pause();
                 }
 
                 ModLog.Info($"Shared playback ready: {_video.width}x{_video.height} " +
