@@ -9,6 +9,7 @@ public sealed class ButtonLatch
     private readonly double _cooldownSeconds;
 
     private bool _wasDown;
+    private bool _awaitRelease;
     /// <summary>
     /// Negative infinity lets the very first press pass the cooldown, whatever the clock reads.
     /// </summary>
@@ -37,7 +38,9 @@ public sealed class ButtonLatch
     /// <returns>True on exactly the frame a real, un-suppressed press lands.</returns>
     public bool Poll(bool isDown, double now)
     {
-        var pressed = isDown && !_wasDown;
+        var pressed = isDown && !_wasDown && !_awaitRelease;
+        if (!isDown)
+            _awaitRelease = false;
         // Updated before the cooldown check, so a rejected press must still be released before it
         // can count again.
         _wasDown = isDown;
@@ -58,7 +61,11 @@ public sealed class ButtonLatch
     }
 
     /// <summary>Drops the held state without firing.</summary>
-    public void Reset() => _wasDown = false;
+    public void Reset()
+    {
+        _awaitRelease = _wasDown;
+        _wasDown = false;
+    }
 
     /// <summary>
     /// Starts a cooldown without accepting a press. Called the frame a camera
