@@ -185,6 +185,12 @@ namespace BonelabCinematicCamera.Tests
                 Assert.Equal((640, 360), (info.Width, info.Height));
                 Assert.True(HostRun.Registered(photo, "image/jpeg"));
             });
+
+            // With a camera in the chord's hand, the trigger still held after the photo starts no take.
+            run.Run("press Spawn in Left Hand", "frames 40", "button left a down", "button left trigger down", "frames 2",
+                "button left a up", "frames 10", "button left trigger up", "frames 5", "press Options/Print Diagnostics to Log");
+            Assert.Contains("\nState: Idle\n", run.Log.Substring(run.Log.LastIndexOf("Diagnostics:", StringComparison.Ordinal)));
+            WaitForFiles(run, 3, "*.jpg");
         }
 
         [Fact]

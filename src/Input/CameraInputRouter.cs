@@ -182,7 +182,7 @@ public sealed class CameraInputRouter
                 _lastHeldCamera = null;
                 SuppressPlayerButtons(held: false);
             }
-            TickBorrowedCamera();
+            TickBorrowedCamera(swapRequested || photoRequested);
             return;
         }
 
@@ -224,6 +224,7 @@ public sealed class CameraInputRouter
             // normal action latches so partially held buttons cannot fire
             // afterwards.
             _triggerLatch.Reset();
+            _triggerLatch.Poll(trigger, now);
             _freezeLatch.Reset();
             _presetLatch.Reset();
             SuppressPlayerButtons(held: true);
@@ -417,7 +418,7 @@ public sealed class CameraInputRouter
     /// Drives a camera owned by another player. Trigger and preset are sent to
     /// the owner as commands; freeze toggles the local freeze on the replica.
     /// </summary>
-    private void TickBorrowedCamera()
+    private void TickBorrowedCamera(bool chordConsumed)
     {
         // With no live replica held, any borrowed state is dropped and nothing is suppressed.
         var replica = _replicas?.FindHeldCamera();
@@ -456,6 +457,17 @@ public sealed class CameraInputRouter
 
         var freezeDown = _settings.FreezeButton == FreezeButton.A ? aDown : bDown;
         var presetDown = _settings.FreezeButton == FreezeButton.A ? bDown : aDown;
+
+        // As with an own camera, the swap or photo chord consumes the buttons it used.
+        if (chordConsumed)
+        {
+            _triggerLatch.Reset();
+            _triggerLatch.Poll(trigger, now);
+            _freezeLatch.Reset();
+            _presetLatch.Reset();
+            SuppressPlayerButtons(held: true);
+            return;
+        }
 
         if (_triggerLatch.Poll(trigger, now))
         {
