@@ -112,7 +112,12 @@ public sealed class EncodedReplayBuffer
             // An identical format, even in new arrays, is a no-op and keeps the buffered samples.
             if (format.Equals(existing)) return false;
             // A changed codec context invalidates every compressed sample of that track.
-            if (existing != null) ClearSamplesCore(countAsEviction: true);
+            if (existing != null && format.Track == ReplayTrackKind.Audio)
+            {
+                while (_audio.First != null) EvictFirst(_audio);
+                _lastAudioTimestamp = -1;
+            }
+            else if (existing != null) ClearSamplesCore(countAsEviction: true);
             if (format.Track == ReplayTrackKind.Video) _videoFormat = format;
             else _audioFormat = format;
             return true;
