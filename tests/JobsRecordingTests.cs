@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BonelabCinematicCamera.Tests
 {
-    /// <summary>Jobs J7-J11 through the example host: takes, looks, multi-cam, photos, Auto Director.</summary>
+    /// <summary>Takes, looks, multi-cam, photos and the Auto Director, driven through the example host.</summary>
     public class JobsRecordingTests
     {
         private const string Name = @"^BONELAB_Camera_\d{4}-\d\d-\d\d_\d\d-\d\d-\d\d(_\d+)?";

@@ -46,7 +46,7 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void J1_ModStartsWithItsMenuAndLogAndABlockedSettingsFolderFallsBackToTheSharedFile()
+        public void ModStartsWithItsMenuAndLogAndABlockedSettingsFolderFallsBackToTheSharedFile()
         {
             using var run = new HostRun();
             Assert.StartsWith("Status: Ready | Cameras: 0/3", Row(run.Host, "Status:"));
@@ -67,7 +67,7 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void J2_MenuRowsPersistAcrossARestartAndResetSettingsRestoresDefaultsOnlyWhenConfirmed()
+        public void MenuRowsPersistAcrossARestartAndResetSettingsRestoresDefaultsOnlyWhenConfirmed()
         {
             using var run = new HostRun();
             run.Run("set Record/Countdown Timer ThreeSeconds", "set Camera & Media/Resolution Res360p",
@@ -90,7 +90,7 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void J14_MenuBadgeAndRearReadoutShowTheTakesStateAndTime()
+        public void MenuBadgeAndRearReadoutShowTheTakesStateAndTime()
         {
             using var run = new HostRun("Resolution = 1", "FrameRate = 2");
             object service = run.Service;
@@ -143,7 +143,7 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void J15_PrintDiagnosticsAndTheArmedSelfTestReportEvenWhenATakeIsStoppedByHand()
+        public void PrintDiagnosticsAndTheArmedSelfTestReportEvenWhenATakeIsStoppedByHand()
         {
             using var run = new HostRun("DiagnosticSelfTestRuns = 2", "DiagnosticSelfTestSeconds = 3", "Resolution = 1", "FrameRate = 2");
             bool Until(string text) => run.Until(() => run.Log.Contains(text));
@@ -179,7 +179,7 @@ namespace BonelabCinematicCamera.Tests
         }
 
         [Fact]
-        public void J19_AutomaticResolutionAndFrameRateFollowTheDetectedHeadset()
+        public void AutomaticResolutionAndFrameRateFollowTheDetectedHeadset()
         {
             try
             {
