@@ -11,7 +11,6 @@ using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using MrUnityEngine = UnityEngine;
 
 namespace BonelabCinematicCamera.Camera
 {
@@ -142,8 +141,8 @@ namespace BonelabCinematicCamera.Camera
             try
             {
                 // This method only logs diagnostics; failures here are logged and ignored.
-                MrUnityEngine.MeshRenderer renderer = _modelChild != null ? _modelChild.GetComponent<MrUnityEngine.MeshRenderer>() : null;
-                MrUnityEngine.MeshFilter filter = _modelChild != null ? _modelChild.GetComponent<MrUnityEngine.MeshFilter>() : null;
+                MeshRenderer renderer = _modelChild != null ? _modelChild.GetComponent<MeshRenderer>() : null;
+                MeshFilter filter = _modelChild != null ? _modelChild.GetComponent<MeshFilter>() : null;
                 string shader = renderer != null && renderer.sharedMaterial != null && renderer.sharedMaterial.shader != null
                     ? renderer.sharedMaterial.shader.name : "none";
                 bool supported = renderer != null && renderer.sharedMaterial != null && renderer.sharedMaterial.shader != null
@@ -229,10 +228,10 @@ namespace BonelabCinematicCamera.Camera
                 GameObject nameplateBackObject = _nameplateBack != null ? _nameplateBack.GameObject : null;
                 // The true argument includes inactive children, so renderers under disabled
                 // objects are recorded too.
-                Il2CppArrayBase<MrUnityEngine.MeshRenderer> renderers = _mount.GetComponentsInChildren<MrUnityEngine.MeshRenderer>(true);
+                Il2CppArrayBase<MeshRenderer> renderers = _mount.GetComponentsInChildren<MeshRenderer>(true);
                 for (int i = 0; i < renderers.Length; i++)
                 {
-                    MrUnityEngine.MeshRenderer renderer = renderers[i];
+                    MeshRenderer renderer = renderers[i];
                     if (renderer == null)
                     {
                         continue;
@@ -308,7 +307,7 @@ namespace BonelabCinematicCamera.Camera
         private sealed class RendererVisibilityState
         {
             public int InstanceId;
-            public MrUnityEngine.MeshRenderer Renderer;
+            public MeshRenderer Renderer;
             public bool WasEnabled;
         }
 
