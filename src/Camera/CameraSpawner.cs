@@ -245,7 +245,7 @@ public sealed class CameraSpawner
         // collider size exactly.
         CrateChassis.EnsureGrabVolume(spawned, grab, layout.Centre, layout.ColliderSize * 1.25f, CrateChassis.MinimumCameraGrabVolume);
 
-        // ownsRootObject is false here and true for native roots.
+        // ownsRoot is false here and true for native roots.
         var camera = new CinematicCameraInstance(_registry.NextId(), _settings, _assets, _player, spawned, grab, layout, ownsRoot: false, _handleAssets, creatorUsername, fusionEntityId);
         _registry.Add(camera);
 

@@ -929,12 +929,12 @@ namespace BonelabCinematicCamera.Camera
             {
                 // When the body is hidden and not body-mounted, the tally stays lit as a locator,
                 // red while recording and dim otherwise.
-                bool mountedLocator = CameraVisibilityPolicy.IsBodyMounted(Preset);
-                if (!mountedLocator)
+                bool bodyMounted = CameraVisibilityPolicy.IsBodyMounted(Preset);
+                if (!bodyMounted)
                 {
                     _tallyLight.Visible = true;
-                    bool mountedLive = state == Recording.RecordingState.Recording;
-                    _tallyLight.SetTint(mountedLive
+                    bool isRecording = state == Recording.RecordingState.Recording;
+                    _tallyLight.SetTint(isRecording
                         ? new Color(0.92f, 0.16f, 0.13f, 0.95f)
                         : new Color(0.12f, 0.02f, 0.02f, 0.45f));
                     return;

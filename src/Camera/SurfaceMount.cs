@@ -87,7 +87,7 @@ namespace BonelabCinematicCamera.Camera
             }
 
             // The three lists share one index, which is what the policy returns.
-            var names = new List<Collider>();
+            var candidates = new List<Collider>();
             var distances = new List<float>();
             var physical = new List<bool>();
             foreach (Collider collider in colliders)
@@ -107,7 +107,7 @@ namespace BonelabCinematicCamera.Camera
                     continue;
                 }
 
-                names.Add(collider);
+                candidates.Add(collider);
                 distances.Add(DistanceTo(collider, centre));
                 physical.Add(collider.attachedRigidbody != null);
             }
@@ -120,7 +120,7 @@ namespace BonelabCinematicCamera.Camera
                 return null;
             }
 
-            Collider chosen = names[index];
+            Collider chosen = candidates[index];
             Rigidbody body = chosen.attachedRigidbody;
             // A collider on a rigidbody mounts to the body's transform, so the body's own motion
             // is followed.

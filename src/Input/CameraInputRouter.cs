@@ -359,7 +359,7 @@ public sealed class CameraInputRouter
         {
             CameraSwapBinding.LeftThumbstick => StickDown(Player.LeftController),
             CameraSwapBinding.RightThumbstick => StickDown(Player.RightController),
-            CameraSwapBinding.BAndTrigger => SwapComboHeld(Player.RightController),
+            CameraSwapBinding.BAndTrigger => BAndTriggerHeld(Player.RightController),
             _ => StickHeld(Player.LeftController) && StickHeld(Player.RightController),
         };
         // B + Trigger is a face-button chord, so it does not feed the stick-click suppressor.
@@ -374,12 +374,12 @@ public sealed class CameraInputRouter
         return true;
     }
 
-    private static bool SwapComboHeld(BaseController controller)
+    private static bool BAndTriggerHeld(BaseController controller)
         => controller != null
             && SafeRead(() => controller.GetBButton())
             && SafeRead(() => controller.GetPrimaryInteractionButton());
 
-    private static bool PhotoComboHeld(BaseController controller)
+    private static bool AAndTriggerHeld(BaseController controller)
         => controller != null
             && SafeRead(() => controller.GetAButton())
             && SafeRead(() => controller.GetPrimaryInteractionButton());
@@ -390,14 +390,14 @@ public sealed class CameraInputRouter
         if (binding == QuickPhotoBinding.Off)
             return false;
 
-        // The BAndTrigger arm reuses SwapComboHeld on the left controller. Its B-button read is
-        // what the summary labels Y.
+        // The BAndTrigger arm reads B + Trigger on the left controller. Its B-button read is what
+        // the summary labels Y.
         var pressed = binding switch
         {
             QuickPhotoBinding.LeftThumbstick => StickDown(Player.LeftController),
             QuickPhotoBinding.RightThumbstick => StickDown(Player.RightController),
-            QuickPhotoBinding.BAndTrigger => SwapComboHeld(Player.LeftController),
-            QuickPhotoBinding.AAndTrigger => PhotoComboHeld(Player.LeftController),
+            QuickPhotoBinding.BAndTrigger => BAndTriggerHeld(Player.LeftController),
+            QuickPhotoBinding.AAndTrigger => AAndTriggerHeld(Player.LeftController),
             _ => StickHeld(Player.LeftController) && StickHeld(Player.RightController),
         };
         // Combo photo bindings are face-button chords, not thumbstick clicks,

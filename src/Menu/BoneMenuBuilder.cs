@@ -1144,11 +1144,11 @@ namespace BonelabCinematicCamera.Menu
 
                 if (_recordElement != null)
                 {
-                    var busy = _recorder.IsRecording;
-                    _recordElement.ElementName = busy
+                    var recording = _recorder.IsRecording;
+                    _recordElement.ElementName = recording
                         ? "Stop and Save (" + RecordingStateMachine.ShortLabel(_recorder.State) + ")"
                         : "Start Recording";
-                    _recordElement.ElementColor = busy ? Danger : Action;
+                    _recordElement.ElementColor = recording ? Danger : Action;
                 }
 
                 if (_bindingElement != null)

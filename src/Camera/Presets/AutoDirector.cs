@@ -153,14 +153,14 @@ namespace BonelabCinematicCamera.Camera.Presets
             // wait.
             if (turnRate >= RapidTurnDegreesPerSecond && !strongImpact)
             {
-                float eventDeferral = eventReady
+                float baseThreshold = eventReady
                     ? EventMinimumHoldSeconds
                     : effective;
                 float scaledDeferral = effective * 0.35f;
                 float deferral = scaledDeferral < MaximumTurnDeferralSeconds
                     ? scaledDeferral
                     : MaximumTurnDeferralSeconds;
-                if (_held < eventDeferral + deferral)
+                if (_held < baseThreshold + deferral)
                     return false;
             }
 

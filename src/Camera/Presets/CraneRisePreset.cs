@@ -48,8 +48,8 @@ namespace BonelabCinematicCamera.Camera.Presets
             Vector3 headForward = context.HeadFlatForward;
             // Cross(up, forward) points to the player's right, so the negation places the camera
             // on the left, perpendicular to the head's facing.
-            Vector3 behind = -Vector3.Cross(Vector3.up, headForward).normalized;
-            Vector3 offset = behind * settings.CraneDistance;
+            Vector3 left = -Vector3.Cross(Vector3.up, headForward).normalized;
+            Vector3 offset = left * settings.CraneDistance;
 
             // Keep the target anchored to the player so the camera never drifts away — only
             // the height above the feet changes, which is what makes the rise read as constant.
