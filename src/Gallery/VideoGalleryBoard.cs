@@ -191,8 +191,8 @@ namespace BonelabCinematicCamera.Gallery
             _body = CreateBody(assets);
             if (handleAssets != null)
             {
-                _handles = SideHandles.Attach(_root, _grab, handleAssets, layout.HalfExtents, layout.Centre, out string handleProbe);
-                ModLog.Info("Gallery handles: " + handleProbe);
+                _handles = SideHandles.Attach(_root, _grab, handleAssets, layout.HalfExtents, layout.Centre, out string handleReport);
+                ModLog.Info("Gallery handles: " + handleReport);
             }
 
             _browserCanvas = new HudCanvas(CanvasWidth, CanvasHeight, "GalleryBrowserCanvas");
@@ -203,14 +203,14 @@ namespace BonelabCinematicCamera.Gallery
             _maximumScreenSize = maximumScreenSize;
             // Screens sit 3.5 mm proud of the body. Overlays and nameplates sit a further 0.8 mm
             // out so they draw in front of the screen without z-fighting.
-            float cameraFaceZ = layout.HalfExtents.z + 0.0035f;
-            _overlayFace = cameraFaceZ + 0.0008f;
+            float screenFaceZ = layout.HalfExtents.z + 0.0035f;
+            _overlayFace = screenFaceZ + 0.0008f;
 
             _screens[0] = new DisplaySurface(_root.transform, "GalleryScreenFront",
-                new Vector3(0, 0, -cameraFaceZ), Quaternion.identity,
+                new Vector3(0, 0, -screenFaceZ), Quaternion.identity,
                 maximumScreenSize, assets.CreateScreenMaterial("GalleryScreenFrontMaterial"));
             _screens[1] = new DisplaySurface(_root.transform, "GalleryScreenBack",
-                new Vector3(0, 0, cameraFaceZ), Quaternion.Euler(0, 180f, 0),
+                new Vector3(0, 0, screenFaceZ), Quaternion.Euler(0, 180f, 0),
                 maximumScreenSize, assets.CreateScreenMaterial("GalleryScreenBackMaterial"));
 
             // The strip is 22% of the screen height and centred at -38%, so its lower edge lands

@@ -158,11 +158,11 @@ public sealed class VideoGalleryManager : IDisposable
                 return;
             }
 
-            var components = CrateChassis.Adapt(root, _settings, out var chassisError);
+            var components = CrateChassis.Adapt(root, _settings, out var chassisReport);
             _board = new VideoGalleryBoard(_settings, _assets, _handleAssets, _storage.OutputDirectory, root, components, creator, entityId);
             _fusionEntityId = entityId;
             _wasHeld = false;
-            ModLog.Info("Shared Fusion video gallery spawned. Chassis: " + chassisError);
+            ModLog.Info("Shared Fusion video gallery spawned. Chassis: " + chassisReport);
         }
         catch (Exception ex)
         {

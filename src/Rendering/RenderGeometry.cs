@@ -499,9 +499,9 @@ public static class FootageCloak
     {
         for (int i = Entries.Count - 1; i >= 0; i--)
         {
-            UnityEngine.GameObject entry = Entries[i].Root;
+            UnityEngine.GameObject registeredRoot = Entries[i].Root;
             // Entries whose root has been destroyed are purged as well.
-            if (entry == null || entry == root)
+            if (registeredRoot == null || registeredRoot == root)
             {
                 Entries.RemoveAt(i);
             }

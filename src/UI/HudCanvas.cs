@@ -322,7 +322,7 @@ namespace BonelabCinematicCamera.UI
             {
                 return;
             }
-            var outer = radius * radius;
+            var outerSquared = radius * radius;
             var inner = Mathf.Max(0, radius - thickness);
             // A pixel is drawn when it is inside the outer radius and outside the inner one.
             var innerSquared = inner * inner;
@@ -334,7 +334,7 @@ namespace BonelabCinematicCamera.UI
                     continue;
                 }
                 var dySquared = dy * dy;
-                var span = (int)Mathf.Sqrt(Mathf.Max(0, outer - dySquared));
+                var span = (int)Mathf.Sqrt(Mathf.Max(0, outerSquared - dySquared));
                 // skip is the half-width of the inner hole on this row. -1 marks rows past the
                 // hole, which are drawn across their full span. With r = 9 and thickness 2 the
                 // inner radius is 7, so on dy = 0 the row draws dx -9..-7 and 7..9, three pixels
