@@ -206,7 +206,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
     {
         error = null;
         // Preference order: semi-planar, planar, then flexible YUV420.
-        int[] constants =
+        int[] colourFormats =
         {
             MediaCodecCapabilities.COLOR_FormatYuv420SemiPlanar,
             MediaCodecCapabilities.COLOR_FormatYuv420Planar,
@@ -215,9 +215,9 @@ public sealed partial class AndroidClipRecorder : IDisposable
 
         // Returns on the first colour format the encoder accepts. If none is accepted, error holds
         // the last attempt's message.
-        for (int i = 0; i < constants.Length; i++)
+        for (int i = 0; i < colourFormats.Length; i++)
         {
-            int colourFormat = constants[i];
+            int colourFormat = colourFormats[i];
             if (TryCreateVideoCodec(profile, colourFormat, out string? attemptError))
             {
                 error = null;
@@ -242,7 +242,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
     /// </summary>
     private void ReconcileGeometryWithBufferCapacity(VideoProfile profile)
     {
-        nint javaArray = nint.Zero;
+        nint inputBuffer = nint.Zero;
         try
         {
             // Waits up to 20 ms, longer than the per-frame timeout, because this runs once at
@@ -254,11 +254,11 @@ public sealed partial class AndroidClipRecorder : IDisposable
                 ModLog.Debug("No input buffer available to probe; using the advertised geometry.");
                 return;
             }
-            javaArray = Jni.CallObject(_videoCodec, _java.GetInputBuffer,
+            inputBuffer = Jni.CallObject(_videoCodec, _java.GetInputBuffer,
                 Jni.Int(index));
-            if (javaArray == nint.Zero) return;
+            if (inputBuffer == nint.Zero) return;
 
-            int capacity = ReadCapacity(javaArray);
+            int capacity = ReadCapacity(inputBuffer);
             if (capacity <= 0) return;
 
             // Nothing was written: keep the buffer reserved for the first real frame.
@@ -319,7 +319,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
         }
         finally
         {
-            Jni.ReleaseLocal(ref javaArray);
+            Jni.ReleaseLocal(ref inputBuffer);
         }
     }
 
@@ -350,7 +350,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
         // These early exits do not count toward RejectedFrames. Only a missing or null input
         // buffer does.
         if (!IsRunning || _videoInputClosed || yuv == null) return false;
-        nint javaArray = nint.Zero;
+        nint inputBuffer = nint.Zero;
         bool acquired = false;
         long tStart = Stopwatch.GetTimestamp();
         long tAcquired = 0;
@@ -381,11 +381,11 @@ public sealed partial class AndroidClipRecorder : IDisposable
                 return false;
             }
 
-            javaArray = Jni.CallObject(_videoCodec, _java.GetInputBuffer, Jni.Int(index));
+            inputBuffer = Jni.CallObject(_videoCodec, _java.GetInputBuffer, Jni.Int(index));
             acquired = true;
-            if (javaArray == nint.Zero) { RejectedFrames++; return false; }
+            if (inputBuffer == nint.Zero) { RejectedFrames++; return false; }
 
-            int capacity = CapacityForIndex(_videoInputCapacity, index, javaArray);
+            int capacity = CapacityForIndex(_videoInputCapacity, index, inputBuffer);
             // The first capacity seen becomes the reference size, even if it was read here rather
             // than by the probe.
             if (_knownInputCapacity < 0) _knownInputCapacity = capacity;
@@ -421,7 +421,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
             {
                 // A copy failure leaves written at 0. The buffer is still queued below, so the
                 // dequeued index goes back to the codec instead of being held.
-                written = WriteIntoCodecBuffer(yuv, length, javaArray,
+                written = WriteIntoCodecBuffer(yuv, length, inputBuffer,
                     isAudio: false, staging: ref _videoStaging);
             }
             catch (Exception copyEx)
@@ -458,7 +458,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
         finally
         {
             // Released on every path once acquired, including the early rejects above.
-            if (acquired) Jni.ReleaseLocal(ref javaArray);
+            if (acquired) Jni.ReleaseLocal(ref inputBuffer);
         }
     }
 
@@ -469,7 +469,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
         if (!IsRunning || !_audioEnabled || _audioCodec == nint.Zero || _audioInputClosed) return false;
         if (pcm == null || length <= 0) return false;
 
-        nint javaArray = nint.Zero;
+        nint inputBuffer = nint.Zero;
         bool acquired = false;
         long tStart = Stopwatch.GetTimestamp();
         long tAcquired = 0;
@@ -486,11 +486,11 @@ public sealed partial class AndroidClipRecorder : IDisposable
                 return false;
             }
 
-            javaArray = Jni.CallObject(_audioCodec, _java.GetInputBuffer, Jni.Int(index));
+            inputBuffer = Jni.CallObject(_audioCodec, _java.GetInputBuffer, Jni.Int(index));
             acquired = true;
-            if (javaArray == nint.Zero) return false;
+            if (inputBuffer == nint.Zero) return false;
 
-            int capacity = CapacityForIndex(_audioInputCapacity, index, javaArray);
+            int capacity = CapacityForIndex(_audioInputCapacity, index, inputBuffer);
             if (_knownAudioInputCapacity < 0) _knownAudioInputCapacity = capacity;
             // Audio longer than the buffer is cut silently. The excess bytes are lost.
             if (capacity > 0 && length > capacity) length = capacity;
@@ -499,7 +499,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
             int written = 0;
             try
             {
-                written = WriteIntoCodecBuffer(pcm, length, javaArray,
+                written = WriteIntoCodecBuffer(pcm, length, inputBuffer,
                     isAudio: true, staging: ref _audioStaging);
             }
             catch (Exception copyEx)
@@ -533,7 +533,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
         finally
         {
             // Released on every path once acquired, including the early rejects above.
-            if (acquired) Jni.ReleaseLocal(ref javaArray);
+            if (acquired) Jni.ReleaseLocal(ref inputBuffer);
         }
     }
 
@@ -698,7 +698,7 @@ public sealed partial class AndroidClipRecorder : IDisposable
                 }
                 // The sample rate and channel count are fixed at 48000 Hz and 2 channels here, not
                 // read from the format. The encoder's audio setup has to match them.
-                track = ReplayTrackFormat.CreateAac(48000, 2, first);
+                track = ReplayTrackFormat.CreateAac(AudioSampleRate, AudioChannelCount, first);
             }
             else
             {
@@ -791,16 +791,16 @@ public sealed partial class AndroidClipRecorder : IDisposable
         }
         javaArray = Jni.NewByteArray(new byte[size], size);
         if (javaArray == nint.Zero) return;
-        nint pos0 = nint.Zero, pos1 = nint.Zero;
+        nint moved = nint.Zero, read = nint.Zero;
         try
         {
             // Moving the position to the sample's offset makes the following get() copy from where
             // the encoded data starts in the codec buffer.
-            pos0 = Jni.CallObject(buffer, _java.BufferPosition, Jni.Int(offset));
-            pos1 = Jni.CallObject(buffer, _java.ByteBufferGet,
+            moved = Jni.CallObject(buffer, _java.BufferPosition, Jni.Int(offset));
+            read = Jni.CallObject(buffer, _java.ByteBufferGet,
                 Jni.Object(javaArray), Jni.Int(0), Jni.Int(size));
         }
-        finally { Jni.ReleaseLocal(ref pos0); Jni.ReleaseLocal(ref pos1); }
+        finally { Jni.ReleaseLocal(ref moved); Jni.ReleaseLocal(ref read); }
         byte[] managed = Jni.ReadByteArray(javaArray, size);
 
         _pending.Add(new PendingSample
@@ -833,10 +833,10 @@ public sealed partial class AndroidClipRecorder : IDisposable
 
                 // put() leaves the position after the data. Rewinding to 0 and setting the limit
                 // to the sample size exposes exactly the held bytes to writeSampleData.
-                nint p0 = Jni.CallObject(tempBuffer, _java.BufferPosition, Jni.Int(0));
-                Jni.ReleaseLocal(ref p0);
-                nint p1 = Jni.CallObject(tempBuffer, _java.BufferLimit, Jni.Int(sample.Size));
-                Jni.ReleaseLocal(ref p1);
+                nint positioned = Jni.CallObject(tempBuffer, _java.BufferPosition, Jni.Int(0));
+                Jni.ReleaseLocal(ref positioned);
+                nint limited = Jni.CallObject(tempBuffer, _java.BufferLimit, Jni.Int(sample.Size));
+                Jni.ReleaseLocal(ref limited);
 
                 nint info = sample.IsAudio ? _audioBufferInfo : _videoBufferInfo;
                 Jni.SetIntField(info, _java.BufferInfoOffset, 0);

@@ -432,9 +432,9 @@ public static partial class Jni
         count = Math.Min(Math.Max(0, count), source?.Length ?? 0);
         Il2CppStructArray<byte> bytes = new(count);
         if (count > 0) new ReadOnlySpan<byte>(source, 0, count).CopyTo(bytes.AsSpan());
-        nint array2 = AndroidJNI.ToByteArray(bytes);
+        nint javaArray = AndroidJNI.ToByteArray(bytes);
         CheckException("ToByteArray");
-        return array2;
+        return javaArray;
     }
 
     public static byte[] ReadByteArray(nint array, int count)

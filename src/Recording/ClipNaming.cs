@@ -94,8 +94,7 @@ namespace BonelabCinematicCamera.Recording
             // The match ignores case, so ".MP4.PART" is accepted. A ".mp4.part.json" sidecar does
             // not end this way and is rejected.
             if (!fileName.EndsWith(TempExtension, StringComparison.OrdinalIgnoreCase)) return false;
-            string core = fileName.Substring(0, fileName.Length - TempExtension.Length);
-            displayName = core;
+            displayName = fileName.Substring(0, fileName.Length - TempExtension.Length);
             // A bare ".mp4.part" leaves an empty name and returns false.
             return displayName.Length > 0;
         }

@@ -367,19 +367,19 @@ namespace BonelabCinematicCamera.Recording
                 {
                     // Two tightly packed chroma planes, each copied down to the destination's plane pitch.
                     int chromaW = width >> 1;
-                    int dstPlane = rowStride >> 1;
+                    int chromaStride = rowStride >> 1;
                     // The source chroma planes are a quarter of the packed luma area, and the
                     // destination planes are a quarter of the padded luma area.
-                    int planeA = (width * height) >> 2;
-                    int planeB = (rowStride * sliceHeight) >> 2;
+                    int packedChromaPlane = (width * height) >> 2;
+                    int stridedChromaPlane = (rowStride * sliceHeight) >> 2;
 
                     for (int plane = 0; plane < 2; plane++)
                     {
                         for (int y = 0; y < chromaRows; y++)
                         {
                             Buffer.MemoryCopy(
-                                src + packedLuma + plane * planeA + (long)y * chromaW,
-                                strided + stridedLuma + plane * planeB + (long)y * dstPlane,
+                                src + packedLuma + plane * packedChromaPlane + (long)y * chromaW,
+                                strided + stridedLuma + plane * stridedChromaPlane + (long)y * chromaStride,
                                 chromaW, chromaW);
                         }
                     }

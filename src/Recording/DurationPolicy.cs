@@ -55,7 +55,7 @@ namespace BonelabCinematicCamera.Recording
             // and 4:50; a one-minute cap keeps only 0:50.
             AddIfPositive(schedule, cap - TimeSpan.FromMinutes(5), "5 MIN LEFT", isUrgent: false);
             AddIfPositive(schedule, cap - TimeSpan.FromMinutes(1), "1 MIN LEFT", isUrgent: false);
-            AddIfPositive(schedule, cap - TimeSpan.FromSeconds(10), "STOPPING SOON", isUrgent: true);
+            AddIfPositive(schedule, cap - FinalCountdown, "STOPPING SOON", isUrgent: true);
 
             // Keeps the list ordered by time, whatever order the warnings were added in.
             schedule.Sort(static (a, b) => a.At.CompareTo(b.At));

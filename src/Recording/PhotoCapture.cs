@@ -272,7 +272,7 @@ namespace BonelabCinematicCamera.Recording
             int height = frame.height;
 
             var raw = request.GetDataRaw(0);
-            int rawSize = (int)request.layerDataSize;
+            int rawSize = request.layerDataSize;
             // The GPU copy is assumed to be 4 bytes per pixel. For example, 1920x1080 needs
             // 8,294,400 bytes, and a shorter copy fails the photo instead of reading past the
             // data.
@@ -334,8 +334,8 @@ namespace BonelabCinematicCamera.Recording
         {
             // The encoder returns an Il2Cpp byte array. It is copied element by element into a
             // managed array below, because File.WriteAllBytes takes byte[].
-            var png = ImageConversion.EncodeToJPG(_readback, _settings.PhotoQuality);
-            if (png == null || png.Length == 0)
+            var jpeg = ImageConversion.EncodeToJPG(_readback, _settings.PhotoQuality);
+            if (jpeg == null || jpeg.Length == 0)
             {
                 camera.ShowMessage("PHOTO FAILED", 3f);
                 LastMessage = "The photo could not be encoded.";
@@ -344,11 +344,11 @@ namespace BonelabCinematicCamera.Recording
 
             // _scratch must be exactly the encoded length, because File.WriteAllBytes writes the
             // whole array. Any length change therefore reallocates it.
-            int length = (int)png.Length;
+            int length = jpeg.Length;
             if (_scratch == null || _scratch.Length != length)
                 _scratch = new byte[length];
             for (int i = 0; i < length; i++)
-                _scratch[i] = png[i];
+                _scratch[i] = jpeg[i];
 
             // The file name comes from local time.
             var path = _storage.BuildPhotoPath(DateTime.Now, out string name);
