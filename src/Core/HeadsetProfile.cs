@@ -8,9 +8,9 @@ namespace BonelabCinematicCamera.Core
         /// </summary>
         public static HeadsetModel Identify(string model, string device)
         {
-            string m = Normalise(device);
+            string codename = Normalise(device);
 
-            switch (m)
+            switch (codename)
             {
                 case "hollywood":
                 case "miramar":
@@ -32,40 +32,40 @@ namespace BonelabCinematicCamera.Core
                     break;
             }
 
-            string d = Normalise(model);
+            string modelName = Normalise(model);
             // A null or blank model with no codename match gives Unknown.
-            if (d.Length == 0)
+            if (modelName.Length == 0)
             {
                 return HeadsetModel.Unknown;
             }
 
             // Order matters: "quest 3s" also contains "quest 3", so the 3S test must run before
             // the Quest 3 test.
-            if (d.Contains("quest 3s") || d.Contains("quest3s"))
+            if (modelName.Contains("quest 3s") || modelName.Contains("quest3s"))
             {
                 return HeadsetModel.Quest3S;
             }
 
-            if (d.Contains("quest pro") || d.Contains("questpro"))
+            if (modelName.Contains("quest pro") || modelName.Contains("questpro"))
             {
                 return HeadsetModel.QuestPro;
             }
 
-            if (d.Contains("quest 3") || d.Contains("quest3"))
+            if (modelName.Contains("quest 3") || modelName.Contains("quest3"))
             {
                 return HeadsetModel.Quest3;
             }
 
-            if (d.Contains("quest 2") || d.Contains("quest2")
-                || d.Contains("oculus quest 2") || d.Contains("meta quest 2"))
+            if (modelName.Contains("quest 2") || modelName.Contains("quest2")
+                || modelName.Contains("oculus quest 2") || modelName.Contains("meta quest 2"))
             {
                 return HeadsetModel.Quest2;
             }
 
             // "oculus quest" is also found in "oculus quest 2" and later names, so this test must
             // stay after those checks.
-            if (d.Contains("quest 1") || d.Contains("quest1")
-                || d.Contains("oculus quest"))
+            if (modelName.Contains("quest 1") || modelName.Contains("quest1")
+                || modelName.Contains("oculus quest"))
             {
                 return HeadsetModel.Quest1;
             }

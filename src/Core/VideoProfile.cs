@@ -222,8 +222,8 @@ namespace BonelabCinematicCamera.Core
             // Audio is counted at a fixed 192 kbit/s, and the total gets 1.5% overhead. At
             // 6,220,800 bps for 10 s without audio, the estimate is 7,892,640 bytes.
             long audio = includesAudio ? (long)(192_000.0 * duration.TotalSeconds) : 0L;
-            double bitsPerSecond = (long)(BitrateBitsPerSecond * duration.TotalSeconds) + audio;
-            return (long)(bitsPerSecond * 1.015 / 8.0);
+            double totalBits = (long)(BitrateBitsPerSecond * duration.TotalSeconds) + audio;
+            return (long)(totalBits * 1.015 / 8.0);
         }
 
         public override string ToString()

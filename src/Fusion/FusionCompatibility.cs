@@ -442,10 +442,10 @@ namespace BonelabCinematicCamera.Fusion
                     if (IsUsableUsername(nickname)) return nickname;
                     var username = getMeta.Invoke(playerId, new object[] { "Fusion-Username" }) as string;
                     if (IsUsableUsername(username)) return username;
-                    var unityNickname = getMeta.Invoke(playerId, new object[] { "Nickname" }) as string;
-                    if (IsUsableUsername(unityNickname)) return unityNickname;
-                    var unityName = getMeta.Invoke(playerId, new object[] { "Username" }) as string;
-                    if (IsUsableUsername(unityName)) return unityName;
+                    var plainNickname = getMeta.Invoke(playerId, new object[] { "Nickname" }) as string;
+                    if (IsUsableUsername(plainNickname)) return plainNickname;
+                    var plainUsername = getMeta.Invoke(playerId, new object[] { "Username" }) as string;
+                    if (IsUsableUsername(plainUsername)) return plainUsername;
                 }
             }
             catch { }
@@ -506,9 +506,9 @@ namespace BonelabCinematicCamera.Fusion
             {
                 // BoneLib is found by name among loaded assemblies, so a missing or changed
                 // BoneLib returns null instead of failing to bind.
-                Assembly? bonelabAssembly = AppDomain.CurrentDomain.GetAssemblies()
+                Assembly? boneLibAssembly = AppDomain.CurrentDomain.GetAssemblies()
                     .FirstOrDefault(a => string.Equals(a.GetName().Name, "BoneLib", StringComparison.OrdinalIgnoreCase));
-                Type? playerType = bonelabAssembly?.GetType("BoneLib.Player");
+                Type? playerType = boneLibAssembly?.GetType("BoneLib.Player");
                 return playerType?.GetProperty("Username", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) as string;
             }
             catch { return null; }
@@ -649,9 +649,9 @@ namespace BonelabCinematicCamera.Fusion
 
                 if (ownerEntity != null)
                 {
-                    var isOwnerProp = GetMemberValue(ownerEntity, "IsOwner");
+                    var isOwnerValue = GetMemberValue(ownerEntity, "IsOwner");
                     // A locally owned entity skips the player-list lookup.
-                    if (isOwnerProp is bool isOwner && isOwner) return LocalUsername;
+                    if (isOwnerValue is bool isOwner && isOwner) return LocalUsername;
 
                     var ownerPlayerId = GetMemberValue(ownerEntity, "OwnerID") ?? GetMemberValue(ownerEntity, "OwnerId");
                     if (ownerPlayerId != null)

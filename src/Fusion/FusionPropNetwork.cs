@@ -701,7 +701,7 @@ namespace BonelabCinematicCamera.Fusion
             // Descriptors are drained before resolving, so any received since the last tick are
             // tried on this tick. Spawn timeouts run last.
             DrainReceivedDescriptors(now);
-            DrainReceivedGalleryMessages();
+            DrainReceivedMessages();
             ResolveRemoteDescriptors(now);
             PruneDestroyedDescriptors();
             TimeoutSpawns(now, "Fusion did not finish spawning the prop in time.", false);
@@ -1839,7 +1839,7 @@ namespace BonelabCinematicCamera.Fusion
         /// commands, camera states, frames. A listener exception is logged and the loop continues.
         /// Items that arrive during the drain are handled in the same pass.
         /// </summary>
-        private static void DrainReceivedGalleryMessages()
+        private static void DrainReceivedMessages()
         {
             while (true)
             {
@@ -2528,8 +2528,7 @@ namespace BonelabCinematicCamera.Fusion
             if (value is GameObject gameObject) return gameObject;
             if (value is Component component) return component.gameObject;
 
-            object nested = GetMember(value, "gameObject");
-            return nested as GameObject;
+            return GetMember(value, "gameObject") as GameObject;
         }
 
         /// <summary>

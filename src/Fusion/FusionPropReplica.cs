@@ -516,45 +516,45 @@ namespace BonelabCinematicCamera.Fusion
             _screenCanvas.Clear(new Color32(0, 0, 0, 0));
             int w = _screenCanvas.Width;
             int h = _screenCanvas.Height;
-            int cm = 12;
+            int margin = 12;
 
-            _screenCanvas.DrawFramingCorners(cm, cm, w - cm * 2, h - cm * 2, 24, 2, BorderCyan);
+            _screenCanvas.DrawFramingCorners(margin, margin, w - margin * 2, h - margin * 2, 24, 2, BorderCyan);
             _screenCanvas.DrawCrosshair(w / 2, h / 2, 8, new Color32(0, 215, 255, 120));
             
             string labelText = FusionDisplayNames.Camera(_creatorName).ToUpperInvariant();
-            _screenCanvas.DrawText(cm + 4, cm + 4, labelText, TextWhite, 2);
+            _screenCanvas.DrawText(margin + 4, margin + 4, labelText, TextWhite, 2);
 
             if (_lastCameraState != null && _lastCameraState.Recording)
             {
-                int dotX = w - cm - 120;
-                int dotY = cm + 9;
+                int dotX = w - margin - 120;
+                int dotY = margin + 9;
                 int radius = 4;
                 _screenCanvas.DrawCircleOutline(dotX, dotY, radius + 2, 1, new Color32(255, 120, 120, 255));
                 _screenCanvas.FillCircle(dotX, dotY, radius, new Color32(255, 50, 50, 255));
 
                 string recText = $"REC {FormatTime(_lastCameraState.ElapsedSeconds)}";
-                _screenCanvas.DrawText(dotX + 14, cm + 4, recText, new Color32(255, 60, 60, 255), 2);
+                _screenCanvas.DrawText(dotX + 14, margin + 4, recText, new Color32(255, 60, 60, 255), 2);
             }
             else
             {
                 // FROZEN shows if either this player or the owner reports a freeze.
                 string status = (_frozenLocally || (_lastCameraState != null && _lastCameraState.Frozen)) ? "FROZEN" : "STANDBY";
-                _screenCanvas.DrawTextRight(w - cm - 4, cm + 4, status, AccentGreen, 2);
+                _screenCanvas.DrawTextRight(w - margin - 4, margin + 4, status, AccentGreen, 2);
             }
 
             // The bottom row sits 18 px above the margin. Scale 2 text is 14 px tall (7 × 2).
-            int bottomY = h - cm - 18;
+            int bottomY = h - margin - 18;
             if (_settings != null && _settings.LockCameraToOwner)
             {
-                _screenCanvas.DrawText(cm + 4, bottomY, "LOCKED (OWNER ONLY)", AccentAmber, 2);
+                _screenCanvas.DrawText(margin + 4, bottomY, "LOCKED (OWNER ONLY)", AccentAmber, 2);
             }
             else if (_lastCameraState != null && !string.IsNullOrEmpty(_lastCameraState.PresetName))
             {
-                _screenCanvas.DrawText(cm + 4, bottomY, _lastCameraState.PresetName.ToUpperInvariant(), BorderCyan, 2);
+                _screenCanvas.DrawText(margin + 4, bottomY, _lastCameraState.PresetName.ToUpperInvariant(), BorderCyan, 2);
             }
             else
             {
-                _screenCanvas.DrawText(cm + 4, bottomY, "FREE CAMERA", TextMuted, 2);
+                _screenCanvas.DrawText(margin + 4, bottomY, "FREE CAMERA", TextMuted, 2);
             }
 
             _screenCanvas.Apply();
@@ -729,8 +729,8 @@ namespace BonelabCinematicCamera.Fusion
 
             if (aspectVal == 1) // 1:1 square
             {
-                float short32 = Mathf.Min(_baseScreenSize.x, _baseScreenSize.y);
-                newSize = new Vector2(short32, short32);
+                float shortSide = Mathf.Min(_baseScreenSize.x, _baseScreenSize.y);
+                newSize = new Vector2(shortSide, shortSide);
             }
             else if (aspectVal == 2) // 9:16 portrait
             {
@@ -870,8 +870,8 @@ namespace BonelabCinematicCamera.Fusion
                 canvas.FillRect(16, progressY, fillWidth, 8, BorderCyan);
             }
 
-            string timeFormat = FormatTime(state.PlaybackTime) + " / " + FormatTime(state.Duration);
-            DrawCentred(canvas, progressY + 12, timeFormat, TextWhite, 1);
+            string timeText = FormatTime(state.PlaybackTime) + " / " + FormatTime(state.Duration);
+            DrawCentred(canvas, progressY + 12, timeText, TextWhite, 1);
 
             canvas.FillRect(0, canvas.Height - 24, canvas.Width, 24, HeaderBg);
             canvas.DrawRectOutline(0, canvas.Height - 24, canvas.Width, 24, 1, BorderMuted);

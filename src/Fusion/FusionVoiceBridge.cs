@@ -136,13 +136,13 @@ namespace BonelabCinematicCamera.Fusion
 
         private static object FindUnityReceiver()
         {
-            object receiver = ReadStatic(_voiceManagerProperty);
-            if (receiver == null) return null;
-            object unity = _getReceiverMethod.Invoke(receiver, null);
+            object voiceManager = ReadStatic(_voiceManagerProperty);
+            if (voiceManager == null) return null;
+            object receiver = _getReceiverMethod.Invoke(voiceManager, null);
             // GetReceiver may return a receiver of another type. Only the Unity receiver holds
             // _voiceClip, so any other type yields null.
-            if (unity == null || !_unityReceiverType.IsInstanceOfType(unity)) return null;
-            return unity;
+            if (receiver == null || !_unityReceiverType.IsInstanceOfType(receiver)) return null;
+            return receiver;
         }
 
         private static object ReadStatic(PropertyInfo property)

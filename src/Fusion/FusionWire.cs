@@ -208,17 +208,17 @@ namespace BonelabCinematicCamera.Fusion
             ushort entityId;
             if (!TryEntityId(parts[1], out entityId)) return false;
 
-            int index0;
-            int index1;
-            int index2;
-            int index3;
-            int index4;
+            int modeValue;
+            int selectedIndex;
+            int totalClips;
+            int currentPage;
+            int totalPages;
             int summaryCount;
-            if (!int.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out index0)) return false;
-            if (!int.TryParse(parts[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out index1)) return false;
-            if (!int.TryParse(parts[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out index2)) return false;
-            if (!int.TryParse(parts[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out index3)) return false;
-            if (!int.TryParse(parts[6], NumberStyles.Integer, CultureInfo.InvariantCulture, out index4)) return false;
+            if (!int.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out modeValue)) return false;
+            if (!int.TryParse(parts[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out selectedIndex)) return false;
+            if (!int.TryParse(parts[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out totalClips)) return false;
+            if (!int.TryParse(parts[5], NumberStyles.Integer, CultureInfo.InvariantCulture, out currentPage)) return false;
+            if (!int.TryParse(parts[6], NumberStyles.Integer, CultureInfo.InvariantCulture, out totalPages)) return false;
 
             float duration;
             float playback;
@@ -233,11 +233,11 @@ namespace BonelabCinematicCamera.Fusion
             state = new GalleryStatePayload
             {
                 EntityId = entityId,
-                Mode = (GalleryNetworkMode)index0,
-                SelectedIndex = index1,
-                TotalClips = index2,
-                CurrentPage = index3,
-                TotalPages = index4,
+                Mode = (GalleryNetworkMode)modeValue,
+                SelectedIndex = selectedIndex,
+                TotalClips = totalClips,
+                CurrentPage = currentPage,
+                TotalPages = totalPages,
                 ClipTitle = DecodeBase64(parts[7]),
                 Duration = duration,
                 PlaybackTime = playback,
