@@ -144,12 +144,11 @@ public sealed class CameraAssets : IDisposable
 
         // Each rig gets its own copy so its changes never reach the shared original. Dispose here
         // destroys only the originals, so whoever calls this owns the copy and must destroy it.
-        var copy = new Material(_screenMaterial)
+        return new Material(_screenMaterial)
         {
             name = name,
             hideFlags = HideFlags.HideAndDontSave,
         };
-        return copy;
     }
 
     public Material? CreateOverlayMaterial(string name)

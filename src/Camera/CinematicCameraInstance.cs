@@ -1217,7 +1217,7 @@ namespace BonelabCinematicCamera.Camera
                           : frozen ? "FROZEN"
                           : IsHeld ? "HELD"
                           : "READY";
-            CameraStatePayload payload = new CameraStatePayload
+            return new CameraStatePayload
             {
                 EntityId = _fusionEntityId,
                 Recording = recording,
@@ -1228,7 +1228,6 @@ namespace BonelabCinematicCamera.Camera
                 PresetName = PresetCycle.DisplayName(Preset),
                 CreatorName = _creatorUsername ?? FusionCompatibility.LocalUsername,
             };
-            return payload;
         }
 
         /// <summary>

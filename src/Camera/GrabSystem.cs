@@ -238,7 +238,7 @@ namespace BonelabCinematicCamera.Camera
             grip.additionalGripColliders = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider>(0);
 
             var targetColliders = new Il2CppSystem.Collections.Generic.List<Collider>();
-            targetColliders.Add((Collider)collider);
+            targetColliders.Add(collider);
             grip._targetColliders = targetColliders;
         }
 

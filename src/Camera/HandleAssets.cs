@@ -1,7 +1,6 @@
 using System;
 using BonelabCinematicCamera.Core;
 using BonelabCinematicCamera.Util;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace BonelabCinematicCamera.Camera
@@ -278,7 +277,7 @@ namespace BonelabCinematicCamera.Camera
 
                 // The final true marks the texture non-readable after upload, releasing its CPU
                 // copy.
-                if (!ImageConversion.LoadImage(texture, (Il2CppStructArray<byte>)bytes, true))
+                if (!ImageConversion.LoadImage(texture, bytes, true))
                 {
                     // The hide flags keep a failed texture alive, so it has to be destroyed
                     // explicitly.

@@ -663,8 +663,7 @@ namespace BonelabCinematicCamera.Core
                 target.ShowMessage("LOCKED (OWNER ONLY)", 3.0f);
                 // The current state is still sent back, so the sender's view returns to what the
                 // owner actually has.
-                var lockedReadout = ReadoutFor(target);
-                BroadcastCameraState(target, lockedReadout);
+                BroadcastCameraState(target, ReadoutFor(target));
                 return;
             }
 
@@ -696,8 +695,7 @@ namespace BonelabCinematicCamera.Core
                 }
 
                 // Report back so every player sees the owner's new state at once.
-                var readout = ReadoutFor(target);
-                BroadcastCameraState(target, readout);
+                BroadcastCameraState(target, ReadoutFor(target));
             }
             catch (Exception ex)
             {

@@ -375,8 +375,7 @@ namespace BonelabCinematicCamera.Core
             // restored total, but the save and the change event still happen even when nothing was
             // restored.
             int restored = 0;
-            string[] entries = CameraAndPresetEntries;
-            foreach (string id in entries)
+            foreach (string id in CameraAndPresetEntries)
             {
                 try
                 {

@@ -172,10 +172,10 @@ namespace BonelabCinematicCamera.Menu
             });
 
             // The enum row is seeded with the current setting and hands that enum type back boxed.
-            // The cast through object unboxes it, and every enum row below uses the same pattern.
+            // The cast unboxes it, and every enum row below uses the same pattern.
             page.CreateEnum("Countdown Timer", Neutral, _settings.Countdown, value =>
             {
-                _settings.Countdown = (CountdownLength)(object)value;
+                _settings.Countdown = (CountdownLength)value;
                 _settings.Save();
             });
 
@@ -185,13 +185,13 @@ namespace BonelabCinematicCamera.Menu
                 // The stored value stays unchanged and the player gets a notice. The multi-cam,
                 // video and visual-look rows use the same guard.
                 if (_recorder.IsBusy) { Notify("Audio mode cannot change while recording."); return; }
-                _settings.AudioMode = (AudioMode)(object)value;
+                _settings.AudioMode = (AudioMode)value;
                 _settings.Save();
             });
 
             page.CreateEnum("Maximum Clip Duration", Neutral, _settings.ClipLimit, value =>
             {
-                _settings.ClipLimit = (ClipDurationLimit)(object)value;
+                _settings.ClipLimit = (ClipDurationLimit)value;
                 _settings.Save();
             });
 
@@ -220,7 +220,7 @@ namespace BonelabCinematicCamera.Menu
 
             page.CreateEnum("Smart Director Style", Neutral, _settings.DirectorStyle, value =>
             {
-                _settings.DirectorStyle = (DirectorStyle)(object)value;
+                _settings.DirectorStyle = (DirectorStyle)value;
                 _settings.Save();
                 Notify("Director style: " + _settings.DirectorStyle.ToString());
             });
@@ -245,7 +245,7 @@ namespace BonelabCinematicCamera.Menu
             page.CreateEnum("Multi-Cam Quality", Neutral, _settings.MultiCamQuality, value =>
             {
                 if (_recorder.IsBusy) { Notify("Multi-cam cannot change while recording."); return; }
-                _settings.MultiCamQuality = (MultiCamQuality)(object)value;
+                _settings.MultiCamQuality = (MultiCamQuality)value;
                 _settings.Save();
                 // Safe and Balanced cap every camera of the take. Any other value gets the
                 // full-settings notice.
@@ -293,7 +293,7 @@ namespace BonelabCinematicCamera.Menu
             page.CreateEnum("Quality Preset", Neutral, _settings.QualityPreset, value =>
             {
                 if (_recorder.IsBusy) { Notify("Video settings are locked while recording."); return; }
-                _settings.QualityPreset = (QualityPreset)(object)value;
+                _settings.QualityPreset = (QualityPreset)value;
                 _settings.Save();
                 // Refresh rewrites the headset row so the resolution, aspect ratio and frame-rate
                 // read-out follows the new choice. The other video rows below do the same.
@@ -303,7 +303,7 @@ namespace BonelabCinematicCamera.Menu
             page.CreateEnum("Resolution", Neutral, _settings.Resolution, value =>
             {
                 if (_recorder.IsBusy) { Notify("Video settings are locked while recording."); return; }
-                _settings.Resolution = (VideoResolution)(object)value;
+                _settings.Resolution = (VideoResolution)value;
                 _settings.Save();
                 Refresh();
             });
@@ -311,7 +311,7 @@ namespace BonelabCinematicCamera.Menu
             page.CreateEnum("Aspect Ratio", Neutral, _settings.AspectRatio, value =>
             {
                 if (_recorder.IsBusy) { Notify("Video settings are locked while recording."); return; }
-                _settings.AspectRatio = (VideoAspectRatio)(object)value;
+                _settings.AspectRatio = (VideoAspectRatio)value;
                 _settings.Save();
                 Refresh();
             });
@@ -319,7 +319,7 @@ namespace BonelabCinematicCamera.Menu
             page.CreateEnum("Frame Rate", Neutral, _settings.FrameRate, value =>
             {
                 if (_recorder.IsBusy) { Notify("Video settings are locked while recording."); return; }
-                _settings.FrameRate = (VideoFrameRate)(object)value;
+                _settings.FrameRate = (VideoFrameRate)value;
                 _settings.Save();
                 Refresh();
             });
@@ -344,7 +344,7 @@ namespace BonelabCinematicCamera.Menu
             page.CreateEnum("Baked Visual Look", Neutral, _settings.BakedVisualLook, value =>
             {
                 if (_recorder.IsBusy) { Notify("Visual look is locked while recording."); return; }
-                _settings.BakedVisualLook = (BakedVisualLook)(object)value;
+                _settings.BakedVisualLook = (BakedVisualLook)value;
                 _settings.Save();
                 Notify(_settings.BakedVisualLook == BakedVisualLook.None
                     ? "Clean export selected."
@@ -390,7 +390,7 @@ namespace BonelabCinematicCamera.Menu
 
             page.CreateEnum("Photo Readback Mode", Neutral, _settings.PhotoReadbackMode, value =>
             {
-                _settings.PhotoReadbackMode = (PhotoReadbackMode)(object)value;
+                _settings.PhotoReadbackMode = (PhotoReadbackMode)value;
                 _settings.Save();
                 Notify(_settings.PhotoReadbackMode == PhotoReadbackMode.Auto
                     ? "Photos read back like recordings do."
@@ -419,12 +419,12 @@ namespace BonelabCinematicCamera.Menu
             });
             page.CreateEnum("Preview Resolution", Neutral, _settings.PreviewResolution, value =>
             {
-                _settings.PreviewResolution = (PreviewResolution)(object)value;
+                _settings.PreviewResolution = (PreviewResolution)value;
                 _settings.Save();
             });
             page.CreateEnum("Preview Refresh Rate", Neutral, _settings.PreviewRefreshRate, value =>
             {
-                _settings.PreviewRefreshRate = (PreviewRefreshRate)(object)value;
+                _settings.PreviewRefreshRate = (PreviewRefreshRate)value;
                 _settings.Save();
             });
             page.CreateBool("Front Monitor Mirrored", Neutral, _settings.SideMirrored, value =>
@@ -439,12 +439,12 @@ namespace BonelabCinematicCamera.Menu
             });
             page.CreateEnum("Viewfinder Overlay", Neutral, _settings.Overlay, value =>
             {
-                _settings.Overlay = (ViewfinderOverlay)(object)value;
+                _settings.Overlay = (ViewfinderOverlay)value;
                 _settings.Save();
             });
             page.CreateEnum("Recording Indicator", Neutral, _settings.RecordingIndicator, value =>
             {
-                _settings.RecordingIndicator = (RecordingIndicatorMode)(object)value;
+                _settings.RecordingIndicator = (RecordingIndicatorMode)value;
                 _settings.Save();
             });
             page.CreateBool("Adaptive Performance", Neutral, _settings.AdaptivePerformance, value =>
@@ -531,12 +531,12 @@ namespace BonelabCinematicCamera.Menu
             });
             page.CreateEnum("Collision Avoidance", Neutral, _settings.CollisionAvoidance, value =>
             {
-                _settings.CollisionAvoidance = (CollisionAvoidance)(object)value;
+                _settings.CollisionAvoidance = (CollisionAvoidance)value;
                 _settings.Save();
             });
             page.CreateEnum("Freeze Button", Neutral, _settings.FreezeButton, value =>
             {
-                _settings.FreezeButton = (FreezeButton)(object)value;
+                _settings.FreezeButton = (FreezeButton)value;
                 _settings.Save();
                 // Refresh rewrites the Controls row from BindingSummaryText.
                 Refresh();
@@ -548,7 +548,7 @@ namespace BonelabCinematicCamera.Menu
             });
             page.CreateEnum("Grab Mode", Neutral, _settings.GrabMode, value =>
             {
-                _settings.GrabMode = (GrabMode)(object)value;
+                _settings.GrabMode = (GrabMode)value;
                 _settings.Save();
                 Notify(_settings.GrabMode == GrabMode.Barcode
                     ? "Using a BONELAB prop as the camera body."
@@ -683,7 +683,7 @@ namespace BonelabCinematicCamera.Menu
 
             page.CreateEnum("Current Camera Preset", Neutral, _settings.CurrentPreset, value =>
             {
-                var preset = (CameraPreset)(object)value;
+                var preset = (CameraPreset)value;
                 _settings.CurrentPreset = preset;
                 _settings.Save();
                 // A preset change applies to every registered camera at once. Null entries are
@@ -722,7 +722,7 @@ namespace BonelabCinematicCamera.Menu
             var head = standard.CreatePage("Head Tracking", Neutral, 0, true);
             head.CreateEnum("Mode", Neutral, _settings.HeadTrackingMode, value =>
             {
-                _settings.HeadTrackingMode = (HeadTrackingMode)(object)value;
+                _settings.HeadTrackingMode = (HeadTrackingMode)value;
                 _settings.Save();
             });
             head.CreateFloat("Horizontal Offset", Neutral, _settings.HeadOffsetX, 0.1f, -3f, 3f, v =>
@@ -745,7 +745,7 @@ namespace BonelabCinematicCamera.Menu
             { _settings.OrbitSpeed = v; _settings.Save(); });
             orbit.CreateEnum("Orbit Direction", Neutral, _settings.OrbitDirection, value =>
             {
-                _settings.OrbitDirection = (OrbitDirection)(object)value;
+                _settings.OrbitDirection = (OrbitDirection)value;
                 _settings.Save();
             });
             orbit.CreateFloat("Look-At Height", Neutral, _settings.OrbitLookAtHeight, 0.05f, 0f, 2.5f, v =>
@@ -754,7 +754,7 @@ namespace BonelabCinematicCamera.Menu
             var dolly = standard.CreatePage("Dolly Follow", Neutral, 0, true);
             dolly.CreateEnum("Follow Direction", Neutral, _settings.FollowDirection, value =>
             {
-                _settings.FollowDirection = (FollowDirection)(object)value;
+                _settings.FollowDirection = (FollowDirection)value;
                 _settings.Save();
             });
             dolly.CreateFloat("Follow Distance", Neutral, _settings.FollowDistance, 0.1f, 0.6f, 8f, v =>
@@ -900,7 +900,7 @@ namespace BonelabCinematicCamera.Menu
 
             page.CreateEnum("Quick Record Binding", Neutral, _settings.QuickRecord, value =>
             {
-                _settings.QuickRecord = (QuickRecordBinding)(object)value;
+                _settings.QuickRecord = (QuickRecordBinding)value;
                 _settings.Save();
                 Notify(_settings.QuickRecord == QuickRecordBinding.Off
                     ? "Recording now needs the camera in hand or the menu."
@@ -910,7 +910,7 @@ namespace BonelabCinematicCamera.Menu
 
             page.CreateEnum("Quick Camera Swap Binding", Neutral, _settings.CameraSwapBinding, value =>
             {
-                _settings.CameraSwapBinding = (CameraSwapBinding)(object)value;
+                _settings.CameraSwapBinding = (CameraSwapBinding)value;
                 _settings.Save();
                 Notify(_settings.CameraSwapBinding == CameraSwapBinding.Off
                     ? "Camera swap chord off."
@@ -920,7 +920,7 @@ namespace BonelabCinematicCamera.Menu
 
             page.CreateEnum("Quick Photo Binding", Neutral, _settings.QuickPhoto, value =>
             {
-                _settings.QuickPhoto = (QuickPhotoBinding)(object)value;
+                _settings.QuickPhoto = (QuickPhotoBinding)value;
                 _settings.Save();
                 Notify(_settings.QuickPhoto == QuickPhotoBinding.Off
                     ? "Photo chord off; photos stay on the menu."
@@ -1073,14 +1073,13 @@ namespace BonelabCinematicCamera.Menu
         private void AuditPoolLimits()
         {
             const int poolLimit = 8;
-            var page = _root;
             // A page reached through two links, or through a cycle of links, is counted once and
             // cannot make the walk loop forever.
             var seen = new HashSet<Page>();
             var pending = new Stack<Page>();
             // If _root is null, the popped entry is skipped by the null check at the top of the
             // loop, so the walk ends at once.
-            pending.Push(page!);
+            pending.Push(_root!);
             var counts = new Dictionary<string, int>();
 
             while (pending.Count > 0)

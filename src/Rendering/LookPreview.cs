@@ -157,7 +157,7 @@ public sealed partial class LookPreview : IDisposable
             return;
         }
         IntPtr data = _request.GetDataRaw(0);
-        int available = (int)_request.layerDataSize;
+        int available = _request.layerDataSize;
         // Four bytes per pixel: 640x360 needs 921,600 bytes.
         int required = _width * _height * 4;
         if (data == IntPtr.Zero || available < required)

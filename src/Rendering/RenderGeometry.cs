@@ -124,8 +124,7 @@ public static class FisheyeMapping
         // factor rather than a distance. With aspect 1, a 90° field and s 1, a point at radius
         // 0.707 projects to about 0.518, so the factor is about 0.73 and it samples nearer the
         // centre.
-        double full = (radius + (projected - radius) * s) / radius;
-        return full;
+        return (radius + (projected - radius) * s) / radius;
     }
 
     private static double CentreScale(double aspect, double verticalFieldOfView, double s)
