@@ -45,11 +45,11 @@ public sealed class CameraAssets : IDisposable
             return Rebuild();
         }
 
-        // Only a body material scoring under 90 is re-checked. Invalidate runs before
+        // Only a body material scoring under GoodMatchScore is re-checked. Invalidate runs before
         // HasGoodLitShader so that the check can pick up a shader that became available after the
         // last load.
         var score = ShaderLibrary.ScoreOf(_bodyMaterial.shader);
-        if (score < 90)
+        if (score < ShaderLibrary.GoodMatchScore)
         {
             ShaderLibrary.Invalidate();
             if (ShaderLibrary.HasGoodLitShader())

@@ -229,9 +229,9 @@ namespace BonelabCinematicCamera.Fusion
             }
 
             var grab = CrateChassis.Adapt(root, settings, out string report);
-            // The gallery uses a fixed 0.0036 scale, not settings.ModelScale. The body scale below
+            // The gallery uses the fixed GalleryAssets.ModelScale, not settings.ModelScale. The body scale below
             // must stay equal to it so the screens, collider and mesh line up.
-            var layout = new CameraLayout(assets.ModelBounds, 0.0036f);
+            var layout = new CameraLayout(assets.ModelBounds, GalleryAssets.ModelScale);
             ConfigureGalleryPhysics(root, grab, settings, layout);
             // Gallery handles mount on the root, while camera handles mount on the presentation.
             AttachReplicaHandles(root, grab, handleAssets, layout);
@@ -245,7 +245,7 @@ namespace BonelabCinematicCamera.Fusion
             body.transform.SetParent(presentation.transform, false);
             body.transform.localPosition = Vector3.zero;
             body.transform.localRotation = Quaternion.identity;
-            body.transform.localScale = Vector3.one * 0.0036f;
+            body.transform.localScale = Vector3.one * GalleryAssets.ModelScale;
             body.layer = root.layer;
             body.AddComponent<MeshFilter>().sharedMesh = assets.Mesh;
             var renderer = body.AddComponent<MeshRenderer>();
@@ -1396,7 +1396,7 @@ namespace BonelabCinematicCamera.Fusion
             // A 1 px offset dark copy under the cyan text keeps it readable against any
             // background.
             canvas.DrawText(x + 1, y + 1, label, new Color32(0, 0, 0, 220), scale);
-            canvas.DrawText(x, y, label, new Color32(0, 215, 255, 255), scale);
+            canvas.DrawText(x, y, label, BorderCyan, scale);
             canvas.Apply();
 
             front = new DisplaySurface(parent, "FusionPropNameFront", localPosition, Quaternion.identity,
@@ -1412,9 +1412,9 @@ namespace BonelabCinematicCamera.Fusion
             canvas.Clear(new Color32(7, 13, 20, 255));
             canvas.FillRect(0, 0, canvas.Width, 42, new Color32(8, 34, 48, 255));
             canvas.DrawRectOutline(4, 4, canvas.Width - 8, canvas.Height - 8, 2,
-                new Color32(0, 215, 255, 255));
-            DrawCentred(canvas, 13, title, new Color32(245, 250, 255, 255), 2);
-            DrawCentred(canvas, canvas.Height / 2 - 14, status, new Color32(45, 230, 125, 255), 2);
+                BorderCyan);
+            DrawCentred(canvas, 13, title, TextWhite, 2);
+            DrawCentred(canvas, canvas.Height / 2 - 14, status, AccentGreen, 2);
             DrawCentred(canvas, canvas.Height / 2 + 22, detail, new Color32(175, 198, 212, 255), 1);
             canvas.Apply();
         }

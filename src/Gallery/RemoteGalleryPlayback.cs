@@ -390,7 +390,7 @@ namespace BonelabCinematicCamera.Gallery
                 // Drift over 1.2 s re-seeks both picture and sound to the owner. Smaller drift is
                 // left alone, and the native audio is pulled to the video's own time, not the
                 // owner's, so sound follows picture.
-                if (Math.Abs(delta) > 1.2)
+                if (Math.Abs(delta) > GalleryTransferPolicy.ResyncToleranceSeconds)
                 {
                     double corrected = Math.Max(0.0, ownerTime);
                     _video.time = corrected;

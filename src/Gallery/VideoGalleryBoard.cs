@@ -152,7 +152,7 @@ namespace BonelabCinematicCamera.Gallery
             // local or resolved owner name.
             _creatorUsername = string.IsNullOrWhiteSpace(creatorUsername) ? null : FusionDisplayNames.CleanUsername(creatorUsername, "Player");
             _fusionEntityId = fusionEntityId;
-            CameraLayout layout = new CameraLayout(assets.ModelBounds, 0.0036f);
+            CameraLayout layout = new CameraLayout(assets.ModelBounds, GalleryAssets.ModelScale);
             _root = existingRoot ?? new GameObject("CinematicVideoGallery");
             if (existingRoot == null)
             {
@@ -303,7 +303,7 @@ namespace BonelabCinematicCamera.Gallery
                 body.transform.SetParent(_root.transform, false);
                 body.transform.localPosition = Vector3.zero;
                 body.transform.localRotation = Quaternion.identity;
-                body.transform.localScale = new Vector3(0.0036f, 0.0036f, 0.0036f);
+                body.transform.localScale = Vector3.one * GalleryAssets.ModelScale;
                 body.layer = _root.layer;
                 MeshFilter filter = body.AddComponent<MeshFilter>();
                 filter.sharedMesh = assets.Mesh;
@@ -1495,7 +1495,7 @@ namespace BonelabCinematicCamera.Gallery
 
             if (_body != null)
             {
-                _body.transform.localScale = new Vector3(0.0036f, 0.0036f, 0.0036f);
+                _body.transform.localScale = Vector3.one * GalleryAssets.ModelScale;
             }
         }
 
@@ -1518,7 +1518,7 @@ namespace BonelabCinematicCamera.Gallery
 
             if (_body != null)
             {
-                _body.transform.localScale = new Vector3(0.0036f, 0.0036f, 0.0036f);
+                _body.transform.localScale = Vector3.one * GalleryAssets.ModelScale;
             }
         }
 

@@ -200,7 +200,7 @@ public sealed class LensRig : IDisposable
         float strength = FisheyeActive ? _fisheyeStrength : 0f;
         _camera.fieldOfView = Mathf.Clamp(
             FisheyeMapping.RenderedFieldOfView(_requestedFieldOfView, strength),
-            20f, 150f);
+            20f, FisheyeMapping.MaximumRenderedFieldOfView);
     }
 
     private void EnsureFisheyeStage()
