@@ -223,11 +223,7 @@ public sealed class CameraInputRouter
             // A high-impact action also consumes the rest of the chord. Clear
             // normal action latches so partially held buttons cannot fire
             // afterwards.
-            _triggerLatch.Reset();
-            _triggerLatch.Poll(trigger, now);
-            _freezeLatch.Reset();
-            _presetLatch.Reset();
-            SuppressPlayerButtons(held: true);
+            ConsumeChord(trigger, now);
             return;
         }
 
@@ -461,11 +457,7 @@ public sealed class CameraInputRouter
         // As with an own camera, the swap or photo chord consumes the buttons it used.
         if (chordConsumed)
         {
-            _triggerLatch.Reset();
-            _triggerLatch.Poll(trigger, now);
-            _freezeLatch.Reset();
-            _presetLatch.Reset();
-            SuppressPlayerButtons(held: true);
+            ConsumeChord(trigger, now);
             return;
         }
 
@@ -486,6 +478,19 @@ public sealed class CameraInputRouter
             FusionPropNetwork.SendCameraCommand(replica.EntityId, CameraCommand.CyclePreset);
 
         // Presses used to steer the camera must not also act on the player.
+        SuppressPlayerButtons(held: true);
+    }
+
+    /// <summary>
+    /// Clears the camera's action latches after a swap or photo chord. The trigger latch sees the
+    /// chord's trigger at once, so a trigger still held next frame is not a new press.
+    /// </summary>
+    private void ConsumeChord(bool trigger, double now)
+    {
+        _triggerLatch.Reset();
+        _triggerLatch.Poll(trigger, now);
+        _freezeLatch.Reset();
+        _presetLatch.Reset();
         SuppressPlayerButtons(held: true);
     }
 
