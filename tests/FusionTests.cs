@@ -211,6 +211,9 @@ namespace BonelabCinematicCamera.Tests
                 owner.Run("set Video Gallery/Private On");
                 Until(owner, viewer, () => board.LastGalleryState.TotalClips == 0);
                 Assert.Equal(0, board.LastGalleryState.TotalClips);
+                Assert.False(viewer.Host.Rig.remapHeptaRig.jumpEnabled);
+                viewer.Run("release right", "frames 2"); // the viewer owns no board: jump comes back all the same
+                Assert.True(viewer.Host.Rig.remapHeptaRig.jumpEnabled);
 
                 owner.Quit(); // the host leaves with the board out: it is despawned and the session ends
                 Assert.DoesNotContain("Error during shutdown", owner.Log);
